@@ -1,0 +1,362 @@
+using MelviLin.Services;
+using MelviLin.Services.Interfaces.Security;
+using MelviLin.Utilities.Common;
+using MongoDB.Bson;
+
+namespace MelviLin.Services
+{
+    using MelviLin.Models;
+    using PELVAVIOPelrelin.Common;
+    using PELVAVIOPelrelin.Common.Extensions;
+    using System;
+    using System.Linq;
+    using System.Text.Json;
+    using System.Threading.Tasks;
+    using DrasaRixDB.Models;
+    using DrasaRixDB.Models.ContextGeneral;
+    using MongoDB.Driver;
+    using Microsoft.EntityFrameworkCore;
+    using DrasaRixDB.Models.UnityOfWork;
+    using PELVAVIOPelrelin.Common.UnityOfWork;
+
+    public partial class UserService : MelviLin.Interfaces.User.IUserService
+    {
+        public async Task<(Models.User.PreAuthenticateResponse model, ResponseDetailDTO? detail)> PreAuthenticate(Models.User.PreAuthenticateRequest model, DrasaRixDB.Models.User.UserDTO currentUser)
+        {
+            var user = await this.asz.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = model.Username, Password = model.Password, CIF = model.CIF });
+
+            if (user == null)
+            {
+                bool lockedNow = await RegisterFailedPasswordAsync(model.Username, model.CIF);
+                return (null, new ResponseDetailDTO(lockedNow ? "LoginAttemptLocked" : "userNotFound", lockedNow));
+            }
+            if (user.IsActive != true)
+            {
+                await ate.RecordAsync("LoginBlockedInactive", false, userId: user.Id, unitId: user.UnitId);
+                return (null, new ResponseDetailDTO("AccountLocked", true));
+            }
+
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(l => l.UserId == user.Id);
+            if (loginAttempt == null)
+                await AddNewLoginAttemptAsync(user);
+            else if (loginAttempt.LockedUntil != null)
+            {
+                if (loginAttempt.LockedUntil >= DateTime.UtcNow)
+                {
+                    await ate.RecordAsync("LoginBlockedLocked", false, userId: user.Id, unitId: user.UnitId);
+                    return (null, new ResponseDetailDTO("LoginAttemptLocked", true));
+                }
+                loginAttempt.LockedUntil = null;
+                await asy.Instance.SaveChangesAsync();
+            }
+
+
+            model.UserId  = user.Id;
+            string data = Newtonsoft.Json.JsonConvert.SerializeObject(model);
+
+            string encryptedApi = Services.Common.DataEncryption.EncryptString(data);
+            var K = Services.Common.DataEncryption.EncryptString(data);
+            encryptedApi = Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Encode(encryptedApi);
+
+            if (user.SecretKey2Fa == null)
+            {
+                var response = await Get2faQR(new DrasaRixDB.Models.User.DTOs.K_DTO { K = K }, currentUser);
+                user.SecretKey2Fa = response.Item1?.V1 ?? "";
+                user.Status = "Pending2FA";
+                this.asy.Instance.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                this.asy.Instance.SaveChanges();
+
+                return (new Models.User.PreAuthenticateResponse
+                {
+                    ApiKey = encryptedApi,
+                    QrImage = response.Item1?.V ?? "",
+                    NotRequiredToUse2Fa = user.NotRequiredtoUse2Fa
+
+            }, new ResponseDetailDTO("is2FAInactiv", false));
+            }
+            else
+                return (new Models.User.PreAuthenticateResponse
+                {
+                    ApiKey = encryptedApi,
+                    NotRequiredToUse2Fa = user.NotRequiredtoUse2Fa
+                }, new ResponseDetailDTO("is2FAActiv", false));
+            
+           
+        }
+
+        private async Task RemovePendingLoginAttemptsAsync(AuthUser user)
+        {
+            var existingLoginAttempts = await asy.AuthLoginAttempts.Where(l => l.UserId == user.Id).ToListAsync();
+            asy.AuthLoginAttempts.RemoveRange(existingLoginAttempts);
+            await asy.Instance.SaveChangesAsync();
+        }
+
+        private async Task<bool> RegisterFailedPasswordAsync(string usernameOrEmail, string? cif)
+        {
+            var user = await asz.FindUserByUsernameOrEmailAsync(usernameOrEmail, cif);
+            if (user == null)
+            {
+                await ate.RecordAsync("LoginPasswordFailed", false, userId: null, unitId: null, user: usernameOrEmail, data: new { reason = "UnknownUser" });
+                return false;
+            }
+            if (user.IsActive != true)
+            {
+                await ate.RecordAsync("LoginPasswordFailed", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "Inactive" });
+                return false;
+            }
+            return await RegisterFailedPasswordForUserAsync(user);
+        }
+
+        private async Task<bool> RegisterFailedPasswordForUserAsync(AuthUser user)
+        {
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(l => l.UserId == user.Id);
+            if (loginAttempt == null)
+            {
+                await AddNewLoginAttemptAsync(user);
+                loginAttempt = await asy.AuthLoginAttempts.FirstAsync(l => l.UserId == user.Id);
+            }
+            if (loginAttempt.LockedUntil != null && loginAttempt.LockedUntil >= DateTime.UtcNow)
+            {
+                await ate.RecordAsync("LoginBlockedLocked", false, userId: user.Id, unitId: user.UnitId);
+                return true;
+            }
+            loginAttempt.LockedUntil = null;
+            loginAttempt.Attempts = loginAttempt.Attempts + 1;
+            await asy.Instance.SaveChangesAsync();
+            await ate.RecordAsync("LoginPasswordFailed", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "WrongPassword", attempts = loginAttempt.Attempts });
+            if (loginAttempt.Attempts >= 5)
+            {
+                await UpdateWaitTimer(user);
+                await ate.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "password" });
+                return true;
+            }
+            return false;
+        }
+
+        private async Task AddNewLoginAttemptAsync(AuthUser user)
+        {
+            var loginAttempt = new AuthLoginAttempt
+            {
+                UserId = user.Id,
+                Attempts = 0,
+                NextLockoutDurationMinutes = 1
+            };
+            await asy.AuthLoginAttempts.AddAsync(loginAttempt);
+            await asy.Instance.SaveChangesAsync();
+        }
+
+        /// <summary>
+        /// Authenticates the user and returns a Result.
+        /// </summary>
+        public async Task<MelviLin.Results.Result<Models.User.AuthenticateResponse>> AuthenticateResult(Models.User.AuthenticateRequest model)
+        {
+            var _encryptedApi = Services.Common.DataEncryption.DecryptString(Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Decode(model.K));
+            var _model = Newtonsoft.Json.JsonConvert.DeserializeObject<Models.User.PreAuthenticateRequest>(_encryptedApi);
+            if (_model == null)
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Results.Error.None);
+
+            var user = await this.asz.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
+
+            if (user == null)
+            {
+                bool lockedNow = await RegisterFailedPasswordAsync(_model.Username, _model.CIF);
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(lockedNow ? MelviLin.Errors.AuthenticationErrors.AccountLocked() : MelviLin.Errors.AuthenticationErrors.WrongPassword());
+            }
+            if (user.IsActive == false)
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.AccountLocked());
+
+            // 2FA bypass
+            if (user.NotRequiredtoUse2Fa == true)
+            {
+                var res2 = await LoginUser(model, user);
+                return MelviLin.Results.Result.Success(res2.Item1);
+            }
+
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(la => la.UserId == user.Id);
+            if (loginAttempt == null)
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.NoAttemptsMade());
+
+            // Check lock
+            if (loginAttempt.LockedUntil.HasValue && loginAttempt.LockedUntil > DateTime.UtcNow)
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.AccountLocked());
+
+            bool valid = await ValidateLoginAttemptAsync(user);
+            if (!valid)
+            {
+                await UpdateWaitTimer(user);
+                await ate.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "2fa" });
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.AccountLocked());
+            }
+            if (!Validate2FaCode(model, user))
+            {
+                await UpdateInvalidLoginAttemptAsync(user);
+                await ate.RecordAsync("Login2FAFailed", false, userId: user.Id, unitId: user.UnitId, ipAddress: model.IpAddress);
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.TwoFactorNotOk());
+            }
+
+            if (user.Status == "Pending2FA")
+            {
+                await ActivateUserIfPending2FAAsync(user);
+            }
+
+            var ok = await LoginUser(model, user);
+            return MelviLin.Results.Result.Success(ok.Item1);
+        }
+
+        public async Task<(Models.User.AuthenticateResponse model, ResponseDetailDTO? resend)> Authenticate(Models.User.AuthenticateRequest model)
+        {
+            var _encryptedApi = Services.Common.DataEncryption.DecryptString(Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Decode(model.K));
+            var _model = Newtonsoft.Json.JsonConvert.DeserializeObject<Models.User.PreAuthenticateRequest>(_encryptedApi);
+            if (_model == null)
+                return (null, new ResponseDetailDTO("ERROR", false));
+
+            var user = await this.asz.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
+
+            if (user == null)
+            {
+                bool lockedNow = await RegisterFailedPasswordAsync(_model.Username, _model.CIF);
+                return (null, new ResponseDetailDTO(lockedNow ? "LoginAttemptLocked" : "userNotFound", lockedNow));
+            }
+            if (user.IsActive != true)
+                return (null, new ResponseDetailDTO("AccountLocked", true));
+
+            // 2FA bypass
+            if (user.NotRequiredtoUse2Fa == true)
+            {
+                return await LoginUser(model, user);
+            }
+
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(la => la.UserId == user.Id);
+            if (loginAttempt == null)
+                return (null, new ResponseDetailDTO("2FACodeNotOK", true));
+
+            if (loginAttempt.LockedUntil != null && loginAttempt.LockedUntil > DateTime.UtcNow)
+                return (null, new ResponseDetailDTO("LoginAttemptLocked", true));
+
+
+            if (!await ValidateLoginAttemptAsync(user))
+            {
+                await UpdateWaitTimer(user);
+                await ate.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "2fa" });
+                return (null, new ResponseDetailDTO("LoginAttemptLocked", true));
+            }
+
+            if (!Validate2FaCode(model, user))
+            {
+                await UpdateInvalidLoginAttemptAsync(user);
+                await ate.RecordAsync("Login2FAFailed", false, userId: user.Id, unitId: user.UnitId, ipAddress: model.IpAddress);
+                return (null, new ResponseDetailDTO("2FACodeNotOK", true));
+            }
+
+
+            if (user.Status == "Pending2FA")
+            {
+                await ActivateUserIfPending2FAAsync(user);
+            }
+            return await LoginUser(model, user);
+        }
+        private async Task<(Models.User.AuthenticateResponse model, ResponseDetailDTO? resend)> LoginUser(Models.User.AuthenticateRequest model, AuthUser user)
+        {
+            await RemovePendingLoginAttemptsAsync(user);
+
+            await this.atb.RemoveUserExpiredTokensAsync(user.Id);
+
+            var ret = await GenerateTokenForUser(user, model.IpAddress, model.InstallId, model.ValidJwtMinutes);
+
+            await ate.RecordAsync("LoginSuccess", true, userId: user.Id, unitId: user.UnitId, data: new { method = user.NotRequiredtoUse2Fa == true ? "password" : "password+2fa" }, ipAddress: model.IpAddress);
+            return ret;
+
+        }
+        private async Task<bool> ValidateLoginAttemptAsync(AuthUser user)
+        {
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
+            if (loginAttempt == null)
+                return false;
+
+            if (loginAttempt.Attempts >= 5)
+                return false;
+
+            return true;
+        }
+
+        private async Task UpdateWaitTimer(AuthUser user)
+        {
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
+            if (loginAttempt == null)
+            { return; }
+
+            loginAttempt.LockedUntil = DateTime.UtcNow.AddMinutes(loginAttempt.NextLockoutDurationMinutes);
+
+            int newMinutes = Math.Min(loginAttempt.NextLockoutDurationMinutes * 2, 1440);
+            loginAttempt.NextLockoutDurationMinutes = newMinutes;
+            loginAttempt.Attempts = 0;
+            await asy.Instance.SaveChangesAsync();
+        }
+
+        private async Task UpdateInvalidLoginAttemptAsync(AuthUser user)
+        {
+            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
+            if (loginAttempt != null)
+            {
+                loginAttempt.Attempts++;
+                await asy.Instance.SaveChangesAsync();
+            }
+        }
+
+        private async Task<(Models.User.AuthenticateResponse model, ResponseDetailDTO? resend)> GenerateTokenForUser(AuthUser user, string ipAddress, string installId, int validJwtMinutes)
+        {
+            return await Task.Run(async () =>
+            {
+
+                var refreshToken = atb.GenerateRefreshToken(user, ipAddress, installId);
+                refreshToken.UnitTokenKey = Guid.NewGuid().ToString();
+
+                user.AuthRefreshTokens.Add(refreshToken);
+                this.asy.Instance.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                this.asy.Instance.Entry(refreshToken).State = Microsoft.EntityFrameworkCore.EntityState.Added;
+                this.asy.Instance.SaveChanges();
+
+                return (new Models.User.AuthenticateResponse
+                {
+                    RefreshToken = refreshToken.Token,
+                    Username = user.Username,
+                    Email = user.Email ?? "",
+                    Created = DateTime.Now,
+                    InstallId = refreshToken.InstallId,
+                    UnitName = user.FkUnit.Name,
+                    LastLogin = refreshToken.Created,
+                    UnitId = user.UnitId,
+                    CIF = user.Cif ?? "",
+                    CompanyLogo = user.FkUnit.CompanyLogo,
+                    ValidJwtMinutes = validJwtMinutes,
+                    TypeprofilesRoles = string.Join(",", user.AuthUsersTypeprofiles.Select(utp => utp.FkTypeprofile.Name)),
+                    TypeprofilesTypeIds = string.Join(",", user.AuthUsersTypeprofiles.Select(utp => utp.FkTypeprofile.AllowedactionId)),
+                    FirstName=user.FirstName,
+                    LastName=user.LastName,
+                    LastLoginDatetime=user.LastLoginDatetime,
+                    PositionWork = user.PositionWork,
+                    PhoneNumber = user.PhoneNumber,
+                    UserId = user.Id,
+                    Is2FaActive =!(user.NotRequiredtoUse2Fa==true)
+                }, null);
+            });
+        }
+
+        public async Task<MelviLin.Results.Result<Models.User.AuthenticateResponse>> RefreshToken(string refreshToken, string ipAddress, string installId, int validJwtMinutes)
+        {
+            var user = await asy.AuthUsers
+                .Include(u => u.AuthRefreshTokens)
+                .FirstOrDefaultAsync(u => u.AuthRefreshTokens.Any(t => t.Token == refreshToken && t.InstallId == installId));
+            if (user == null)
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.InvalidRefreshToken());
+
+            var oldRefreshToken = user.AuthRefreshTokens.FirstOrDefault(x => x.Token == refreshToken);
+            if (!oldRefreshToken.IsActive)
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.InactiveRefreshToken());
+
+            var result = await GenerateTokenForUser(user, ipAddress, oldRefreshToken.InstallId, validJwtMinutes);
+
+            return MelviLin.Results.Result.Success(result.Item1);
+        }
+    }
+}
