@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DrasaRixDB.Models.ContextAccounting;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
 using MelviLin.Models;

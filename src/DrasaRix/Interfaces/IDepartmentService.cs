@@ -1,8 +1,6 @@
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
 using MelviLin.Models;
-using PELVAVIOKronosys.Common;
-
 namespace DrasaRix.Interfaces
 {
     /// <summary>

@@ -1,9 +1,6 @@
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
 using MelviLin.Models;
-using PELVAVIOKronosys.Common;
-using static PELVAVIOKronosys.Common.Enums;
-
 namespace DrasaRix.Interfaces
 {
     /// <summary>
@@ -14,8 +11,8 @@ namespace DrasaRix.Interfaces
         Task<IEnumerable<UnitNameDTO>> GetAllUnitsNames(UserDTO currentUser);
         Task<IEnumerable<UnitDTO>> GetAllUnits(UserDTO curentUser, int languageId);
         Task<UnitDTO> GetUnitById(int id, UserDTO curentUser, int languageId);
-        Task<ResponseDetailDTO> AddUnit(UnitDTO unitDto, UserDTO currentUser, int languageId);
-        Task<ResponseDetailDTO> EditUnit(int id, UnitDTO unitDto, UserDTO currentUser, int languageId);
+        Task<ResponseDetailDTO> AddUnitAndCompanyAsync(UnitDTO unitDto, UserDTO currentUser, int languageId);
+        Task<ResponseDetailDTO> EditAsync(int id, UnitDTO unitDto, UserDTO currentUser);
         /// <summary>
         /// Units are disabled rather than deleted through this contract.
         /// </summary>

@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using DrasaRix.Interfaces;
-using DrasaRix.Models;
 using MelviLin.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
-using MiriMex.Common;
 using DrasaRixDB.Models;
 
 namespace DrasaRix.Services

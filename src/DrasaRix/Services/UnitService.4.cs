@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using DrasaRix.Interfaces;
-using DrasaRix.Services.Common;
 using MelviLin.Models;
 using MelviLin.Services.Common;
 using DrasaRixDB.Models.ContextGeneral;
@@ -11,7 +10,7 @@ namespace DrasaRix.Services
 {
     public partial class UnitService : IUnitService
     {
-        public async Task<ResponseDetailDTO?> AddUnitAndCompanyAsync(UnitDTO unitDto, AuthUser currentUser, int languageId)
+        public async Task<ResponseDetailDTO?> AddUnitAndCompanyAsync(UnitDTO unitDto, UserDTO currentUser, int languageId)
         {
             // Only a super administrator may create units; others get an error response and
             // nothing is written.

@@ -1,15 +1,12 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using DrasaRix.Interfaces;
-using DrasaRix.WeedApp;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
-using DrasaRixDB.Models.Logging;
 using DrasaRixDB.Models.User;
 using MelviLin.Interfaces;
 using MelviLin.Models;
 using MelviLin.Services.Common;
-using static DrasaRix.WeedApp.WeedAppV1Controller;
 
 namespace DrasaRix.Services
 {
@@ -20,7 +17,7 @@ namespace DrasaRix.Services
         /// replaced as sets: any stored item whose Id is missing from the DTO is deleted. Errors
         /// come back as a ResponseDetailDTO flagged as an error rather than as thrown exceptions.
         /// </summary>
-        public async Task<ResponseDetailDTO?> EditAsync(int id, EditUnitDTO unitDto, UserSessionDTO currentUser)
+        public async Task<ResponseDetailDTO?> EditAsync(int id, UnitDTO unitDto, UserDTO currentUser)
         {
             // Super-admins may edit any unit; every other user may edit only the unit they belong
             // to.

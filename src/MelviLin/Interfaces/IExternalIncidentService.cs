@@ -1,8 +1,6 @@
 namespace MelviLin.Interfaces
 {
     using Microsoft.AspNetCore.Http;
-
-    using DrasaRixDB.Models.Asset;
     using DrasaRixDB.Models.User;
     using DrasaRixDB.Models.User.DTOs.ExternalIncident;
 

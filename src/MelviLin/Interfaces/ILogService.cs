@@ -5,7 +5,7 @@ using DrasaRixDB.Models.User;
 
 using MelviLin.DTOs.Logging;
 using MelviLin.DTOs.Paging;
-using PELVAVIOKronosys.Common.Logging;
+using MelviLin.Models.Logging;
 
 namespace MelviLin.Interfaces
 {

@@ -61,13 +61,15 @@ namespace MelviLin.Models
         /// <param name="isError">If is a error.</param>
         /// <param name="errCodes">Error codes.</param>
         /// <param name="id">Entity Id.</param>
-        public ResponseDetailDTO(string msg, bool isError = false, Dictionary<string, string> errCodes = null, int id = 0, string title = null)
+        /// <param name="errorCode">Machine-readable error code, stored in Code.</param>
+        public ResponseDetailDTO(string msg, bool isError = false, Dictionary<string, string> errCodes = null, int id = 0, string title = null, string errorCode = null)
         {
             Err = isError;
             Message = msg;
             Title = title;
             ErrCodes = errCodes;
             Id = id;
+            Code = errorCode;
         }
 
         public bool Err { get; set; }
@@ -75,6 +77,8 @@ namespace MelviLin.Models
         public string Message { get; set; }
 
         public string Title { get; set; }
+
+        public string Code { get; set; }
 
         /// <summary>
         /// Status and List are never set by the constructors, so callers assign them directly.

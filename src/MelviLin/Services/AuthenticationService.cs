@@ -57,7 +57,7 @@ namespace MelviLin.Services
             string pin = _pin.GeneratePin(email, user.Unit.Company.Cif);
             // The request is recorded before the mail is sent, so a failed send still leaves this
             // event.
-            await _securityEvents.RecordAsync("PinVerificationRequested", isSuccessful: true, userId: user.Id, unitId: user.UnitId);
+            await _securityEvents.RecordAsync("PinVerificationRequested", success: true, userId: user.Id, unitId: user.UnitId);
             PinLoginMailDTO model = new PinLoginMailDTO
             {
                 Pin = pin,
@@ -96,7 +96,7 @@ namespace MelviLin.Services
 
             if (user == null)
             {
-                await _securityEvents.RecordAsync("PinVerificationFailed", isSuccessful: false, userId: null, unitId: null, username: email, details: new { Reason = "UnknownUser" });
+                await _securityEvents.RecordAsync("PinVerificationFailed", success: false, userId: null, unitId: null, attemptedUsername: email, details: new { Reason = "UnknownUser" });
                 return Result.Failure<bool>(MelviLin.Errors.UserErrors.NotFound(email));
             }
 
@@ -108,11 +108,11 @@ namespace MelviLin.Services
             // unchanged since the PIN was sent.
             if (!_pin.IsPinValid(email, company.Cif, pinCode))
             {
-                await _securityEvents.RecordAsync("PinVerificationFailed", isSuccessful: false, userId: user.Id, unitId: user.UnitId, username: null, details: new { Reason = "WrongPin" });
+                await _securityEvents.RecordAsync("PinVerificationFailed", success: false, userId: user.Id, unitId: user.UnitId, attemptedUsername: null, details: new { Reason = "WrongPin" });
                 return Result.Failure<bool>(MelviLin.Errors.AuthenticationErrors.WrongPin());
             }
 
-            await _securityEvents.RecordAsync("PinVerificationSucceeded", isSuccessful: true, userId: user.Id, unitId: user.UnitId);
+            await _securityEvents.RecordAsync("PinVerificationSucceeded", success: true, userId: user.Id, unitId: user.UnitId);
             return Result.Success(true);
         }
     }

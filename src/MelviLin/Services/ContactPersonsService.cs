@@ -8,7 +8,6 @@ using DrasaRix.Interfaces;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
-using DrasaRixDB.Models.Workflow;
 using MelviLin.Interfaces;
 using MelviLin.Models;
 

@@ -6,19 +6,15 @@ using System.Linq.Expressions;
 using System.Security.Claims;
 using DrasaRixDB.Models;
 using System.Net.Http;
-using MelviLin.Controllers;
 using MelviLin.DTOs.DynamicReports.ReportType;
 using MelviLin.Interfaces;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User.DTOs.ExternalIncident;
-using DrasaRixDB.Models.User.ViewModels.AssetManagement;
 using MelviLin.Configurations;
 using Microsoft.Extensions.Configuration;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using DrasaRixDB.Models.ContextGeneral.Dto;
-
 namespace MelviLin.Services;
 public class ExternalIncidentService : IExternalIncidentService
 {

@@ -1,5 +1,4 @@
 using DrasaRixDB.Models;
-using DrasaRixDB.Utilities;
 using MelviLin.Interfaces;
 using MelviLin.Models;
 using DrasaRixDB.Models.ContextGeneral;

@@ -1,14 +1,9 @@
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
-using DrasaRixDB.Models.Utils;
-using DrasaRixDB.Utilities;
 using MelviLin.Interfaces;
 using MelviLin.Models;
-using MelviLin.Utilities;
-using PELVAVIOKronosys.Common.Logging;
-using PELVAVIOKronosys.Common.Utilities;
-
+using MelviLin.Models.Logging;
 namespace MelviLin.Services
 {
     public class ApiImportResultDTO

@@ -244,7 +244,7 @@ public class UnitDetailsService(
             success: true,
             userId: currentUser.Id,
             unitId: change.UnitId,
-            newValues: new
+            details: new
             {
                 from = change.OldStorageProvider,
                 to = change.NewStorageProvider

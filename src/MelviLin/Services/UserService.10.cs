@@ -6,53 +6,42 @@ using System.Security.Claims;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Services;
-using MelviLin.DTOs.AccessControl;
 using MelviLin.DTOs.Common.Email;
 using MelviLin.DTOs.Email.Models;
 using MelviLin.DTOs.Security;
-using MelviLin.DTOs.User;
 using MelviLin.Errors;
-using MelviLin.Infrastructure.Policies;
 using MelviLin.Interfaces;
 using MelviLin.Interfaces.Common;
 using MelviLin.Interfaces.Email;
 using MelviLin.Interfaces.User;
 using MelviLin.Models;
-using MelviLin.Models.Utils;
-using MelviLin.Models.Utils.LockTime;
-using MelviLin.Models.Utils.TemporaryPassword;
-using MelviLin.Models.Security;
 using MelviLin.Models.User;
 using MelviLin.Results;
 using MelviLin.Services.Common;
-using PELVAVIOKronosys.Authenticator.TokenValidation.Helpers;
-using PELVAVIOKronosys.Common.Helpers;
-using PELVAVIOKronosys.Common.Models;
-
 namespace MelviLin.Services
 {
     public partial class UserService:IUserService
     {
         public async Task<IEnumerable<KeyValue>> GetUsersSimpledList(int unitId)
         {
-            return asy.AuthUsers.Where(x => x.UnitId == unitId).Select(x => new KeyValue(x.Id, x.UserName)).ToList();
+            return _db.AuthUsers.Where(x => x.UnitId == unitId).Select(x => new KeyValue(x.Id, x.UserName)).ToList();
         }
 
         public async Task<int> GetUserLanguageIdAsync(int userId)
         {
-            var user = await asy.AuthUsers.Include(u => u.Language).FirstAsync(u => u.Id == userId);
+            var user = await _db.AuthUsers.Include(u => u.Language).FirstAsync(u => u.Id == userId);
 
             if (user.Language != null)
                 return user.Language.Id;
 
-            var defaultLanguage = await asy.AuthLanguages.FirstAsync(l => l.IsDefault == 1);
+            var defaultLanguage = await _db.AuthLanguages.FirstAsync(l => l.IsDefault == 1);
 
             return defaultLanguage.Id;
         }
 
         public async Task<string> ValidateChangePasswordCode(ChangePasswordCode code)
         {
-            var dbCode = await asy.AuthChangePasswordPendingRequests.FirstOrDefaultAsync(req => req.Key.Equals(code.Key));
+            var dbCode = await _db.AuthChangePasswordPendingRequests.FirstOrDefaultAsync(req => req.Key.Equals(code.Key));
 
             if (dbCode != null)
             {
@@ -62,8 +51,8 @@ namespace MelviLin.Services
                 // than "Expired code".
                 if (dbCode.RequestDateTime.AddMinutes(15) < DateTime.UtcNow)
                 {
-                    asy.AuthChangePasswordPendingRequests.Remove(dbCode);
-                    await asy.Instance.SaveChangesAsync();
+                    _db.AuthChangePasswordPendingRequests.Remove(dbCode);
+                    await _db.Instance.SaveChangesAsync();
                     return "Expired code";
                 }
                 else
@@ -78,13 +67,13 @@ namespace MelviLin.Services
                     if (dbCode.Code.CompareTo(code.Code) == 0)
                     {
                         var userId = dbCode.UserId;
-                        asy.AuthChangePasswordPendingRequests.Remove(dbCode);
-                        await asy.Instance.SaveChangesAsync();
-                        var user = await asy.AuthUsers.FirstOrDefaultAsync(u => u.Id == userId);
+                        _db.AuthChangePasswordPendingRequests.Remove(dbCode);
+                        await _db.Instance.SaveChangesAsync();
+                        var user = await _db.AuthUsers.FirstOrDefaultAsync(u => u.Id == userId);
                         if (user == null) return null;
                         // The token issued after a valid code is created with a 15 argument, the
                         // same figure as the code's lifetime.
-                        return await atb.GenerateJwtToken(user, "", 15);
+                        return await _jwtService.GenerateJwtToken(user, "", 15);
                     }
                     else
                     {
@@ -92,7 +81,7 @@ namespace MelviLin.Services
                         // across requests; the fifth miss returns the lockout message straight
                         // away instead of "Invalid code".
                         dbCode.Attempts++;
-                        await asy.Instance.SaveChangesAsync();
+                        await _db.Instance.SaveChangesAsync();
 
                         if (dbCode.Attempts >= 5)
                             return "TooManyResetPasswordAttempts";
@@ -106,7 +95,7 @@ namespace MelviLin.Services
 
         public async Task<bool> UpdateUserPassword(int userId, string newValue)
         {
-            var user = await asy.AuthUsers.Where(u => u.Id == userId).FirstOrDefaultAsync();
+            var user = await _db.AuthUsers.Where(u => u.Id == userId).FirstOrDefaultAsync();
             if (user != null)
             {
                 // Inactive users and empty passwords are refused without a security event; only
@@ -116,7 +105,7 @@ namespace MelviLin.Services
                     var violations = PasswordPolicy.Validate(newValue);
                     if (violations.Count > 0)
                     {
-                        await ate.RecordAsync(
+                        await _securityEvents.RecordAsync(
                             "PasswordChangeRejected", false, user.Id, user.UnitId, null,
                             new { PolicyNotMet = violations }, null);
                         return false;
@@ -129,10 +118,10 @@ namespace MelviLin.Services
                     // then works on the user before the save.
                     user.Password = newValue;
                     HashingPassword.AddPassword(user);
-                    asy.AuthUsers.Update(user);
-                    await asy.Instance.SaveChangesAsync();
+                    _db.AuthUsers.Update(user);
+                    await _db.Instance.SaveChangesAsync();
 
-                    await ate.RecordAsync(
+                    await _securityEvents.RecordAsync(
                         "PasswordChanged", true, user.Id, user.UnitId, null, new { Reason = "reset-code" }, null);
 
                     return true;
@@ -152,7 +141,7 @@ namespace MelviLin.Services
         {
             // The user must match by user name or e-mail and belong to a unit whose company has
             // the given CIF; users without a unit or company never match.
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Include(x => x.Unit)
                     .ThenInclude(unit => unit.Company)
                 .Where(x =>
@@ -168,9 +157,9 @@ namespace MelviLin.Services
 
             // The PIN is keyed on the text the caller typed and the CIF, not on the user id, so
             // LoginPinAsync must be called with the same identifier form.
-            var pin = atc.GeneratePin(emailOrUsername, cif);
+            var pin = _pinLoginService.GeneratePin(emailOrUsername, cif);
 
-            await ate.RecordAsync("PinLoginRequested", true, user.Id, user.UnitId);
+            await _securityEvents.RecordAsync("PinLoginRequested", true, user.Id, user.UnitId);
 
             // enviar pin por mail
             var pinMail = new PinLoginMailDTO()
@@ -185,7 +174,7 @@ namespace MelviLin.Services
                 ToMailLanguageId = user.LanguageId.GetValueOrDefault(1), // idioma por defecto del sistema (Español) id 1
                 FromMail = user.Unit.Company?.EmailAddress,
             };
-            await atd.SendEmailAsync(emailEnvelope, pinMail);
+            await _emailService.SendEmailAsync(emailEnvelope, pinMail);
 
             return new ResponseDetailDTO ("");
         }
@@ -201,9 +190,9 @@ namespace MelviLin.Services
 
             var user = userResult.Value;
 
-            var pin = atc.GeneratePin(emailOrUsername, cif);
+            var pin = _pinLoginService.GeneratePin(emailOrUsername, cif);
 
-            await ate.RecordAsync("PinLoginRequested", true, user.Id, user.UnitId);
+            await _securityEvents.RecordAsync("PinLoginRequested", true, user.Id, user.UnitId);
 
             var pinMail = new PinLoginMailDTO()
             {
@@ -217,14 +206,14 @@ namespace MelviLin.Services
                 ToMailLanguageId = user.LanguageId.GetValueOrDefault(1),
                 FromMail = user.Unit.Company?.EmailAddress,
             };
-            await atd.SendEmailAsync(emailEnvelope, pinMail);
+            await _emailService.SendEmailAsync(emailEnvelope, pinMail);
 
             return Result.Success();
         }
 
         private async Task<Result<AuthUser>> GetUserByEmailOrUsername(string emailOrUsername, string cif)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Include(x => x.Unit)
                     .ThenInclude(unit => unit.Company)
                 .Where(x =>
@@ -244,7 +233,7 @@ namespace MelviLin.Services
 
         public async Task<(AuthenticateResponse, ResponseDetailDTO)> LoginPinAsync(string emailOrUsername, string cif, string pin)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Include(x => x.Unit)
                     .ThenInclude(unit => unit.Company)
                 .Where(x =>
@@ -259,23 +248,23 @@ namespace MelviLin.Services
                 return (null, new ResponseDetailDTO("AccountLocked", true));
 
             // An unknown user falls through to "WrongPin", the same answer as a bad PIN.
-            if (atc.IsPinValid(emailOrUsername, cif, pin) && user is not null)
+            if (_pinLoginService.IsPinValid(emailOrUsername, cif, pin) && user is not null)
             {
                 // Expired tokens are cleared before the new 1440-minute token is issued.
-                await atb.RemoveUserExpiredTokensAsync(user.Id);
-                await ate.RecordAsync("LoginSuccess", true, user.Id, user.UnitId, null, new { Reason = "pin" });
-                return await GenerateTokenForUser(user, "", "", 1440);
+                await _jwtService.RemoveUserExpiredTokensAsync(user.Id);
+                await _securityEvents.RecordAsync("LoginSuccess", true, user.Id, user.UnitId, null, new { Reason = "pin" });
+                return await AuthenticateAsync(user, "", 1440);
             }
 
             // User id and unit may be null here when no user matched, and the event is still
             // recorded.
-            await ate.RecordAsync("LoginPinFailed", false, user?.Id, user?.UnitId);
+            await _securityEvents.RecordAsync("LoginPinFailed", false, user?.Id, user?.UnitId);
             return (null, new ResponseDetailDTO("WrongPin", true));
         }
 
         public async Task<Result<AuthenticateResponse>> LoginPinAsyncResult(string emailOrUsername, string cif, string pin)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Include(x => x.Unit)
                     .ThenInclude(unit => unit.Company)
                 .Where(x =>
@@ -292,16 +281,16 @@ namespace MelviLin.Services
             if (user.IsActive != true)
                 return Result.Failure<AuthenticateResponse>(AuthenticationErrors.AccountLocked());
 
-            if (atc.IsPinValid(emailOrUsername, cif, pin) && user is not null)
+            if (_pinLoginService.IsPinValid(emailOrUsername, cif, pin) && user is not null)
             {
-                await atb.RemoveUserExpiredTokensAsync(user.Id);
-                await ate.RecordAsync("LoginSuccess", true, user.Id, user.UnitId, null, new { Reason = "pin" });
+                await _jwtService.RemoveUserExpiredTokensAsync(user.Id);
+                await _securityEvents.RecordAsync("LoginSuccess", true, user.Id, user.UnitId, null, new { Reason = "pin" });
                 // Only the response part of the tuple is kept; the detail DTO from
-                // GenerateTokenForUser is dropped.
-                return Result.Success((await GenerateTokenForUser(user, "", "", 1440)).Item1);
+                // AuthenticateAsync is dropped.
+                return Result.Success((await AuthenticateAsync(user, "", 1440)).Item1);
             }
 
-            await ate.RecordAsync("LoginPinFailed", false, user?.Id, user?.UnitId);
+            await _securityEvents.RecordAsync("LoginPinFailed", false, user?.Id, user?.UnitId);
             return Result.Failure<AuthenticateResponse>(AuthenticationErrors.WrongPin());
         }
 
@@ -314,17 +303,17 @@ namespace MelviLin.Services
                 return;
 
             // Recargar en el mismo contexto de UserService para que el save persista.
-            var active = await asy.AuthUsers.FirstOrDefaultAsync(u => u.Id == user.Id);
+            var active = await _db.AuthUsers.FirstOrDefaultAsync(u => u.Id == user.Id);
             if (active is null)
                 return;
 
             active.Status = "Active";
-            await asy.Instance.SaveChangesAsync();
+            await _db.Instance.SaveChangesAsync();
         }
 
         public async Task<IEnumerable<KeyValue>> GetUsersFullNameList(int unitId)
         {
-            return (await asy.AuthUsers.Include(x => x.Person).Where(x => x.UnitId == unitId).ToListAsync()).Select(x =>
+            return (await _db.AuthUsers.Include(x => x.Person).Where(x => x.UnitId == unitId).ToListAsync()).Select(x =>
             {
                 // Names are built as "LastName FirstName"; with no Person the value is an empty
                 // string after Trim.

@@ -1,13 +1,9 @@
 using MelviLin.Services;
-using MelviLin.Services.Interfaces.Security;
-using MelviLin.Utilities.Common;
 using MongoDB.Bson;
 
 namespace MelviLin.Services
 {
     using MelviLin.Models;
-    using PELVAVIOPelrelin.Common;
-    using PELVAVIOPelrelin.Common.Extensions;
     using System;
     using System.Linq;
     using System.Text.Json;
@@ -16,14 +12,11 @@ namespace MelviLin.Services
     using DrasaRixDB.Models.ContextGeneral;
     using MongoDB.Driver;
     using Microsoft.EntityFrameworkCore;
-    using DrasaRixDB.Models.UnityOfWork;
-    using PELVAVIOPelrelin.Common.UnityOfWork;
-
     public partial class UserService : MelviLin.Interfaces.User.IUserService
     {
         public async Task<(Models.User.PreAuthenticateResponse model, ResponseDetailDTO? detail)> PreAuthenticate(Models.User.PreAuthenticateRequest model, DrasaRixDB.Models.User.UserDTO currentUser)
         {
-            var user = await this.asz.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = model.Username, Password = model.Password, CIF = model.CIF });
+            var user = await this._hashingPassword.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = model.Username, Password = model.Password, CIF = model.CIF });
 
             if (user == null)
             {
@@ -32,22 +25,22 @@ namespace MelviLin.Services
             }
             if (user.IsActive != true)
             {
-                await ate.RecordAsync("LoginBlockedInactive", false, userId: user.Id, unitId: user.UnitId);
+                await _securityEvents.RecordAsync("LoginBlockedInactive", false, userId: user.Id, unitId: user.UnitId);
                 return (null, new ResponseDetailDTO("AccountLocked", true));
             }
 
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(l => l.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(l => l.UserId == user.Id);
             if (loginAttempt == null)
                 await AddNewLoginAttemptAsync(user);
             else if (loginAttempt.LockedUntil != null)
             {
                 if (loginAttempt.LockedUntil >= DateTime.UtcNow)
                 {
-                    await ate.RecordAsync("LoginBlockedLocked", false, userId: user.Id, unitId: user.UnitId);
+                    await _securityEvents.RecordAsync("LoginBlockedLocked", false, userId: user.Id, unitId: user.UnitId);
                     return (null, new ResponseDetailDTO("LoginAttemptLocked", true));
                 }
                 loginAttempt.LockedUntil = null;
-                await asy.Instance.SaveChangesAsync();
+                await _db.Instance.SaveChangesAsync();
             }
 
 
@@ -63,8 +56,8 @@ namespace MelviLin.Services
                 var response = await Get2faQR(new DrasaRixDB.Models.User.DTOs.K_DTO { K = K }, currentUser);
                 user.SecretKey2Fa = response.Item1?.V1 ?? "";
                 user.Status = "Pending2FA";
-                this.asy.Instance.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
-                this.asy.Instance.SaveChanges();
+                this._db.Instance.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                this._db.Instance.SaveChanges();
 
                 return (new Models.User.PreAuthenticateResponse
                 {
@@ -86,22 +79,22 @@ namespace MelviLin.Services
 
         private async Task RemovePendingLoginAttemptsAsync(AuthUser user)
         {
-            var existingLoginAttempts = await asy.AuthLoginAttempts.Where(l => l.UserId == user.Id).ToListAsync();
-            asy.AuthLoginAttempts.RemoveRange(existingLoginAttempts);
-            await asy.Instance.SaveChangesAsync();
+            var existingLoginAttempts = await _db.AuthLoginAttempts.Where(l => l.UserId == user.Id).ToListAsync();
+            _db.AuthLoginAttempts.RemoveRange(existingLoginAttempts);
+            await _db.Instance.SaveChangesAsync();
         }
 
         private async Task<bool> RegisterFailedPasswordAsync(string usernameOrEmail, string? cif)
         {
-            var user = await asz.FindUserByUsernameOrEmailAsync(usernameOrEmail, cif);
+            var user = await _hashingPassword.FindUserByUsernameOrEmailAsync(usernameOrEmail, cif);
             if (user == null)
             {
-                await ate.RecordAsync("LoginPasswordFailed", false, userId: null, unitId: null, user: usernameOrEmail, data: new { reason = "UnknownUser" });
+                await _securityEvents.RecordAsync("LoginPasswordFailed", false, userId: null, unitId: null, attemptedUsername: usernameOrEmail, details: new { reason = "UnknownUser" });
                 return false;
             }
             if (user.IsActive != true)
             {
-                await ate.RecordAsync("LoginPasswordFailed", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "Inactive" });
+                await _securityEvents.RecordAsync("LoginPasswordFailed", false, userId: user.Id, unitId: user.UnitId, details: new { reason = "Inactive" });
                 return false;
             }
             return await RegisterFailedPasswordForUserAsync(user);
@@ -109,25 +102,25 @@ namespace MelviLin.Services
 
         private async Task<bool> RegisterFailedPasswordForUserAsync(AuthUser user)
         {
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(l => l.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(l => l.UserId == user.Id);
             if (loginAttempt == null)
             {
                 await AddNewLoginAttemptAsync(user);
-                loginAttempt = await asy.AuthLoginAttempts.FirstAsync(l => l.UserId == user.Id);
+                loginAttempt = await _db.AuthLoginAttempts.FirstAsync(l => l.UserId == user.Id);
             }
             if (loginAttempt.LockedUntil != null && loginAttempt.LockedUntil >= DateTime.UtcNow)
             {
-                await ate.RecordAsync("LoginBlockedLocked", false, userId: user.Id, unitId: user.UnitId);
+                await _securityEvents.RecordAsync("LoginBlockedLocked", false, userId: user.Id, unitId: user.UnitId);
                 return true;
             }
             loginAttempt.LockedUntil = null;
             loginAttempt.Attempts = loginAttempt.Attempts + 1;
-            await asy.Instance.SaveChangesAsync();
-            await ate.RecordAsync("LoginPasswordFailed", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "WrongPassword", attempts = loginAttempt.Attempts });
+            await _db.Instance.SaveChangesAsync();
+            await _securityEvents.RecordAsync("LoginPasswordFailed", false, userId: user.Id, unitId: user.UnitId, details: new { reason = "WrongPassword", attempts = loginAttempt.Attempts });
             if (loginAttempt.Attempts >= 5)
             {
                 await UpdateWaitTimer(user);
-                await ate.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "password" });
+                await _securityEvents.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, details: new { reason = "password" });
                 return true;
             }
             return false;
@@ -141,8 +134,8 @@ namespace MelviLin.Services
                 Attempts = 0,
                 NextLockoutDurationMinutes = 1
             };
-            await asy.AuthLoginAttempts.AddAsync(loginAttempt);
-            await asy.Instance.SaveChangesAsync();
+            await _db.AuthLoginAttempts.AddAsync(loginAttempt);
+            await _db.Instance.SaveChangesAsync();
         }
 
         /// <summary>
@@ -155,7 +148,7 @@ namespace MelviLin.Services
             if (_model == null)
                 return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Results.Error.None);
 
-            var user = await this.asz.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
+            var user = await this._hashingPassword.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
 
             if (user == null)
             {
@@ -172,7 +165,7 @@ namespace MelviLin.Services
                 return MelviLin.Results.Result.Success(res2.Item1);
             }
 
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(la => la.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(la => la.UserId == user.Id);
             if (loginAttempt == null)
                 return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.NoAttemptsMade());
 
@@ -184,13 +177,13 @@ namespace MelviLin.Services
             if (!valid)
             {
                 await UpdateWaitTimer(user);
-                await ate.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "2fa" });
+                await _securityEvents.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, details: new { reason = "2fa" });
                 return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.AccountLocked());
             }
             if (!Validate2FaCode(model, user))
             {
                 await UpdateInvalidLoginAttemptAsync(user);
-                await ate.RecordAsync("Login2FAFailed", false, userId: user.Id, unitId: user.UnitId, ipAddress: model.IpAddress);
+                await _securityEvents.RecordAsync("Login2FAFailed", false, userId: user.Id, unitId: user.UnitId, ipAddress: model.IpAddress);
                 return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.TwoFactorNotOk());
             }
 
@@ -210,7 +203,7 @@ namespace MelviLin.Services
             if (_model == null)
                 return (null, new ResponseDetailDTO("ERROR", false));
 
-            var user = await this.asz.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
+            var user = await this._hashingPassword.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
 
             if (user == null)
             {
@@ -226,7 +219,7 @@ namespace MelviLin.Services
                 return await LoginUser(model, user);
             }
 
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(la => la.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(la => la.UserId == user.Id);
             if (loginAttempt == null)
                 return (null, new ResponseDetailDTO("2FACodeNotOK", true));
 
@@ -237,14 +230,14 @@ namespace MelviLin.Services
             if (!await ValidateLoginAttemptAsync(user))
             {
                 await UpdateWaitTimer(user);
-                await ate.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, data: new { reason = "2fa" });
+                await _securityEvents.RecordAsync("AccountLocked", false, userId: user.Id, unitId: user.UnitId, details: new { reason = "2fa" });
                 return (null, new ResponseDetailDTO("LoginAttemptLocked", true));
             }
 
             if (!Validate2FaCode(model, user))
             {
                 await UpdateInvalidLoginAttemptAsync(user);
-                await ate.RecordAsync("Login2FAFailed", false, userId: user.Id, unitId: user.UnitId, ipAddress: model.IpAddress);
+                await _securityEvents.RecordAsync("Login2FAFailed", false, userId: user.Id, unitId: user.UnitId, ipAddress: model.IpAddress);
                 return (null, new ResponseDetailDTO("2FACodeNotOK", true));
             }
 
@@ -259,17 +252,17 @@ namespace MelviLin.Services
         {
             await RemovePendingLoginAttemptsAsync(user);
 
-            await this.atb.RemoveUserExpiredTokensAsync(user.Id);
+            await this._jwtService.RemoveUserExpiredTokensAsync(user.Id);
 
-            var ret = await GenerateTokenForUser(user, model.IpAddress, model.InstallId, model.ValidJwtMinutes);
+            var ret = await AuthenticateAsync(user, model.IpAddress, model.ValidJwtMinutes, model.InstallId);
 
-            await ate.RecordAsync("LoginSuccess", true, userId: user.Id, unitId: user.UnitId, data: new { method = user.NotRequiredtoUse2Fa == true ? "password" : "password+2fa" }, ipAddress: model.IpAddress);
+            await _securityEvents.RecordAsync("LoginSuccess", true, userId: user.Id, unitId: user.UnitId, details: new { method = user.NotRequiredtoUse2Fa == true ? "password" : "password+2fa" }, ipAddress: model.IpAddress);
             return ret;
 
         }
         private async Task<bool> ValidateLoginAttemptAsync(AuthUser user)
         {
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
             if (loginAttempt == null)
                 return false;
 
@@ -281,7 +274,7 @@ namespace MelviLin.Services
 
         private async Task UpdateWaitTimer(AuthUser user)
         {
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
             if (loginAttempt == null)
             { return; }
 
@@ -290,61 +283,22 @@ namespace MelviLin.Services
             int newMinutes = Math.Min(loginAttempt.NextLockoutDurationMinutes * 2, 1440);
             loginAttempt.NextLockoutDurationMinutes = newMinutes;
             loginAttempt.Attempts = 0;
-            await asy.Instance.SaveChangesAsync();
+            await _db.Instance.SaveChangesAsync();
         }
 
         private async Task UpdateInvalidLoginAttemptAsync(AuthUser user)
         {
-            var loginAttempt = await asy.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
+            var loginAttempt = await _db.AuthLoginAttempts.FirstOrDefaultAsync(a => a.UserId == user.Id);
             if (loginAttempt != null)
             {
                 loginAttempt.Attempts++;
-                await asy.Instance.SaveChangesAsync();
+                await _db.Instance.SaveChangesAsync();
             }
-        }
-
-        private async Task<(Models.User.AuthenticateResponse model, ResponseDetailDTO? resend)> GenerateTokenForUser(AuthUser user, string ipAddress, string installId, int validJwtMinutes)
-        {
-            return await Task.Run(async () =>
-            {
-
-                var refreshToken = atb.GenerateRefreshToken(user, ipAddress, installId);
-                refreshToken.UnitTokenKey = Guid.NewGuid().ToString();
-
-                user.AuthRefreshTokens.Add(refreshToken);
-                this.asy.Instance.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
-                this.asy.Instance.Entry(refreshToken).State = Microsoft.EntityFrameworkCore.EntityState.Added;
-                this.asy.Instance.SaveChanges();
-
-                return (new Models.User.AuthenticateResponse
-                {
-                    RefreshToken = refreshToken.Token,
-                    Username = user.Username,
-                    Email = user.Email ?? "",
-                    Created = DateTime.Now,
-                    InstallId = refreshToken.InstallId,
-                    UnitName = user.FkUnit.Name,
-                    LastLogin = refreshToken.Created,
-                    UnitId = user.UnitId,
-                    CIF = user.Cif ?? "",
-                    CompanyLogo = user.FkUnit.CompanyLogo,
-                    ValidJwtMinutes = validJwtMinutes,
-                    TypeprofilesRoles = string.Join(",", user.AuthUsersTypeprofiles.Select(utp => utp.FkTypeprofile.Name)),
-                    TypeprofilesTypeIds = string.Join(",", user.AuthUsersTypeprofiles.Select(utp => utp.FkTypeprofile.AllowedactionId)),
-                    FirstName=user.FirstName,
-                    LastName=user.LastName,
-                    LastLoginDatetime=user.LastLoginDatetime,
-                    PositionWork = user.PositionWork,
-                    PhoneNumber = user.PhoneNumber,
-                    UserId = user.Id,
-                    Is2FaActive =!(user.NotRequiredtoUse2Fa==true)
-                }, null);
-            });
         }
 
         public async Task<MelviLin.Results.Result<Models.User.AuthenticateResponse>> RefreshToken(string refreshToken, string ipAddress, string installId, int validJwtMinutes)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Include(u => u.AuthRefreshTokens)
                 .FirstOrDefaultAsync(u => u.AuthRefreshTokens.Any(t => t.Token == refreshToken && t.InstallId == installId));
             if (user == null)
@@ -354,7 +308,7 @@ namespace MelviLin.Services
             if (!oldRefreshToken.IsActive)
                 return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Errors.AuthenticationErrors.InactiveRefreshToken());
 
-            var result = await GenerateTokenForUser(user, ipAddress, oldRefreshToken.InstallId, validJwtMinutes);
+            var result = await AuthenticateAsync(user, ipAddress, validJwtMinutes, oldRefreshToken.InstallId);
 
             return MelviLin.Results.Result.Success(result.Item1);
         }

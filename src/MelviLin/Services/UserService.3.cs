@@ -29,13 +29,13 @@ namespace MelviLin.Services
                 var errMessage = passwordErrors.ToDictionary(r => r, r => r);
                 return (null, new ResponseDetailDTO("PasswordPolicyNotMet", true, errMessage, 0, null));
             }
-           if (await asy.AuthUsers
+           if (await _db.AuthUsers
                .SingleOrDefaultAsync(x => x.UserName == model.Username && x.Unit.Company.Cif == model.CIF) != null)
               {
                   return (null, new ResponseDetailDTO("userFoundSignUp", true, null, 0, null));
               }
 
-              AuthUnit unit = asy.AuthUnits.FirstOrDefault(x => x.Company.Cif == model.CIF);
+              AuthUnit unit = _db.AuthUnits.FirstOrDefault(x => x.Company.Cif == model.CIF);
 
               if (unit == null)
               {
@@ -79,9 +79,9 @@ namespace MelviLin.Services
 
             
 
-            asz.CreateUser(newUser);
+            _hashingPassword.CreateUser(newUser);
 
-            var token = await atb.GenerateJwtToken(newUser,  model.IpAddress, 24 * 60);
+            var token = await _jwtService.GenerateJwtToken(newUser,  model.IpAddress, 24 * 60);
             return (
               new AuthenticateResponse(newUser, token,null),
             new ResponseDetailDTO("userAddedSignUp", false, null, 0, null));
@@ -95,7 +95,7 @@ namespace MelviLin.Services
         /// <returns></returns>
         public async Task<FullUserDTO> GetById(int id, UserDTO curentUser)
         {
-            var query = asy.AuthUsers
+            var query = _db.AuthUsers
                 .Include(x => x.Language)
                 .Include(x => x.Person).ThenInclude(x => x.AuthPersonAddresses)
                 .Include(x => x.AuthUserModules).ThenInclude(x => x.Module)
@@ -112,7 +112,7 @@ namespace MelviLin.Services
         public async Task<FullUserDTO> GetByEmailAsync(string email, UserDTO currentUser)
         {
 
-            var result = await asy.AuthUsers.Where(p => p.EmailAddress == email)
+            var result = await _db.AuthUsers.Where(p => p.EmailAddress == email)
                 .Include(x => x.DefaultPosition)
                 .Include(x => x.DefaultDepartment)
                 .Include(x => x.Language)
@@ -146,7 +146,7 @@ namespace MelviLin.Services
 
         private IIncludableQueryable<AuthUser, AuthDepartment> GetUserQry()
         {
-            return asy.AuthUsers
+            return _db.AuthUsers
                 .Include(x => x.Person).ThenInclude(x => x.AuthPersonAddresses)
                 .Include(x => x.Unit).ThenInclude(x => x.Company)
                 .Include(x => x.AuthUserModules).ThenInclude(x => x.Module)

@@ -5,23 +5,13 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Google.Authenticator;
 using DrasaRixDB.Models;
-using DrasaRixDB.Models.Address;
-using DrasaRixDB.Models.Person;
-using DrasaRixDB.Models.QueryFilter;
 using DrasaRixDB.Models.User;
-using PELVAVIOPelrelin.Common.Models.Message;
-using PELVAVIOPelrelin.Common.Types;
-using PELVAVIOPelrelin.Common.Types.Lookup;
 using Microsoft.EntityFrameworkCore;
-using DrasaRixDB.Models.AuthKeys;
 using DrasaRixDB.Models.ContextGeneral;
-using DrasaRixDB.Models.Sponsor;
 using MelviLin.Interfaces.User;
 
 namespace MelviLin.Services
 {
-    using PELVAVIOPelrelin.Common.Logger;
-
     public partial class UserService : IUserService
     {
         /// <summary>
@@ -30,7 +20,7 @@ namespace MelviLin.Services
         /// </summary>
         public async Task<IEnumerable<FullUserDTO>> GetAllUsers(UserDTO? currentUser, int unitId )
         {
-            var users = await asy.AuthUsers
+            var users = await _db.AuthUsers
                 .Include(x => x.DefaultPosition)
                 .Include(x => x.DefaultDepartment)
                 .Include(x => x.Language)
@@ -64,7 +54,7 @@ namespace MelviLin.Services
             var userIds = users.Select(x => x.Id).ToList();
 
             // Get the active lockouts per user
-            var lastAttempts = await asy.AuthLoginAttempts
+            var lastAttempts = await _db.AuthLoginAttempts
                 .Where(a => userIds.Contains(a.UserId) && a.LockedUntil > DateTime.UtcNow)
                 .ToDictionaryAsync(a => a.UserId, a => a.LockedUntil);
 
@@ -87,7 +77,7 @@ namespace MelviLin.Services
         /// </summary>
         public async Task<IEnumerable<FullUserDTO>> GetAllUsersByQueryAsync(string query, int unitId,UserDTO currentUser)
         {
-            var users = await  asy.AuthUsers
+            var users = await  _db.AuthUsers
                 .Include(x => x.DefaultPosition)
                 .Include(x => x.DefaultDepartment)
                 .Include(x => x.Language)

@@ -4,7 +4,6 @@ using DrasaRixDB.Models.User;
 using DrasaRixDB.Services;
 using MelviLin.Interfaces.User;
 using MelviLin.Models;
-using MelviLin.Models.Quotas;
 using MelviLin.Services.Cache;
 using MelviLin.Services.Common;
 
@@ -19,7 +18,7 @@ namespace MelviLin.Services
             var isSuperAdmin = currentUser.IsSuperAdmin;
             // A non-SuperAdmin with no unit falls back to unit 0.
             var callerUnitId = currentUser.UnitId.GetValueOrDefault();
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
             .Where(p => p.Id == id && (isSuperAdmin || p.UnitId == callerUnitId))
             .Include(x => x.DefaultPosition)
             .Include(x => x.DefaultDepartment)
@@ -59,7 +58,7 @@ namespace MelviLin.Services
 
             // The requested unit must exist - and, for SuperAdmin, must actually be a
             // unit (not a company), so a company id cannot be overloaded.
-            if (!await asy.AuthUnits.AnyAsync(u => u.Id == effectiveUnitId))
+            if (!await _db.AuthUnits.AnyAsync(u => u.Id == effectiveUnitId))
             {
                 return new ResponseDetailDTO("Unit or Company not found", true);
             }
@@ -81,11 +80,11 @@ namespace MelviLin.Services
 
             // The username must be unique within the tenant boundary: company (= unit's
             // company) + unit.
-            if (await asy.AuthUsers
+            if (await _db.AuthUsers
                 .AnyAsync(x => x.UnitId == effectiveUnitId && x.UserName == userDto.UserName))
             {
                 // Resolve the company's CIF from the effective unit for the message.
-                var unit = await asy.AuthUnits
+                var unit = await _db.AuthUnits
                     .Include(u => u.Company)
                     .FirstOrDefaultAsync(u => u.Id == effectiveUnitId);
                 // The message still builds when the unit or its company cannot be loaded, showing
@@ -94,7 +93,7 @@ namespace MelviLin.Services
                 return new ResponseDetailDTO(
                     $"A user with this username already exists for this company (CIF='{cif}')",
                     true,
-                    warnToken: "Users.SameUsername");
+                    title: "Users.SameUsername");
             }
 
             // The referenced entities (departments, positions, modules) must belong to
@@ -105,7 +104,7 @@ namespace MelviLin.Services
                 return new ResponseDetailDTO(
                     "One or more departments, positions or modules do not belong to this unit",
                     true,
-                    warnToken: "Users.CrossUnitReference");
+                    title: "Users.CrossUnitReference");
             }
             // Passed to CreateUser as received from the DTO.
             var password = userDto.Password;
@@ -131,7 +130,7 @@ namespace MelviLin.Services
                 DefaultDepartmentId = userDto.DefaultDepartmentId,
                 DefaultPositionId = userDto.DefaultPositionId
             };
-            user = await asz.CreateUser(user);
+            user = await _hashingPassword.CreateUser(user);
             // Addresses are inserted only after the user exists, so user.Person.Id is read from
             // the instance CreateUser returns.
             foreach (var dtoAddress in userDto.Person.Addresses)
@@ -154,17 +153,17 @@ namespace MelviLin.Services
                     Longitude = dtoAddress.Longitude,
                     Type = dtoAddress.Type
                 };
-                asy.AuthAddresses.Add(address);
+                _db.AuthAddresses.Add(address);
                 // Saved one address at a time so address.Id is populated before the join row below
                 // refers to it; the join rows themselves wait for the final SaveChangesAsync.
-                await asy.Instance.SaveChangesAsync();
+                await _db.Instance.SaveChangesAsync();
                 var authPersonAddress = new AuthPersonAddress
                 {
                     PersonId = user.Person.Id,
                     AddressId = address.Id,
                     UnitId = effectiveUnitId
                 };
-                asy.AuthPersonAddresses.Add(authPersonAddress);
+                _db.AuthPersonAddresses.Add(authPersonAddress);
             }
             // Module ids are linked as submitted, without an existence lookup; a duplicate id in
             // the list adds a duplicate link.
@@ -176,12 +175,12 @@ namespace MelviLin.Services
                     ModuleId = moduleId.Id,
                     UnitId = effectiveUnitId
                 };
-                asy.AuthUserModules.Add(userModule);
+                _db.AuthUserModules.Add(userModule);
             }
             // Only departments that exist are linked; unknown ids in the DTO are dropped without
             // error, as are positions below.
             var itemIds = userDto.Departments.Select(d => d.Id).ToList();
-            var emps = asy.AuthDepartments
+            var emps = _db.AuthDepartments
             .Where(d => itemIds.Contains(d.Id))
             .ToList();
             foreach (var emp in emps)
@@ -192,10 +191,10 @@ namespace MelviLin.Services
                     DepartmentId = emp.Id,
                     UnitId = effectiveUnitId
                 };
-                asy.AuthUserDepartments.Add(userModule);
+                _db.AuthUserDepartments.Add(userModule);
             }
             var cemppIds = userDto.Positions.Select(d => d.Id).ToList();
-            var cemps = asy.AuthPositions
+            var cemps = _db.AuthPositions
             .Where(p => cemppIds.Contains(p.Id))
             .ToList();
             foreach (var cemp in cemps)
@@ -206,11 +205,11 @@ namespace MelviLin.Services
                     PositionId = cemp.Id,
                     UnitId = effectiveUnitId
                 };
-                asy.AuthUserPositions.Add(userModule);
+                _db.AuthUserPositions.Add(userModule);
             }
             // Module, department, position and person-address links are committed together here; a
             // failure leaves the user and any saved addresses already in place.
-            await asy.Instance.SaveChangesAsync();
+            await _db.Instance.SaveChangesAsync();
             // Welcome email. Set sendWelcomeEmail=false from imports/seeding/automated
             // paths to avoid emailing users who don't need it.
             if (sendWelcomeEmail && !string.IsNullOrEmpty(user.EmailAddress))

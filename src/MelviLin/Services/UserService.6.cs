@@ -1,33 +1,20 @@
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
-using DrasaRixDB.Models.UserRegistrationApplication.Models;
 using DrasaRixDB.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
 using System.Text.Json;
-using PELVAVIOPelrelin.Common.Mongo;
-using PELVAVIOPelrelin.Common.Utilities;
 using MongoDB.Driver;
 using MelviLin.Interfaces.User;
-using DrasaRixDB.Models.Service.Modules;
 using MelviLin.Models;
-using DrasaRixDB.Models.CronJob;
 using Microsoft.AspNetCore.StaticFiles;
 
 using Hangfire;
-using DrasaRixDB.Interfaces;
-using DrasaRixDB.Services.LicenseService.Interfaces;
-using DrasaRixDB.Services.LicenseService.Models;
-using MelviLin.Logging;
 using Microsoft.AspNetCore.SignalR;
 using MelviLin.Services.Common;
 using MelviLin.Errors;
 using MelviLin.Results;
-using DrasaRixDB.Models.UserRegistrationApplication.DTOs;
-using PELVAVIOPelrelin.Environment;
-using MelviLin.Models.UserRegistrationApplication.Requests;
-
 namespace MelviLin.Services
 {
     public partial class UserService : IUserService
@@ -49,7 +36,7 @@ namespace MelviLin.Services
             userDto.UnitId = unitId;
 
             // Validate the supplied unit/company exists before anything else depends on it.
-            var unitExists = await asy.AuthUnits.AnyAsync(u => u.Id == unitId);
+            var unitExists = await _db.AuthUnits.AnyAsync(u => u.Id == unitId);
             if (!unitExists)
             {
                 return new ResponseDetailDTO("Unit or Company not found", true);
@@ -92,17 +79,17 @@ namespace MelviLin.Services
             if (!string.IsNullOrEmpty(userDto.EmailAddress))
             {
                 // check and return is a user with same email exist
-                sameEmail = await asy.AuthUsers.AnyAsync(x => x.UnitId == unitId && x.EmailAddress == userDto.EmailAddress);
+                sameEmail = await _db.AuthUsers.AnyAsync(x => x.UnitId == unitId && x.EmailAddress == userDto.EmailAddress);
             }
             if (sameEmail)
             {
                 return Result.Failure<ResponseDetailDTO>(UserErrors.EmailNotUnique);
             }
             // check and return is a user with same username
-            if (await asy.AuthUsers.AnyAsync(x => x.UnitId == unitId && x.UserName == userDto.UserName))
+            if (await _db.AuthUsers.AnyAsync(x => x.UnitId == unitId && x.UserName == userDto.UserName))
             {
                 // Include alternative is better than getting the value from the context
-                var companyCif = (await asy.AuthUnits.Include(u => u.Company).FirstOrDefaultAsync(u => u.Id == unitId))?.Company?.Cif ?? "";
+                var companyCif = (await _db.AuthUnits.Include(u => u.Company).FirstOrDefaultAsync(u => u.Id == unitId))?.Company?.Cif ?? "";
                 return Result.Failure<ResponseDetailDTO>(UserErrors.SameUsername(companyCif));
             }
 
@@ -131,7 +118,7 @@ namespace MelviLin.Services
             };
             // The user and person must be created first, because the address, module, department
             // and position rows need cu.Id and cu.Person.Id.
-            cu = await asz.CreateUser(cu);
+            cu = await _hashingPassword.CreateUser(cu);
 
             // Add addresses if provided
             foreach (var address in userDto.Person.Addresses)
@@ -154,12 +141,12 @@ namespace MelviLin.Services
                     Longitude = address.Longitude,
                     Type = address.Type
                 };
-                asy.AuthAddresses.Add(addr);
+                _db.AuthAddresses.Add(addr);
 
                 // Saving inside the loop gives each address its generated Id before the link row
                 // references it. One save per address means a failure midway leaves earlier
                 // addresses stored.
-                await asy.Instance.SaveChangesAsync();
+                await _db.Instance.SaveChangesAsync();
 
                 var personAddress = new AuthPersonAddress
                 {
@@ -167,7 +154,7 @@ namespace MelviLin.Services
                     AddressId = addr.Id,
                     UnitId = unitId
                 };
-                asy.AuthPersonAddresses.Add(personAddress);
+                _db.AuthPersonAddresses.Add(personAddress);
             }
 
             // Add modules
@@ -175,24 +162,24 @@ namespace MelviLin.Services
             {
                 // Module ids are used as supplied, with no existence lookup. Ownership was already
                 // checked above.
-                asy.AuthUserModules.Add(new AuthUserModule { UserId = cu.Id, ModuleId = module.Id, UnitId = unitId });
+                _db.AuthUserModules.Add(new AuthUserModule { UserId = cu.Id, ModuleId = module.Id, UnitId = unitId });
             }
 
             // Add departments
-            foreach (var dept in asy.AuthDepartments.Where(d => userDto.Departments.Select(dd => dd.Id).Contains(d.Id)).ToList())
+            foreach (var dept in _db.AuthDepartments.Where(d => userDto.Departments.Select(dd => dd.Id).Contains(d.Id)).ToList())
             {
-                asy.AuthUserDepartments.Add(new AuthUserDepartment { UserId = cu.Id, DepartmentId = dept.Id, UnitId = unitId });
+                _db.AuthUserDepartments.Add(new AuthUserDepartment { UserId = cu.Id, DepartmentId = dept.Id, UnitId = unitId });
             }
 
             // Add positions
-            foreach (var pos in asy.AuthPositions.Where(p => userDto.Positions.Select(pd => pd.Id).Contains(p.Id)).ToList())
+            foreach (var pos in _db.AuthPositions.Where(p => userDto.Positions.Select(pd => pd.Id).Contains(p.Id)).ToList())
             {
-                asy.AuthUserPositions.Add(new AuthUserPosition { UserId = cu.Id, PositionId = pos.Id, UnitId = unitId });
+                _db.AuthUserPositions.Add(new AuthUserPosition { UserId = cu.Id, PositionId = pos.Id, UnitId = unitId });
             }
 
             // This one save commits the last address links, modules, departments and positions
             // together.
-            await asy.Instance.SaveChangesAsync();
+            await _db.Instance.SaveChangesAsync();
 
             // The welcome e-mail is sent only after everything is saved, and only when the user
             // has an address.

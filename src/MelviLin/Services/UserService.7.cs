@@ -5,13 +5,9 @@ using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
 using DrasaRixDB.Services;
 using MelviLin.Interfaces;
-using MelviLin.Interfaces.Admin;
 using MelviLin.Interfaces.User;
 using MelviLin.Models;
 using MelviLin.Services.Common;
-using MelviLin.Services.Common.Routines;
-using MelviLin.Services.Forms.EmailType;
-
 namespace MelviLin.Services
 {
     public partial class UserService : IUserService
@@ -25,7 +21,7 @@ namespace MelviLin.Services
             // The unit filter is part of the query itself, so an admin asking for a user of
             // another unit, or for any SuperAdmin, gets the same "not found" result as a missing
             // id.
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Include(u => u.DefaultDepartment)
                 .Include(u => u.DefaultPosition)
                 .Include(u => u.Language)
@@ -41,19 +37,19 @@ namespace MelviLin.Services
             }
 
             // Reject assigning the username of a different user of the same unit.
-            var usernameTakenInUnit = await asy.AuthUsers
+            var usernameTakenInUnit = await _db.AuthUsers
                 .AnyAsync(x => x.UnitId == user.UnitId && x.Id != user.Id && x.UserName == userDto.UserName);
             if (usernameTakenInUnit)
             {
                 // The unit's company CIF is looked up only to build the message. It falls back to
                 // an empty string when the unit or company row is missing.
-                var companyCif = (await asy.AuthUnits
+                var companyCif = (await _db.AuthUnits
                     .Include(u => u.Company)
                     .FirstOrDefaultAsync(u => u.Id == user.UnitId))?.Company?.Cif ?? "";
                 // The username check runs before any field is assigned, so a duplicate leaves the
                 // tracked entity untouched.
                 return new ResponseDetailDTO($"A user with this username already exists for this company (CIF='{companyCif}')",
-                    successful: true, responseKey: "Users.SameUsername");
+                    isError: true, title: "Users.SameUsername");
             }
 
             // Admins may change the admin flag of non-admins; only SuperAdmins may change an admin's flag or the 2FA exemption
@@ -70,21 +66,21 @@ namespace MelviLin.Services
             {
                 // The rejected attempt is audited before returning, so refused privilege
                 // escalations leave a trace even though nothing is saved.
-                await ate.RecordAsync(
+                await _securityEvents.RecordAsync(
                     "PrivilegeChangeRejected",
-                    outcome: false,
-                    targetUser: user.Id,
+                    success: false,
+                    userId: user.Id,
                     unitId: user.UnitId,
-                    metadata: new { ChangedBy = currentUser.Id, AdminFlagChanged = adminFlagChanged, TwoFaFlagChanged = twoFaFlagChanged });
+                    details: new { ChangedBy = currentUser.Id, AdminFlagChanged = adminFlagChanged, TwoFaFlagChanged = twoFaFlagChanged });
                 return new ResponseDetailDTO("You are not allowed to change these permissions",
-                    successful: true, responseKey: "Users.PrivilegeChangeNotAllowed");
+                    isError: true, title: "Users.PrivilegeChangeNotAllowed");
             }
 
             // Reject references to departments, positions or modules of another unit.
             if (!await ReferencesBelongToUnitAsync(user.UnitId, userDto))
             {
                 return new ResponseDetailDTO("One or more departments, positions or modules do not belong to this unit",
-                    successful: true, responseKey: "Users.CrossUnitReference");
+                    isError: true, title: "Users.CrossUnitReference");
             }
 
             // This is set only after the new password has been hashed, and it decides whether the
@@ -103,7 +99,7 @@ namespace MelviLin.Services
                         // Each policy error string is used as both the key and the value.
                         // Duplicate strings from Validate would make ToDictionary throw.
                         return new ResponseDetailDTO("PasswordPolicyNotMet", true,
-                            invalids: policyErrors.ToDictionary(v => v, v => v));
+                            errCodes: policyErrors.ToDictionary(v => v, v => v));
                     }
                 }
             }
@@ -160,8 +156,8 @@ namespace MelviLin.Services
                     // to the user and to new address rows.
                     if (user.Person == null)
                     {
-                        asy.AuthPersons.Add(person);
-                        await asy.Instance.SaveChangesAsync();
+                        _db.AuthPersons.Add(person);
+                        await _db.Instance.SaveChangesAsync();
                         user.PersonId = person.Id;
                     }
 
@@ -193,7 +189,7 @@ namespace MelviLin.Services
                             existingAddress.Longitude = addressDto.Longitude;
                             existingAddress.Type = addressDto.Type;
 
-                            asy.Instance.Entry(existingAddress).State = EntityState.Modified;
+                            _db.Instance.Entry(existingAddress).State = EntityState.Modified;
                         }
                         else
                         {
@@ -202,10 +198,10 @@ namespace MelviLin.Services
                             {
                                 UnitId = user.UnitId
                             };
-                            asy.AuthAddresses.Add(newAddress);
+                            _db.AuthAddresses.Add(newAddress);
                             // This is saved immediately because the person-address link below
                             // needs the generated address Id.
-                            await asy.Instance.SaveChangesAsync();
+                            await _db.Instance.SaveChangesAsync();
 
                             // Create person-address link
                             var personAddress = new AuthPersonAddress
@@ -214,7 +210,7 @@ namespace MelviLin.Services
                                 PersonId = person.Id,
                                 UnitId = user.UnitId
                             };
-                            asy.AuthPersonAddresses.Add(personAddress);
+                            _db.AuthPersonAddresses.Add(personAddress);
                         }
                     }
 
@@ -235,11 +231,11 @@ namespace MelviLin.Services
                             {
                                 // The link row is removed before the address, because it
                                 // references the address.
-                                asy.AuthPersonAddresses.Remove(personAddress);
+                                _db.AuthPersonAddresses.Remove(personAddress);
                             }
 
                             // Then remove the address itself
-                            asy.AuthAddresses.Remove(address);
+                            _db.AuthAddresses.Remove(address);
                         }
                     }
                 }
@@ -249,7 +245,7 @@ namespace MelviLin.Services
                 if (userDto.Modules != null)
                 {
                     // Remove existing module links
-                    asy.AuthUserModules.RemoveRange(user.AuthUserModules);
+                    _db.AuthUserModules.RemoveRange(user.AuthUserModules);
 
                     // Add new module links
                     foreach (var moduleDto in userDto.Modules)
@@ -268,14 +264,14 @@ namespace MelviLin.Services
                             ModuleId = moduleDto.Id,
                             UnitId = user.UnitId
                         };
-                        asy.AuthUserModules.Add(userModule);
+                        _db.AuthUserModules.Add(userModule);
                     }
                 }
 
                 if (userDto.Departments != null)
                 {
                     // Remove existing department links
-                    asy.AuthUserDepartments.RemoveRange(user.AuthUserDepartments);
+                    _db.AuthUserDepartments.RemoveRange(user.AuthUserDepartments);
 
                     // Add new department links
                     foreach (var departmentDto in userDto.Departments)
@@ -292,14 +288,14 @@ namespace MelviLin.Services
                             DepartmentId = departmentDto.Id,
                             UnitId = user.UnitId
                         };
-                        asy.AuthUserDepartments.Add(userDepartment);
+                        _db.AuthUserDepartments.Add(userDepartment);
                     }
                 }
 
                 if (userDto.Positions != null)
                 {
                     // Remove existing position links
-                    asy.AuthUserPositions.RemoveRange(user.AuthUserPositions);
+                    _db.AuthUserPositions.RemoveRange(user.AuthUserPositions);
 
                     // Add new position links
                     foreach (var positionDto in userDto.Positions)
@@ -316,35 +312,35 @@ namespace MelviLin.Services
                             PositionId = positionDto.Id,
                             UnitId = user.UnitId
                         };
-                        asy.AuthUserPositions.Add(userPosition);
+                        _db.AuthUserPositions.Add(userPosition);
                     }
                 }
 
                 // Marking the whole user Modified writes every scalar column, not only the ones
                 // assigned above.
-                asy.Instance.Entry(user).State = EntityState.Modified;
+                _db.Instance.Entry(user).State = EntityState.Modified;
 
                 // Links removed and re-added, address changes and the user row are all committed
                 // in this one save. Earlier saves, for a new person or new addresses, are already
                 // committed if this one fails.
-                await asy.Instance.SaveChangesAsync();
+                await _db.Instance.SaveChangesAsync();
 
                 // The success audit is written only after the save, so it reflects the stored
                 // values.
                 if (adminFlagChanged || twoFaFlagChanged)
                 {
-                    await ate.RecordAsync(
+                    await _securityEvents.RecordAsync(
                         "PrivilegeChanged",
-                        outcome: true,
-                        targetUser: user.Id,
+                        success: true,
+                        userId: user.Id,
                         unitId: user.UnitId,
-                        metadata: new { ChangedBy = currentUser.Id, user.IsAdmin, user.NotRequiredtoUse2Fa });
+                        details: new { ChangedBy = currentUser.Id, user.IsAdmin, user.NotRequiredtoUse2Fa });
                 }
 
                 if (adminPasswordChanged)
                 {
-                    await ate.RecordAsync("PasswordChanged", outcome: true, targetUser: user.Id,
-                        unitId: user.UnitId, metadata: new { Channel = "admin", ChangedBy = currentUser.Id });
+                    await _securityEvents.RecordAsync("PasswordChanged", success: true, userId: user.Id,
+                        unitId: user.UnitId, details: new { Channel = "admin", ChangedBy = currentUser.Id });
                 }
 
                 return new ResponseDetailDTO("User edited successfully", false);
@@ -360,7 +356,7 @@ namespace MelviLin.Services
         // Loads the target user without Include()s, asserting a SuperAdmin may address any unit
         // and that an admin is in the same unit as the target and not targeting a SuperAdmin.
         private Task<AuthUser?> FindManageableUserAsync(int id, UserDTO currentUser)
-            => asy.AuthUsers.FirstOrDefaultAsync(x =>
+            => _db.AuthUsers.FirstOrDefaultAsync(x =>
                 x.Id == id && (currentUser.IsSuperAdmin
                     || (x.UnitId == currentUser.UnitId && x.IsSuperAdmin != true))); // SuperAdmin can unlock/manage all users
 
@@ -375,8 +371,8 @@ namespace MelviLin.Services
             // Unlocking only clears pending login attempts. It does not change IsActive.
             await RemovePendingLoginAttemptsAsync(user);
 
-            await ate.RecordAsync("AccountUnlocked", outcome: true, targetUser: user.Id,
-                unitId: user.UnitId, metadata: new { ByAdmin = currentUser.Id });
+            await _securityEvents.RecordAsync("AccountUnlocked", success: true, userId: user.Id,
+                unitId: user.UnitId, details: new { ByAdmin = currentUser.Id });
 
             return new ResponseDetailDTO("User unlocked successfully", false);
         }
@@ -389,15 +385,15 @@ namespace MelviLin.Services
             {
                 user.IsActive = false;
 
-                asy.AuthUsers.Update(user);
+                _db.AuthUsers.Update(user);
                 // Zero affected rows is reported as failure and no audit event is written.
-                var rows = await asy.Instance.SaveChangesAsync();
+                var rows = await _db.Instance.SaveChangesAsync();
 
                 bool success = rows > 0;
                 if (success)
                 {
-                    await ate.RecordAsync("AccountDisabled", outcome: true, targetUser: user.Id,
-                        unitId: user.UnitId, metadata: new { ByAdmin = currentUser.Id });
+                    await _securityEvents.RecordAsync("AccountDisabled", success: true, userId: user.Id,
+                        unitId: user.UnitId, details: new { ByAdmin = currentUser.Id });
                 }
                 // Both outcomes return the second argument false, the same value EditUser passes
                 // on success.
@@ -414,14 +410,14 @@ namespace MelviLin.Services
             {
                 user.IsActive = true;
 
-                asy.AuthUsers.Update(user);
-                var rows = await asy.Instance.SaveChangesAsync();
+                _db.AuthUsers.Update(user);
+                var rows = await _db.Instance.SaveChangesAsync();
 
                 bool success = rows > 0;
                 if (success)
                 {
-                    await ate.RecordAsync("AccountEnabled", outcome: true, targetUser: user.Id,
-                        unitId: user.UnitId, metadata: new { ByAdmin = currentUser.Id });
+                    await _securityEvents.RecordAsync("AccountEnabled", success: true, userId: user.Id,
+                        unitId: user.UnitId, details: new { ByAdmin = currentUser.Id });
                 }
                 return success ? new ResponseDetailDTO("User activated successfully", false) : new ResponseDetailDTO("Error activating user", false);
             }

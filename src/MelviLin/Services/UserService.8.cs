@@ -9,15 +9,11 @@ using QRCoder;
 using DrasaRix.PELVAVIODataSource;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
-using DrasaRixDB.Models.Master;
 using DrasaRixDB.Models.User;
 using DrasaRixDB.Models.User.DTOs;
-using DrasaRixDB.Models.User.MappingProfiles;
 using MelviLin.Interfaces.User;
 using MelviLin.Models;
-using MelviLin.Models.DeviceVerification;
 using MelviLin.Services.Common;
-using PELVAVIOPelrelin.Common.Models;
 using DrasaRixDB.Services;
 using Microsoft.AspNetCore.Mvc;
 using System.IdentityModel.Tokens.Jwt;
@@ -45,7 +41,7 @@ namespace MelviLin.Services
                 {
                     if (metadata.Expire < DateTime.UtcNow)
                         return new ResponseDetailDTO("UrlExpired", true);
-                    var user = await dbcontext.AuthUsers.Where(u => u.Id == metadata.UserId).FirstOrDefaultAsync();
+                    var user = await _db.AuthUsers.Where(u => u.Id == metadata.UserId).FirstOrDefaultAsync();
                     if (user != null)
                     {
                         dynamic data = JsonConvert.DeserializeObject(System.Text.Json.JsonSerializer.Serialize(param.Data));
@@ -55,25 +51,25 @@ namespace MelviLin.Services
                             var failedRules = Common.PasswordPolicy.Validate((string?)data.newPassword?.ToString());
                             if (failedRules.Count > 0)
                             {
-                                await _security.RecordAsync(
+                                await _securityEvents.RecordAsync(
                                     "PasswordChangeRejected",
                                     success: false,
                                     userId: user.Id,
                                     unitId: user.UnitId,
-                                    detail: new { reason = "PolicyNotMet", rules = failedRules });
+                                    details: new { reason = "PolicyNotMet", rules = failedRules });
                                 return new ResponseDetailDTO("PasswordPolicyNotMet", true, failedRules.ToDictionary(r => r, r => r));
                             }
                             user.IsActive = true;
                             user.Password = data.newPassword.ToString();
                             HashingPassword.AddPassword(user);
-                            dbcontext.AuthUsers.Update(user);
-                            await dbcontext.Instance.SaveChangesAsync();
-                            await _security.RecordAsync(
+                            _db.AuthUsers.Update(user);
+                            await _db.Instance.SaveChangesAsync();
+                            await _securityEvents.RecordAsync(
                                 "PasswordResetCompleted",
                                 success: true,
                                 userId: user.Id,
                                 unitId: user.UnitId,
-                                detail: new { channel = "link" });
+                                details: new { channel = "link" });
                             return new ResponseDetailDTO("OK", false);
                         }
                         return new ResponseDetailDTO("PasswordNotMatch", true);
@@ -111,7 +107,7 @@ namespace MelviLin.Services
                 {
                     if (metadata.Expire < DateTime.UtcNow)
                         return (null, new ResponseDetailDTO("UrlExpired", true));
-                    var user = await dbcontext.AuthUsers
+                    var user = await _db.AuthUsers
                         .Include(u => u.Unit)
                         .ThenInclude(u => u.Company)
                         .Where(u => u.Id == metadata.UserId).FirstOrDefaultAsync();
@@ -122,8 +118,8 @@ namespace MelviLin.Services
                         var newSecret = qr.Item2 ?? "";
                         user.SecretKey2Fa = newSecret;
                         user.Status = "Pending2FA";
-                        dbcontext.Instance.Entry(user).State = EntityState.Modified;
-                        await dbcontext.Instance.SaveChangesAsync();
+                        _db.Instance.Entry(user).State = EntityState.Modified;
+                        await _db.Instance.SaveChangesAsync();
                         return (new KVlong(0, qr.Item1?.QrCodeSetupImageUrl ?? "", newSecret),
                                 new ResponseDetailDTO("UrlExpired", true));
                     }

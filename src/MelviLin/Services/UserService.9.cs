@@ -14,36 +14,14 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using static MelviLin.Common.Constants;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
-using DrasaRixDB.Models.Utilities.EmailConfiguration;
 using DrasaRixDB.Models.User;
-using DrasaRixDB.Repositories;
-using MelviLin.Common;
 using MelviLin.Errors;
-using MelviLin.Extensions;
-using MelviLin.Helpers;
 using MelviLin.Interfaces;
-using MelviLin.Interfaces.Editor;
 using MelviLin.Interfaces.User;
-using MelviLin.Interfaces.Utilities;
-using MelviLin.Interfaces.WhiteLabel;
-using MelviLin.LanguageResources;
-using MelviLin.Middleware.Common.Constants;
 using MelviLin.Models;
-using MelviLin.Models.WhiteLabel;
 using MelviLin.Results;
-using MelviLin.Services.Editor;
-using PELVAVIOKronosys.Authenticator.TokenValidation;
-using PELVAVIOKronosys.Common;
-using PELVAVIOKronosys.Common.DOM;
-using PELVAVIOKronosys.Common.Helpers;
-using PELVAVIOKronosys.Common.Logs.Document;
-using PELVAVIOKronosys.Common.Logs.Email;
-using PELVAVIOKronosys.Common.Utilities.QueryFactory;
-using static PELVAVIOKronosys.Common.Constants;
-
 namespace MelviLin.Services
 {
     /// <summary>
@@ -61,7 +39,7 @@ namespace MelviLin.Services
 
         public async Task<FullUserDTO> GetUserByEmailAsync(string email, UserDTO currentUser)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Where(x => x.Person != null && x.EmailAddress == email)
                 .Include(x => x.DefaultDepartment)
                 .Include(x => x.DefaultPosition)
@@ -97,7 +75,7 @@ namespace MelviLin.Services
         {
             try
             {
-                var authUser = await asy.AuthUsers
+                var authUser = await _db.AuthUsers
                     .Include(x => x.Unit)
                     .ThenInclude(x => x.Company)
                     .SingleOrDefaultAsync(x => (x.EmailAddress == emailOrUsername ||
@@ -125,7 +103,7 @@ namespace MelviLin.Services
 
         public async Task<FullUserDTO> GetUserByPhoneNumberAsync(string phoneNumber, UserDTO currentUser)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .Where(p => p.Person != null && p.Person.PhoneNumber == phoneNumber)
                 .Include(x => x.DefaultDepartment)
                 .Include(x => x.DefaultPosition)
@@ -158,33 +136,33 @@ namespace MelviLin.Services
 
         public async Task<ResponseDetailDTO> ChangeUserLanguageAsync(int userId, string languageCode, UserDTO currentUser)
         {
-            var user = await asy.AuthUsers
+            var user = await _db.AuthUsers
                 .FirstOrDefaultAsync(u => u.Id == userId);
 
             if (user == null)
             {
                 return new ResponseDetailDTO(
-                    message: "userNotFound",
+                    msg: "userNotFound",
                     isError: true
                 );
             }
 
-            var language = await ata.GetLanguageByCodeAsync(languageCode);
+            var language = await _languageService.GetLanguageByCodeAsync(languageCode);
 
             if (language == null)
             {
                 return new ResponseDetailDTO(
-                    message: "Language not found",
+                    msg: "Language not found",
                     isError: true
                 );
             }
 
             user.LanguageId = language.Id;
 
-            await ((IDbContext)asy).Instance.SaveChangesAsync();
+            await ((IDbContext)_db).Instance.SaveChangesAsync();
 
             return new ResponseDetailDTO(
-                message: "Language changed successfully",
+                msg: "Language changed successfully",
                 isError: false
             );
         }

@@ -22,12 +22,12 @@ namespace MelviLin.Services
 
             validJwtMinutes = int.Min(validJwtMinutes, 24 * 60);
             // authentication successful so generate jwt and refresh tokens
-            var jwtToken = await _tokenService.GenerateJwtToken(user, ipAddress, validJwtMinutes);
+            var jwtToken = await _jwtService.GenerateJwtToken(user, ipAddress, validJwtMinutes);
 
             string? refreshToken = null;
             if (!string.IsNullOrEmpty(installId))
             {
-                refreshToken = await _tokenService.GenerateRefreshToken(user, installId, 30);
+                refreshToken = await _jwtService.GenerateRefreshToken(user, installId, 30);
             }
 
 
@@ -53,7 +53,7 @@ namespace MelviLin.Services
                     return new ResponseDetailDTO("Error", true);
                 }
 
-                var user = await _dbContext.AuthUsers
+                var user = await _db.AuthUsers
                     .Include(u => u.Unit)
                     .ThenInclude(u => u.Company)
                     .FirstOrDefaultAsync(u => u.Id == preAuthRequest.UserId && u.Status == "Pending2FA");
@@ -81,7 +81,7 @@ namespace MelviLin.Services
         }
 
 
-        public async Task<bool> IsValidGrant(int? unitId, DrasaRixDB.Models.User.FullUserDTO dto)
+        public async Task<bool> ReferencesBelongToUnitAsync(int? unitId, DrasaRixDB.Models.User.FullUserDTO dto)
         {
             var departmentIds = (dto.Departments ?? new List<DepartmentDTO>())
                 .Select(d => d.Id)
@@ -106,7 +106,7 @@ namespace MelviLin.Services
 
             if (departmentIds.Count > 0)
             {
-                var validDepartments = await _dbContext.AuthDepartments
+                var validDepartments = await _db.AuthDepartments
                     .CountAsync(d => departmentIds.Contains(d.Id) &&
                                      (d.UnitId == null || d.UnitId == unitId));
                 if (validDepartments != departmentIds.Count)
@@ -117,7 +117,7 @@ namespace MelviLin.Services
 
             if (positionIds.Count > 0)
             {
-                var validPositions = await _dbContext.AuthPositions
+                var validPositions = await _db.AuthPositions
                     .CountAsync(p => positionIds.Contains(p.Id) && (p.UnitId == null || p.UnitId == unitId));
                 if (validPositions != positionIds.Count)
                 {
@@ -127,7 +127,7 @@ namespace MelviLin.Services
 
             if (moduleIds.Count > 0)
             {
-                var validModules = await _dbContext.AuthModules
+                var validModules = await _db.AuthModules
                     .CountAsync(m => moduleIds.Contains(m.Id) && (m.UnitId == null || m.UnitId == unitId));
                 if (validModules != moduleIds.Count)
                 {

@@ -97,7 +97,7 @@ namespace MelviLin.Services
                 FromMail = authUnit?.Company?.EmailAddress
             };
 
-            await this._emailService.SendEmailAsync<WelcomeUserMailDTO>(envelope, emailModel, (System.Threading.CancellationToken?)null);
+            await this._emailService.SendEmailAsync<WelcomeUserMailDTO>(envelope, emailModel, null);
         }
 
         public async Task<bool> SendEmailForReset2FAAsync(ResetPasswordRequestDTO param, UserDTO curentUser)

@@ -10,7 +10,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Text;
 using MelviLin.Configurations;
 using DrasaRixDB.Models;
-using PELVAVIOPelrelin.Common.Logging;
+using MelviLin.Models.Logging;
 
 namespace PrivoNex.Services
 {

@@ -3,9 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
-using DrasaRixDB.Models.AuthenticatorCore;
 using DrasaRixDB.Models.ContextGeneral;
-using DrasaRixDB.Models.ContextSecond;
 using DrasaRixDB.Models.User;
 using MelviLin.Interfaces;
 

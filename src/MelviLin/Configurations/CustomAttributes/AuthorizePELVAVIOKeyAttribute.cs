@@ -6,9 +6,7 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using DrasaRixDB.Models;
-using DrasaRixDB.Models.AuthenticatorCore;
 using DrasaRixDB.Models.ContextGeneral;
-using DrasaRixDB.Models.NoSQL;
 using DrasaRixDB.Models.User;
 
 namespace MelviLin.Configurations.CustomAttributes

@@ -10,7 +10,6 @@ using MelviLin.Repository;
 using MelviLin.Services;
 using MelviLin.Services.Common.Email;
 using MelviLin.Services.Logging;
-using MelviLin.ServicesAbstractions;
 using MelviLin.Services.Cache;
 using MelviLin.Interfaces.Hangfire;
 using MelviLin.Services.Hangfire;

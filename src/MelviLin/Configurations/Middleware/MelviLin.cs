@@ -112,7 +112,7 @@ namespace MelviLin.Configurations.Middleware
                     if (int.TryParse(idClaim, out var userId))
                     {
                         // attach user DTO (include unit claim when present) to context for downstream use
-                        var u = await userService.GetById(userId);
+                        var u = await userService.GetById(userId, null);
                         if (u != null)
                         {
                             // Determine header unitId for Super Admin, fallback to token unitId for regular users
@@ -317,7 +317,7 @@ namespace MelviLin.Configurations.Middleware
                 {
                     // Unit switching applies only to signed tokens; here the user keeps the UnitId
                     // that GetById returns.
-                    var u = await userService.GetById(userId);
+                    var u = await userService.GetById(userId, null);
                     if (u != null)
                     {
                         context.Items["User"] = u;

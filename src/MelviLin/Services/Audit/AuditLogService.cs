@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using DrasaRixDB.Extensions;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using MelviLin.DTOs.Audit;

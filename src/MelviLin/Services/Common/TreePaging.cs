@@ -1,5 +1,3 @@
-using PELVAVIOPelrelin.Common.Utility;
-
 namespace MelviLin.Services.Common;
 
 /// <summary>

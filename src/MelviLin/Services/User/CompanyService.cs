@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using DrasaRix.Interfaces;
 using DrasaRixDB.Models;
-using DrasaRixDB.Models.Common;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
 using MelviLin.Models;

@@ -2,7 +2,6 @@ using MelviLin.Interfaces;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.User;
 using MelviLin.DTOs.Common.Permissions;
-using MelviLin.DTOs.General;
 using Microsoft.EntityFrameworkCore;
 using MelviLin.Services.Cache;
 using DrasaRixDB.Models.ContextGeneral;

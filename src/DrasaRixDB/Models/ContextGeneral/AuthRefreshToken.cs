@@ -1,0 +1,24 @@
+namespace DrasaRixDB.Models.ContextGeneral;
+
+public partial class AuthRefreshToken
+{
+    public int Id { get; set; }
+
+    public int UnitId { get; set; }
+
+    public int UserId { get; set; }
+
+    public string Token { get; set; }
+
+    public DateTime Expires { get; set; }
+
+    public DateTime Created { get; set; }
+
+    public string InstallId { get; set; }
+
+    public DateTime? Revoked { get; set; }
+
+    public string ReplacedByToken { get; set; }
+
+    public virtual AuthUser User { get; set; }
+}

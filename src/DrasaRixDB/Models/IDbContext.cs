@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace DrasaRixDB.Models;
+
+public interface IDbContext
+{
+    DbContext Instance { get; }
+}

@@ -1,0 +1,52 @@
+using Hangfire;
+using Hangfire.PostgreSql;
+using Microsoft.EntityFrameworkCore;
+using DrasaRixDB.Models;
+using DrasaRixDB.Models.User.DTOs;
+using MelviLin.Configurations;
+using MelviLin.Configurations.DependencyInjection;
+using MelviLin.Interfaces.Hangfire;
+
+var builder = WebApplication.CreateBuilder(args);
+var configuration = builder.Configuration;
+var connectionString = configuration.GetConnectionString("DrasaRix");
+
+builder.Services.Configure<AppSettings>(configuration.GetSection("AppSettings"));
+builder.Services.Configure<StartManagerDatabasesSettingsDTO>(configuration.GetSection("StartManagerDatabasesSettings"));
+
+builder.Services.AddDbContext<AuthApplicationDbContext>(options =>
+{
+    options.UseNpgsql(connectionString);
+    options.UseOpenIddict();
+});
+builder.Services.AddScoped<IAuthApplicationDbContext>(sp => sp.GetRequiredService<AuthApplicationDbContext>());
+
+builder.Services.AddDependency(configuration);
+
+// The authorization server is another program: this one only validates its tokens and reads
+// them from the OpenIddict tables that share this database.
+builder.Services.AddOpenIddict()
+    .AddCore(options => options.UseEntityFrameworkCore().UseDbContext<AuthApplicationDbContext>())
+    .AddValidation(options =>
+    {
+        options.SetIssuer(configuration["OpenIddict:Issuer"]);
+        options.UseSystemNetHttp();
+        options.UseAspNetCore();
+    });
+
+builder.Services.AddHangfire(config => config.UsePostgreSqlStorage(options => options.UseNpgsqlConnection(connectionString)));
+builder.Services.AddHangfireServer();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    scope.ServiceProvider.GetRequiredService<AuthApplicationDbContext>().Database.EnsureCreated();
+}
+app.Services.GetRequiredService<IHangfireJobScheduler>().ScheduleJobs();
+
+app.UseMiddleware<MelviLin.Configurations.Middleware.MelviLin>();
+
+app.Run();
+
+public partial class Program { }
