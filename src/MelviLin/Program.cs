@@ -3,6 +3,7 @@ using Hangfire.PostgreSql;
 using Microsoft.EntityFrameworkCore;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.User.DTOs;
+using DrasaRixDB.Services;
 using MelviLin.Configurations;
 using MelviLin.Configurations.DependencyInjection;
 using MelviLin.Interfaces.Hangfire;
@@ -20,6 +21,7 @@ builder.Services.AddDbContext<AuthApplicationDbContext>(options =>
     options.UseOpenIddict();
 });
 builder.Services.AddScoped<IAuthApplicationDbContext>(sp => sp.GetRequiredService<AuthApplicationDbContext>());
+builder.Services.AddScoped<IHashingPassword, HashingPassword>();
 
 builder.Services.AddDependency(configuration);
 

@@ -57,7 +57,7 @@ public class CpvSuplimentarService : ICpvSuplimentarService
 
         var response = await ContabilitateDb.SaveAsync(
             db.Instance,
-            successMessage: "Cod CPV suplimentar added successfully");
+            okMessage: "Cod CPV suplimentar added successfully");
 
         // The generated Id is read only after a successful save, since it is not known until then.
         if (!response.Err)
@@ -98,8 +98,8 @@ public class CpvSuplimentarService : ICpvSuplimentarService
 
         return await ContabilitateDb.SaveAsync(
             db.Instance,
-            successMessage: "Cod CPV suplimentar updated successfully",
-            successId: id);
+            okMessage: "Cod CPV suplimentar updated successfully",
+            id: id);
     }
 
     private static ResponseDetailDTO? Validate(CpvSuplimentarDTO dto) => ContabilitateRules.First(

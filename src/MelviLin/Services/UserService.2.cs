@@ -14,7 +14,7 @@ namespace MelviLin.Services
     using Microsoft.EntityFrameworkCore;
     public partial class UserService : MelviLin.Interfaces.User.IUserService
     {
-        public async Task<(Models.User.PreAuthenticateResponse model, ResponseDetailDTO? detail)> PreAuthenticate(Models.User.PreAuthenticateRequest model, DrasaRixDB.Models.User.UserDTO currentUser)
+        public async Task<(Models.User.PreAuthenticateResponse content, ResponseDetailDTO)> PreAuthenticate(Models.User.PreAuthenticateRequest model, DrasaRixDB.Models.User.UserDTO currentUser)
         {
             var user = await this._hashingPassword.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = model.Username, Password = model.Password, CIF = model.CIF });
 
@@ -196,7 +196,7 @@ namespace MelviLin.Services
             return MelviLin.Results.Result.Success(ok.Item1);
         }
 
-        public async Task<(Models.User.AuthenticateResponse model, ResponseDetailDTO? resend)> Authenticate(Models.User.AuthenticateRequest model)
+        public async Task<(Models.User.AuthenticateResponse content, ResponseDetailDTO)> Authenticate(Models.User.AuthenticateRequest model)
         {
             var _encryptedApi = Services.Common.DataEncryption.DecryptString(Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Decode(model.K));
             var _model = Newtonsoft.Json.JsonConvert.DeserializeObject<Models.User.PreAuthenticateRequest>(_encryptedApi);

@@ -21,7 +21,7 @@ namespace MelviLin.Services
         /// </summary>
         /// <param name="model"></param>
         /// <returns></returns>
-        public async Task<(AuthenticateResponse? tokenGenerated, ResponseDetailDTO? Message)> SignUp(SignUpRequest model)
+        public async Task<(AuthenticateResponse content, ResponseDetailDTO)> SignUp(SignUpRequest model)
         {
            var passwordErrors = PasswordPolicy.Validate(model.Password);
             if (passwordErrors.Count > 0)

@@ -10,6 +10,8 @@ public partial class AuthAddress
 
     public AuthAddress(AddressDTO dto)
     {
+        // The id is copied: BuildingsService marks such an object Modified to update that row.
+        Id = dto.Id;
         UnitId = dto.UnitId;
         Country = dto.Country;
         CountryCode = dto.CountryCode;

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace DrasaRixDB.Models.ContextGeneral;
 
 public partial class AuthRefreshToken
@@ -19,6 +21,10 @@ public partial class AuthRefreshToken
     public DateTime? Revoked { get; set; }
 
     public string ReplacedByToken { get; set; }
+
+    // Neither revoked nor expired.
+    [NotMapped]
+    public bool IsActive => Revoked == null && DateTime.UtcNow < Expires;
 
     public virtual AuthUser User { get; set; }
 }

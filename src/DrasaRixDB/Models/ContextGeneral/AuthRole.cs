@@ -8,7 +8,7 @@ public partial class AuthRole
 
     public string Description { get; set; }
 
-    public int? UnitId { get; set; }
+    public int UnitId { get; set; }
 
     public virtual ICollection<AuthRolePermission> AuthRolePermissions { get; set; } = new List<AuthRolePermission>();
 }
@@ -35,6 +35,8 @@ public partial class AuthPermission
 
 public partial class AuthUserRole
 {
+    public int Id { get; set; }
+
     public int UserId { get; set; }
 
     public int RoleId { get; set; }

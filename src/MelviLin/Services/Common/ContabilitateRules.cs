@@ -11,30 +11,30 @@ namespace MelviLin.Services.Common;
 public static class ContabilitateRules
 {
     /// <summary>Two digits: budget and budget-sector codes ("01").</summary>
-    public static readonly Regex TwoDigits = new(@"^\d{2}$", RegexOptions.Compiled);
+    public static readonly Regex TwoDigits = new(@"^[0-9]{2}$", RegexOptions.Compiled);
 
     /// <summary>Budget chapter: 2, 4 or 6 digits; each level adds two ("51", "5101", "510103").</summary>
-    public static readonly Regex CapitolCod = new(@"^(?:\d{2}){1,3}$", RegexOptions.Compiled);
+    public static readonly Regex CapitolCod = new(@"^(?:[0-9]{2}){1,3}$", RegexOptions.Compiled);
 
     /// <summary>CPV code: 8 digits, optionally followed by "-" and the check digit ("45210000-2").</summary>
-    public static readonly Regex CpvCod = new(@"^\d{8}(?:-\d)?$", RegexOptions.Compiled);
+    public static readonly Regex CpvCod = new(@"^[0-9]{8}(?:-[0-9])?$", RegexOptions.Compiled);
 
     /// <summary>Supplementary CPV code: section letter, group letter, 2 digits, "-" and the check digit ("AA01-1").</summary>
-    public static readonly Regex CpvSuplimentarCod = new(@"^[A-Z]{2}\d{2}-\d$", RegexOptions.Compiled);
+    public static readonly Regex CpvSuplimentarCod = new(@"^[A-Z]{2}[0-9]{2}-[0-9]$", RegexOptions.Compiled);
 
     /// <summary>Expense breakdown code: pairs of digits, two per level ("10", "1001", "100101").</summary>
-    public static readonly Regex DetaliereCod = new(@"^(?:\d{2})+$", RegexOptions.Compiled);
+    public static readonly Regex DetaliereCod = new(@"^(?:[0-9]{2})+$", RegexOptions.Compiled);
 
     /// <summary>Parent of an expense breakdown row: a breakdown code of a higher level.</summary>
-    public static readonly Regex DetaliereParinte = new(@"^(?:\d{2})+$", RegexOptions.Compiled);
+    public static readonly Regex DetaliereParinte = new(@"^(?:[0-9]{2})+$", RegexOptions.Compiled);
 
     /// <summary>Public-institution account: 3, 5 or 7 digits; each level adds two ("401", "40101", "4010101").</summary>
-    public static readonly Regex ContCod = new(@"^\d{3}(?:\d{2}){0,2}$", RegexOptions.Compiled);
+    public static readonly Regex ContCod = new(@"^[0-9]{3}(?:[0-9]{2}){0,2}$", RegexOptions.Compiled);
 
     /// <summary>Budget template row code: letters or digits, optionally split by '.', '-' or '/' ("01", "1.2", "A.1").</summary>
     public static readonly Regex RandCod = new(@"^[A-Za-z0-9]+(?:[.\-/][A-Za-z0-9]+)*$", RegexOptions.Compiled);
 
-    public static readonly Regex Digits = new(@"^\d+$", RegexOptions.Compiled);
+    public static readonly Regex Digits = new(@"^[0-9]+$", RegexOptions.Compiled);
 
     private const short MinYear = 1900;
     private const short MaxYear = 9999;

@@ -1,0 +1,6 @@
+namespace DrasaRixDB.Audit;
+
+public interface IAuditContextProvider
+{
+    AuditSource Current { get; }
+}

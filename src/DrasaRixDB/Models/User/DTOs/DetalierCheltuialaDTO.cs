@@ -1,0 +1,48 @@
+namespace DrasaRixDB.Models.User.DTOs;
+
+public class DetalierCheltuialaDTO
+{
+    public int Id { get; set; }
+
+    public string Cod { get; set; }
+
+    public string Denumire { get; set; }
+
+    public string CodParinte { get; set; }
+
+    public short Nivel { get; set; }
+
+    public string TipIndicator { get; set; }
+
+    public string CodFormular { get; set; }
+
+    public string CodMonitorizare { get; set; }
+
+    public bool Functionare { get; set; }
+
+    public bool Dezvoltare { get; set; }
+
+    // 1 or -1.
+    public short Semn { get; set; }
+
+    public int Ordine { get; set; }
+
+    public short AnValabilDeLa { get; set; }
+
+    public short? AnValabilPanaLa { get; set; }
+
+    public string ParentCode { get; set; }
+
+    public bool HasChildren { get; set; }
+
+    public bool CodBlocat { get; set; }
+}
+
+public class DetaliereParinteDTO
+{
+    public string Cod { get; set; }
+
+    public string Denumire { get; set; }
+
+    public short Nivel { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace DrasaRixDB.Services;
+
+public class AuthenticateRequestForDB
+{
+    public string UsernameOrEmail { get; set; }
+
+    public string Password { get; set; }
+
+    public string CIF { get; set; }
+}
