@@ -255,6 +255,19 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
     private static void ConfigureUsers(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<AuthRolePermission>().HasKey(rp => new { rp.RoleId, rp.PermissionId });
+
+        // A deleted department or position is no longer anyone's default.
+        modelBuilder.Entity<AuthUser>(entity =>
+        {
+            entity.HasOne(u => u.DefaultDepartment).WithMany().HasForeignKey(u => u.DefaultDepartmentId).OnDelete(DeleteBehavior.SetNull);
+            entity.HasOne(u => u.DefaultPosition).WithMany().HasForeignKey(u => u.DefaultPositionId).OnDelete(DeleteBehavior.SetNull);
+        });
+
+        // The user links (nullable keys) go with their module, department or position
+        // (ModuleService.DeleteModule removes a module without its user links).
+        modelBuilder.Entity<AuthUserModule>().HasOne(um => um.Module).WithMany(m => m.AuthUserModules).OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<AuthUserDepartment>().HasOne(ud => ud.Department).WithMany(d => d.AuthUserDepartments).OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<AuthUserPosition>().HasOne(up => up.Position).WithMany(p => p.AuthUserPositions).OnDelete(DeleteBehavior.Cascade);
     }
 
     private static void ConfigureOrganisation(ModelBuilder modelBuilder)

@@ -79,7 +79,7 @@ namespace MelviLin.Services
 
             
 
-            _hashingPassword.CreateUser(newUser);
+            newUser = await _hashingPassword.CreateUser(newUser);
 
             var token = await _jwtService.GenerateJwtToken(newUser,  model.IpAddress, 24 * 60);
             return (
