@@ -15,11 +15,7 @@ var connectionString = configuration.GetConnectionString("DrasaRix");
 builder.Services.Configure<AppSettings>(configuration.GetSection("AppSettings"));
 builder.Services.Configure<StartManagerDatabasesSettingsDTO>(configuration.GetSection("StartManagerDatabasesSettings"));
 
-builder.Services.AddDbContext<AuthApplicationDbContext>(options =>
-{
-    options.UseNpgsql(connectionString);
-    options.UseOpenIddict();
-});
+builder.Services.AddDbContext<AuthApplicationDbContext>(options => options.UseNpgsql(connectionString));
 builder.Services.AddScoped<IAuthApplicationDbContext>(sp => sp.GetRequiredService<AuthApplicationDbContext>());
 builder.Services.AddScoped<IHashingPassword, HashingPassword>();
 
@@ -43,7 +39,11 @@ var app = builder.Build();
 
 using (var scope = app.Services.CreateScope())
 {
-    scope.ServiceProvider.GetRequiredService<AuthApplicationDbContext>().Database.EnsureCreated();
+    var database = scope.ServiceProvider.GetRequiredService<AuthApplicationDbContext>().Database;
+    database.EnsureCreated();
+    // ViewGenerationService reads which units use which base module from this view.
+    database.ExecuteSqlRaw(@"CREATE OR REPLACE VIEW public.unit_module_view_instance_view AS
+        SELECT m.""UnitId"", u.""Uniqueidentifier"", m.""BaseModuleId"" FROM ""auth.modules"" m JOIN ""auth.units"" u ON u.""Id"" = m.""UnitId""");
 }
 app.Services.GetRequiredService<IHangfireJobScheduler>().ScheduleJobs();
 

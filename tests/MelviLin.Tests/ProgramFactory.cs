@@ -8,7 +8,8 @@ namespace MelviLin.Tests;
 /// </summary>
 public class ProgramFactory : WebApplicationFactory<Program>
 {
-    public const string ConnectionString = "Host=127.0.0.1;Port=5432;Database=drasarix_tests;Username=postgres;Password=postgres";
+    public static readonly string ConnectionString =
+        $"Host=127.0.0.1;Port=5432;Database={Environment.GetEnvironmentVariable("TEST_DATABASE") ?? "drasarix_tests"};Username=postgres;Password=postgres";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -191,7 +191,6 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
 
     public virtual DbSet<CommonVatType> CommonVatTypes { get; set; }
 
-
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
         // The services write local, unspecified and UTC times alike; every DateTime is stored as
@@ -231,7 +230,6 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
         });
 
         modelBuilder.Entity<AuthUnitExtraOption>().HasKey(o => o.UnitId);
-        modelBuilder.Entity<AuthUnitExtraOption>().Property(o => o.UnitId).ValueGeneratedNever();
 
         modelBuilder.Entity<AuthUnitBudgetSource>().HasKey(s => new { s.UnitId, s.SursaFinantareId });
 
