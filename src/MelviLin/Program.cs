@@ -1,6 +1,7 @@
 using Hangfire;
 using Hangfire.PostgreSql;
 using Microsoft.EntityFrameworkCore;
+using DrasaRixDB.Audit;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.User.DTOs;
 using DrasaRixDB.Services;
@@ -15,7 +16,8 @@ var connectionString = configuration.GetConnectionString("DrasaRix");
 builder.Services.Configure<AppSettings>(configuration.GetSection("AppSettings"));
 builder.Services.Configure<StartManagerDatabasesSettingsDTO>(configuration.GetSection("StartManagerDatabasesSettings"));
 
-builder.Services.AddDbContext<AuthApplicationDbContext>(options => options.UseNpgsql(connectionString));
+builder.Services.AddDbContext<AuthApplicationDbContext>((services, options) => options.UseNpgsql(connectionString)
+    .AddInterceptors(new AuditSaveChangesInterceptor(services.GetRequiredService<IAuditContextProvider>())));
 builder.Services.AddScoped<IAuthApplicationDbContext>(sp => sp.GetRequiredService<AuthApplicationDbContext>());
 builder.Services.AddScoped<IHashingPassword, HashingPassword>();
 
@@ -47,6 +49,8 @@ using (var scope = app.Services.CreateScope())
 }
 app.Services.GetRequiredService<IHangfireJobScheduler>().ScheduleJobs();
 
+// The middleware asks the OpenIddict validation scheme itself; it needs the authentication middleware before it.
+app.UseAuthentication();
 app.UseMiddleware<MelviLin.Configurations.Middleware.MelviLin>();
 
 app.Run();

@@ -102,6 +102,7 @@ public class AddressService : IAddressService
         address.Sector = addressDto.Sector;
         address.Floor = addressDto.Floor;
         address.Apartment = addressDto.Apartment;
+        address.Stair = addressDto.Stair;
         address.NumberInt = addressDto.NumberInt;
         address.CountryCode = addressDto.CountryCode;
         address.CountyCode = addressDto.CountyCode;
@@ -162,6 +163,7 @@ public class AddressService : IAddressService
                 Sector = addressDto.Sector,
                 Floor = addressDto.Floor,
                 Apartment = addressDto.Apartment,
+                Stair = addressDto.Stair,
                 NumberInt = addressDto.NumberInt,
                 CountryCode = addressDto.CountryCode,
                 CountyCode = addressDto.CountyCode,

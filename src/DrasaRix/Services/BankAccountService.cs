@@ -84,7 +84,7 @@ namespace DrasaRix.Services
             {
                 bankAccountCompanyId = bankAccountDto.CompanyId > 0
                     ? bankAccountDto.CompanyId
-                    : _db.AuthUnits.Find(unitId)?.CompanyId ?? 0;
+                    : _db.AuthUnits.Find(bankAccountUnitId)?.CompanyId ?? 0;
             }
 
             var bankAccount = new AuthBankAccount

@@ -24,12 +24,12 @@ namespace DrasaRix.Services
                 _db.Instance.Add(companyAddress);
                 _db.Instance.SaveChanges();
 
-                return new ResponseDetailDTO("Company added successfully", true);
+                return new ResponseDetailDTO("Company address added successfully", false);
 
             }
             catch (Exception)
             {
-                return new ResponseDetailDTO("Company added successfully", false);
+                return new ResponseDetailDTO("Failed to add company address", true);
             }
 
         }
@@ -44,11 +44,11 @@ namespace DrasaRix.Services
                 _db.Instance.Remove(getCompanyAddress);
                 _db.Instance.SaveChanges();
 
-                return new ResponseDetailDTO("Company added successfully", true);
+                return new ResponseDetailDTO("Company address deleted successfully", false);
             }
 
 
-            return new ResponseDetailDTO("Company added successfully", false);
+            return new ResponseDetailDTO("Company address not found", true);
 
         }
     }

@@ -361,9 +361,8 @@ namespace DrasaRix.Services
 
         public async Task<IEnumerable<FullUserDTO>> GetAllUsersOfDepartment(int departmentId)
         {
-            var usersDb = await _db.AuthUserDepartments
-                .Where(ud => ud.DepartmentId == departmentId && ud.User != null)
-                .Select(ud => ud.User)
+            var usersDb = await _db.AuthUsers
+                .Where(u => u.AuthUserDepartments.Any(ud => ud.DepartmentId == departmentId))
                 .Include(p => p.Person)
                 .ThenInclude(c => c.AuthPersonAddresses)
                 .ThenInclude(cl => cl.Address)
@@ -387,11 +386,8 @@ namespace DrasaRix.Services
 
         public async Task<FullUserDTO?> GetADepartmentRepresentativeAsync(int departmentId)
         {
-            var userDb = await _db.AuthUserDepartments
-                .Where(ud => ud.DepartmentId == departmentId &&
-                             (ud.IsRepresentative ?? false) &&
-                             ud.User != null)
-                .Select(ud => ud.User)
+            var userDb = await _db.AuthUsers
+                .Where(u => u.AuthUserDepartments.Any(ud => ud.DepartmentId == departmentId && (ud.IsRepresentative ?? false)))
                 .Include(u => u.Person)
                     .ThenInclude(p => p.AuthPersonAddresses)
                         .ThenInclude(pa => pa.Address)
@@ -417,11 +413,8 @@ namespace DrasaRix.Services
 
         public async Task<FullUserDTO?> GetDepartmentLeaderAsync(int departmentId)
         {
-            var userDb = await _db.AuthUserDepartments
-                .Where(ud => ud.DepartmentId == departmentId &&
-                             (ud.IsLeader ?? false) &&
-                             ud.User != null)
-                .Select(ud => ud.User)
+            var userDb = await _db.AuthUsers
+                .Where(u => u.AuthUserDepartments.Any(ud => ud.DepartmentId == departmentId && (ud.IsLeader ?? false)))
                 .Include(u => u.Person)
                     .ThenInclude(p => p.AuthPersonAddresses)
                         .ThenInclude(pa => pa.Address)

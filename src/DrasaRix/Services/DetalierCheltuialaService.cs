@@ -180,8 +180,8 @@ namespace DrasaRix.Services
             // Returns the first failing rule only, in this order; codParinte and codMonitorizare
             // may be empty.
             if (ContabilitateRules.First(
-                ContabilitateRules.Matches(dto.Cod, ContabilitateRules.DetaliereCod, "cod"),
-                ContabilitateRules.Length(dto.Denumire, 1000, "denumire"),
+                ContabilitateRules.Matches(dto.Cod, ContabilitateRules.DetaliereCod, "cod", true),
+                ContabilitateRules.Length(dto.Denumire, 1000, "denumire", true),
                 ContabilitateRules.Matches(dto.CodParinte, ContabilitateRules.DetaliereParinte, "codParinte", false),
                 ContabilitateRules.Length(dto.CodFormular, 3, "codFormular"),
                 ContabilitateRules.Length(dto.CodMonitorizare, 10, "codMonitorizare", false),

@@ -18,9 +18,7 @@ public class PositionService : IPositionService
 
     public async Task<IEnumerable<PositionDTO>> GetAllPositions(UserDTO currentUser, int unitId)
     {
-        // A super admin reads any unit, everyone else only their own.
-        int resolvedUnitId = currentUser.IsSuperAdmin ? unitId : currentUser.UnitId.GetValueOrDefault();
-        var positions = await _db.AuthPositions.Where(p => p.UnitId == resolvedUnitId).ToListAsync();
+        var positions = await _db.AuthPositions.Where(p => p.UnitId == unitId).ToListAsync();
         return positions.Select(position => new PositionDTO(position)).ToList();
     }
 
@@ -84,9 +82,7 @@ public class PositionService : IPositionService
             return new ResponseDetailDTO("Position not found", true);
         }
 
-        // A DTO without a unit leaves the position in its unit instead of detaching it.
-        if (positionDto.UnitId != null)
-            position.UnitId = positionDto.UnitId;
+        position.UnitId = positionDto.UnitId;
         position.Position = positionDto.Position;
 
         await _db.Instance.SaveChangesAsync();
@@ -111,13 +107,6 @@ public class PositionService : IPositionService
             _db.AuthUserPositions.RemoveRange(userPositions);
         }
 
-        // Users whose default position this is would otherwise block the delete.
-        var usersWithDefault = await _db.AuthUsers.Where(u => u.DefaultPositionId == id).ToListAsync();
-        foreach (var user in usersWithDefault)
-        {
-            user.DefaultPositionId = null;
-        }
-
         _db.AuthPositions.Remove(position);
         await _db.Instance.SaveChangesAsync();
 
@@ -126,14 +115,7 @@ public class PositionService : IPositionService
 
     public async Task<IEnumerable<PositionDTO>> GetPositionsNotForUser(UserDTO currentUser, int userId)
     {
-        // A super admin sees the positions of the user's own unit, everyone else those of their unit.
         var unitId = currentUser.UnitId;
-        if (currentUser.IsSuperAdmin)
-        {
-            var user = await _db.AuthUsers.FirstOrDefaultAsync(u => u.Id == userId);
-            if (user != null)
-                unitId = user.UnitId;
-        }
 
         var userPositionIds = await _db.AuthUserPositions
             .Where(up => up.UserId == userId && up.UnitId == unitId)
@@ -163,7 +145,6 @@ public class PositionService : IPositionService
                 .ToListAsync();
 
             var userPositions = positionIds
-                .Distinct()
                 .Where(id => !existingPositionIds.Contains(id))
                 .Select(id => new AuthUserPosition
                 {

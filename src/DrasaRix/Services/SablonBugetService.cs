@@ -265,7 +265,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
         // A template the caller cannot read is reported as not found, not as forbidden, so its
         // existence is not revealed.
         if (s == null || !CanRead(s, caller))
-            return new ResponseDetailDTO("Sablon not found", id: 0);
+            return new ResponseDetailDTO("Sablon not found", true);
         if (!CanWrite(s, caller))
             return Forbidden;
 
@@ -287,7 +287,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
     {
         CommonSabloaneBuget? s = await _db.CommonSabloaneBugets.FindAsync(id);
         if (s == null || !CanRead(s, caller))
-            return new ResponseDetailDTO("Sablon not found", id: 0);
+            return new ResponseDetailDTO("Sablon not found", true);
         if (!CanWrite(s, caller))
             return Forbidden;
 
@@ -324,7 +324,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
         // the template the row is being added to.
         CommonSabloaneBuget? s = await _db.CommonSabloaneBugets.FindAsync(dto.SablonId);
         if (s == null || !CanRead(s, caller))
-            return new ResponseDetailDTO("Sablon not found", id: 0);
+            return new ResponseDetailDTO("Sablon not found", true);
         if (!CanWrite(s, caller))
             return Forbidden;
 
@@ -410,7 +410,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
     {
         CommonSabloaneBugetFormule? f = await _db.CommonSabloaneBugetFormules.FindAsync(id);
         if (f == null)
-            return new ResponseDetailDTO("Formula not found", id: 0);
+            return new ResponseDetailDTO("Formula not found", true);
 
         (CommonSabloaneBugetRanduri? rand, ResponseDetailDTO? fail) = await LoadRandForWrite(f.CommonSabloaneBugetRanduriId, caller);
         if (rand == null)
@@ -431,7 +431,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
     {
         CommonSabloaneBugetFormule? f = await _db.CommonSabloaneBugetFormules.FindAsync(id);
         if (f == null)
-            return new ResponseDetailDTO("Formula not found", id: 0);
+            return new ResponseDetailDTO("Formula not found", true);
 
         (CommonSabloaneBugetRanduri? rand, ResponseDetailDTO? fail) = await LoadRandForWrite(f.CommonSabloaneBugetRanduriId, caller);
         if (rand == null)
@@ -452,7 +452,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
             .FirstOrDefaultAsync(x => x.Id == randId);
 
         if (rand == null || !CanRead(rand.CommonSabloaneBuget, caller))
-            return (null, new ResponseDetailDTO("Rand not found", id: 0));
+            return (null, new ResponseDetailDTO("Rand not found", true));
         if (!CanWrite(rand.CommonSabloaneBuget, caller))
             return (null, Forbidden);
 
@@ -471,7 +471,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
             return bad;
 
         if (dto.Tip is not ("venit" or "cheltuiala"))
-            return new ResponseDetailDTO("Tip must be venit or cheltuiala") { Code = "Sablon.InvalidTip" };
+            return new ResponseDetailDTO("Tip must be venit or cheltuiala", true) { Code = "Sablon.InvalidTip" };
 
         return ValidateDenumiri(dto.Denumiri);
     }
@@ -551,7 +551,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
     private static ResponseDetailDTO? ValidateFormula(SablonFormulaDTO dto)
     {
         if (dto.Semn != 1 && dto.Semn != -1)
-            return new ResponseDetailDTO("Semn must be 1 or -1") { Code = "Contabilitate.InvalidSemn" };
+            return new ResponseDetailDTO("Semn must be 1 or -1", true) { Code = "Contabilitate.InvalidSemn" };
 
         ResponseDetailDTO? bad = ContabilitateRules.First(
             ContabilitateRules.Matches(dto.Capitol, ContabilitateRules.Digits, "capitol", required: false),
@@ -561,12 +561,12 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
 
         // A term is either a capitol or the value of another row - exactly one of the two.
         if (string.IsNullOrWhiteSpace(dto.Capitol) == (dto.RandReferitId == null))
-            return new ResponseDetailDTO("A formula term needs either a capitol or a referenced row") { Code = "Sablon.InvalidFormula" };
+            return new ResponseDetailDTO("A formula term needs either a capitol or a referenced row", true) { Code = "Sablon.InvalidFormula" };
 
         // Only a direct self-reference is rejected; a cycle through other rows is not checked
         // here.
         if (dto.RandReferitId == dto.RandId)
-            return new ResponseDetailDTO("A row cannot reference itself") { Code = "Sablon.SelfReference" };
+            return new ResponseDetailDTO("A row cannot reference itself", true) { Code = "Sablon.SelfReference" };
 
         return null;
     }

@@ -89,7 +89,7 @@ namespace DrasaRix.Services
                 .FirstOrDefaultAsync(s => s.Id == id);
             if (e == null)
             {
-                return new ResponseDetailDTO("Sursa not found");
+                return new ResponseDetailDTO("Sursa not found", true);
             }
             // Compares only the first character of the trimmed code, the same char Map stores, so
             // a change of surrounding whitespace alone is not a code change. A code may change

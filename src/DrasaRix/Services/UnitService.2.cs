@@ -19,10 +19,10 @@ public partial class UnitService : IUnitService
                 _db.AuthUnits.Update(unit);
                 if (await _db.Instance.SaveChangesAsync() > 0)
                     return new ResponseDetailDTO("Unit deactivated successfully", false, (Dictionary<string, string>)null);
-                return new ResponseDetailDTO("Error deactivating unit", false, (Dictionary<string, string>)null);
+                return new ResponseDetailDTO("Error deactivating unit", true, (Dictionary<string, string>)null);
             }
 
-            return new ResponseDetailDTO("Unit not found", false, (Dictionary<string, string>)null);
+            return new ResponseDetailDTO("Unit not found", true, (Dictionary<string, string>)null);
 
         }
         return new ResponseDetailDTO("Permission denied: Only SuperAdmin can deactivate units", true, (Dictionary<string, string>)null);

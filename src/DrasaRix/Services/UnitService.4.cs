@@ -116,7 +116,7 @@ namespace DrasaRix.Services
                     .ToList();
 
                 List<AuthModule> baseModules = baseModuleIds.Count > 0
-                    ? await _db.AuthModules.Include(m => m.AuthModuleTranslations).Where(m => m.BaseModuleId != null && baseModuleIds.Contains(m.BaseModuleId.Value)).ToListAsync()
+                    ? await _db.AuthModules.Include(m => m.AuthModuleTranslations).Where(m => m.UnitId == 1 && m.BaseModuleId != null && baseModuleIds.Contains(m.BaseModuleId.Value)).ToListAsync()
                     : [];
 
                 foreach (var unitDtoModule in unitDto.Modules)

@@ -316,6 +316,33 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
 
         modelBuilder.Entity<CommonSabloaneBugetRanduri>().Property(r => r.Denumiri).HasColumnType("jsonb");
 
+        // A row's formula terms go with the row, and so do the terms of other rows that name it
+        // (a copy of the template maps every named row).
+        modelBuilder.Entity<CommonSabloaneBugetFormule>(entity =>
+        {
+            entity.HasOne<CommonSabloaneBugetRanduri>().WithMany().HasForeignKey(f => f.CommonSabloaneBugetRanduriId);
+            entity.HasOne<CommonSabloaneBugetRanduri>().WithMany().HasForeignKey(f => f.CommonSabloaneBugetRanduriReferitId)
+                .OnDelete(DeleteBehavior.Cascade);
+        });
+
+        // The services never write a null code or name (blank is stored as ""), check the lengths
+        // below and leave duplicate note-type codes to the database.
+        modelBuilder.Entity<CommonNomenclatorBugete>(entity =>
+        {
+            entity.Property(b => b.Cod).IsRequired().HasMaxLength(2);
+            entity.Property(b => b.Denumire).IsRequired().HasMaxLength(200);
+        });
+        modelBuilder.Entity<CommonNomenclatorSectoareBugetare>(entity =>
+        {
+            entity.Property(s => s.Cod).IsRequired().HasMaxLength(2);
+            entity.Property(s => s.Denumire).IsRequired().HasMaxLength(200);
+        });
+        modelBuilder.Entity<CommonTipuriNoteContabile>(entity =>
+        {
+            entity.HasIndex(t => t.Cod).IsUnique();
+            entity.Property(t => t.Denumire).IsRequired().HasMaxLength(100);
+        });
+
         // Values derived from the code; the services read them and never write them.
         modelBuilder.Entity<CommonNomenclatorCpv>(entity =>
         {

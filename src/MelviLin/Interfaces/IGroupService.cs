@@ -31,9 +31,6 @@ namespace MelviLin.Interfaces
 
         Task<ResponseDetailDTO> DeleteGroup(int id);
         
-        /// <summary>
-        /// Removes users by id with no group id given.
-        /// </summary>
-        Task<ResponseDetailDTO> DeleteGroupUsers(List<int> userIds, UserDTO currentUser);
+        Task<ResponseDetailDTO> DeleteGroupUsers(int groupId, List<int> userIds, UserDTO currentUser);
     }
 }

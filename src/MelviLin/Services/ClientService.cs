@@ -28,14 +28,14 @@ namespace MelviLin.Services
             if (person != null)
             {
                 // If we found a matching person, look for a client associated with this person
-                AuthClient? client = await this._db.AuthClients.FirstOrDefaultAsync(c => c.UnitId == unitId && c.PersonId == person.Id);
+                AuthClientsOld? client = await this._db.AuthClientsOlds.FirstOrDefaultAsync(c => c.UnitId == unitId && c.PersonId == person.Id);
 
                 if (client != null)
                 {
                     // Return client information with the person's contact details
                     return new ClientDTO
                     {
-                        Id = client.Id.Value,
+                        Id = client.Id,
                         Name = client.Name,
                         IsCompany = client.IsCompany.GetValueOrDefault(),
                         CompanyId = client.CompanyId,
@@ -52,14 +52,14 @@ namespace MelviLin.Services
             if (company != null)
             {
                 // Find client that refers to this company
-                AuthClient? client = await this._db.AuthClients.FirstOrDefaultAsync(c => c.UnitId == unitId && c.CompanyId == company.Id);
+                AuthClientsOld? client = await this._db.AuthClientsOlds.FirstOrDefaultAsync(c => c.UnitId == unitId && c.CompanyId == company.Id);
 
                 if (client != null)
                 {
                     // Return client information associated with the company
                     return new ClientDTO
                     {
-                        Id = client.Id.Value,
+                        Id = client.Id,
                         Name = client.Name,
                         IsCompany = client.IsCompany.GetValueOrDefault(),
                         CompanyId = client.CompanyId,

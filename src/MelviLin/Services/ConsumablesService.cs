@@ -234,21 +234,20 @@ namespace MelviLin.Services
                 })
                 .ToListAsync();
 
+            // The whole list is sorted by Id before it is cut into pages.
+            if (filters.OrderAsc.HasValue)
+            {
+                consumables = filters.OrderAsc.Value ?
+                    consumables.OrderBy(a => a.Id).ToList() :
+                    consumables.OrderByDescending(a => a.Id).ToList();
+            }
+
             // Page is 1-based and paging applies only when both Page and Limit are set. For
             // example, Page 3 with Limit 10 skips 20 items and returns up to 10.
             if (filters.Page.HasValue && filters.Limit.HasValue)
             {
                 consumables = consumables.Skip((filters.Page.Value - 1) * filters.Limit.Value)
                                          .Take(filters.Limit.Value).ToList();
-            }
-
-            // This runs after paging, so it sorts by Id only the items already cut into the page,
-            // not the whole list.
-            if (filters.OrderAsc.HasValue)
-            {
-                consumables = filters.OrderAsc.Value ?
-                    consumables.OrderBy(a => a.Id).ToList() :
-                    consumables.OrderByDescending(a => a.Id).ToList();
             }
 
             return consumables;

@@ -65,6 +65,7 @@ public class ContactPersonsService : IContactPersonsService
         var contactPersons = new List<PersonDTO>();
 
         var clients = await _db.AuthClientsOlds
+            .Include(c => c.Person)
             .Where(c => c.UnitId == unitId)
             .ToListAsync();
 

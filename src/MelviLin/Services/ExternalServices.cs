@@ -267,10 +267,10 @@ namespace MelviLin.Services
 
             if (authApiCredential != null)
             {
-                // The shared client's BaseAddress is overwritten on every forward, and the
-                // relative forwardPath below is resolved against it. A base URL with no trailing
-                // slash drops its last segment during that resolution.
-                _client.BaseAddress = new Uri(authApiCredential.Urlapi!);
+                // The relative forwardPath below is resolved against this per-credential base
+                // (not the client's BaseAddress, which cannot change once the client has been used).
+                // A base URL with no trailing slash drops its last segment during that resolution.
+                var baseAddress = new Uri(authApiCredential.Urlapi!);
 
                 // A new login is made for every forwarded request; no token is cached. An empty
                 // token ends the request silently with the default status and no body.
@@ -279,10 +279,10 @@ namespace MelviLin.Services
                     return;
 
                 // Leading and trailing slashes are trimmed so the path stays relative to
-                // BaseAddress. The query string, if present, already starts with "?". Example:
+                // baseAddress. The query string, if present, already starts with "?". Example:
                 // "v1/items/" with "?a=1" becomes "v1/items?a=1".
                 var forwardPath = (pathWithoutApiType ?? "").Trim('/') + context.Request.QueryString.ToString();
-                using var requestMessage = new HttpRequestMessage(new HttpMethod(context.Request.Method), forwardPath);
+                using var requestMessage = new HttpRequestMessage(new HttpMethod(context.Request.Method), new Uri(baseAddress, forwardPath));
 
                 // Mereu așezăm BEARER nou
                 requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

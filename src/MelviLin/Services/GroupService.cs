@@ -143,11 +143,11 @@ namespace MelviLin.Services
             return new ResponseDetailDTO("Group deleted successfully");
         }
 
-        public async Task<ResponseDetailDTO> DeleteGroupUsers(List<int> userIds, UserDTO currentUser)
+        public async Task<ResponseDetailDTO> DeleteGroupUsers(int groupId, List<int> userIds, UserDTO currentUser)
         {
             var unitId = currentUser.UnitId;
             var userGroups = await _db.AuthUserGroups
-                .Where(ug => userIds.Contains(ug.UserId ?? 0) && ug.UnitId == unitId)
+                .Where(ug => ug.GroupId == groupId && userIds.Contains(ug.UserId ?? 0) && ug.UnitId == unitId)
                 .ToListAsync();
 
             if (!userGroups.Any())

@@ -107,7 +107,7 @@ namespace MelviLin.Services
         private async Task AddPerson(UserDTO user, int unitId, PersonDTO person)
         {
             var pin = person.PersonalIdentificationNumber?.Trim();
-            var existingPerson = _appContext.AuthPersons
+            var existingPerson = string.IsNullOrEmpty(pin) ? null : _appContext.AuthPersons
                 .Include(p => p.AuthPersonAddresses).ThenInclude(pa => pa.Address)
                 .FirstOrDefault(x => x.UnitId == unitId && x.PersonalIdentificationNumber == pin);
 
@@ -185,7 +185,7 @@ namespace MelviLin.Services
                         c.PhoneNumber = c.PhoneNumber.Substring(0, 20);
 
                     var companyCif = c.Cif?.Trim();
-                    var existingCompany = _appContext.AuthCompanies
+                    var existingCompany = string.IsNullOrEmpty(companyCif) ? null : _appContext.AuthCompanies
                         .Include(x => x.AuthCompanyLocations).ThenInclude(loc => loc.Address)
                         .Include(x => x.AuthCompanyContactPeople).ThenInclude(cp => cp.Person.AuthPersonAddresses).ThenInclude(pa => pa.Address)
                         .FirstOrDefault(x => x.UnitId == unitId
@@ -364,7 +364,7 @@ namespace MelviLin.Services
                     CompanyId = companyId,
                     PersonId = resolvedPersonId,
                     UnitId = unitId,
-                    IsInactive = true
+                    IsInactive = false
                 };
                 _appContext.AuthCompanyContactPeople.Add(link);
                 _appContext.Instance.SaveChanges();
@@ -946,12 +946,12 @@ namespace MelviLin.Services
 
         private bool IsContactPersonField(string key)
         {
-            return key.StartsWith("ContactPerson_.", StringComparison.OrdinalIgnoreCase);
+            return key.StartsWith("ContactPerson_", StringComparison.OrdinalIgnoreCase);
         }
 
         private string GetContactPersonPropertyName(string key)
         {
-            return key.Replace("ContactPerson_.", "", StringComparison.OrdinalIgnoreCase);
+            return key.Replace("ContactPerson_", "", StringComparison.OrdinalIgnoreCase);
         }
 
         private bool IsContactPersonAddressField(string key)

@@ -102,7 +102,7 @@ namespace MelviLin.Services
         public async Task<LanguageDTO> GetLanguageByCodeAsync(string languageCode)
         {
             var language = await _db.AuthLanguages.FirstOrDefaultAsync(l => l.Code == languageCode);
-            return new LanguageDTO(language);
+            return language == null ? null : new LanguageDTO(language);
         }
 
         #endregion

@@ -98,7 +98,7 @@ namespace MelviLin.Services
                     UserName = user.UserName,
                     UserId = user.Id,
                     Action = method,
-                    HttpMethod = method,
+                    HttpMethod = _httpContextAccessor.HttpContext?.Request.Method ?? "",
                     Route = "",
                     Controller = controller,
                     QueryParams = "",
@@ -121,10 +121,11 @@ namespace MelviLin.Services
                 {
                     try
                     {
-                        // The module name is both the collection created if absent and the one
-                        // written to. Each call builds a new MongoClient.
-                        var database = await GetDatabaseAsync(module);
-                        var collection = database.GetCollection<BsonDocument>(module);
+                        // The module's "<module>_Log" collection is created if absent and written
+                        // to, named as the readers look it up. Each call builds a new MongoClient.
+                        var collectionName = module.EndsWith("_Log", StringComparison.Ordinal) ? module : $"{module}_Log";
+                        var database = await GetDatabaseAsync(collectionName);
+                        var collection = database.GetCollection<BsonDocument>(collectionName);
                         await collection.InsertOneAsync(logDocument);
                         return true;
                     }
@@ -395,7 +396,7 @@ namespace MelviLin.Services
             return new LogEntryDTO
             {
                 Id = doc["_id"].ToString() ?? string.Empty,
-                Module = collection.Split('_')[0],
+                Module = collection.EndsWith("_Log", StringComparison.Ordinal) ? collection[..^4] : collection,
                 UnitId = ReadInt(doc, nameof(LogDTO.UnitId)),
                 UserId = ReadInt(doc, nameof(LogDTO.UserId)),
                 UserName = ReadString(doc, nameof(LogDTO.UserName)),
@@ -429,12 +430,11 @@ namespace MelviLin.Services
             var logs = new List<LogModule>();
             var ctCount = 0;
             
-            // moduleName is used exactly as given here, with no "_Log" suffix added, unlike
-            // GetLogsFiltered.
             if (!string.IsNullOrEmpty(moduleName))
             {
-                // Query the specific collection
-                var collection = database.GetCollection<BsonDocument>(moduleName);
+                // Query the specific collection; "_Log" is added unless present, as in the search.
+                var collectionName = moduleName.EndsWith("_Log", StringComparison.Ordinal) ? moduleName : $"{moduleName}_Log";
+                var collection = database.GetCollection<BsonDocument>(collectionName);
                 var docs = collection.Find(filter).ToList();
 
                 var moduleLogs = docs.Select(doc => new LogModule()
@@ -455,7 +455,7 @@ namespace MelviLin.Services
                         RequestBody = (doc.Contains("RequestBody") && doc["RequestBody"].BsonType == BsonType.String) ? doc["RequestBody"].AsString : "",
                         DateTimeAPICall = Convert.ToDateTime(doc["DateTimeAPICall"])
                     },
-                    Module = moduleName.Split('_')[0],
+                    Module = collectionName[..^4],
                 }).ToList();
                 logs.AddRange(moduleLogs);
             }
@@ -490,7 +490,7 @@ namespace MelviLin.Services
                                 RequestBody = (doc.Contains("RequestBody") && doc["RequestBody"].BsonType == BsonType.String) ? doc["RequestBody"].AsString : "",
                                 DateTimeAPICall = Convert.ToDateTime(doc["DateTimeAPICall"])
                             },
-                            Module = collection.Split('_')[0]
+                            Module = collection.EndsWith("_Log", StringComparison.Ordinal) ? collection[..^4] : collection
                         }).ToList();
                         logs.AddRange(moduleLogs);
                     }
@@ -528,8 +528,9 @@ namespace MelviLin.Services
             // Query the specific collection
             try
             {
-                // "_Log" is always appended here, so the caller must pass the bare module name.
-                var collection = database.GetCollection<BsonDocument>(moduleName+"_Log");
+                // "_Log" is added unless present, as in the search.
+                var collectionName = moduleName.EndsWith("_Log", StringComparison.Ordinal) ? moduleName : $"{moduleName}_Log";
+                var collection = database.GetCollection<BsonDocument>(collectionName);
                 var docs = collection.Find(filter).ToList();
                 
                 var moduleLogs = docs.Select(doc => new LogModule()
@@ -550,7 +551,7 @@ namespace MelviLin.Services
                         RequestBody = (doc.Contains("RequestBody") && doc["RequestBody"].BsonType == BsonType.String) ? doc["RequestBody"].AsString : "",
                         DateTimeAPICall = Convert.ToDateTime(doc["DateTimeAPICall"])
                     },
-                    Module = moduleName.Split('_')[0]
+                    Module = collectionName[..^4]
                 }).ToList();
                 // Entries are returned newest first.
                 return moduleLogs.OrderByDescending(x => x.Log.DateTimeAPICall).ToList();

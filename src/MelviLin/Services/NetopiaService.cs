@@ -60,6 +60,7 @@ namespace MelviLin.Services
             log.JsonRequestResponse = JsonConvert.SerializeObject(response);
             log.ErrorCode = response.Error?.Code;
             log.ErrorMessage = response.Error?.Message;
+            await _appContext.Instance.SaveChangesAsync();
 
             int? idR = null;
 
@@ -186,6 +187,12 @@ namespace MelviLin.Services
                                 using (var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead)
                                     .ConfigureAwait(false))
                                 {
+                                    // A 4xx is Netopia's own answer to this request: report it, don't retry it.
+                                    if ((int)response.StatusCode is >= 400 and < 500)
+                                    {
+                                        var err = JsonConvert.DeserializeObject<NetopiaRequestErrResponse>(await response.Content.ReadAsStringAsync());
+                                        return new NetopiaResponse { Error = new ErrorResponse { Code = err?.Code, Message = err?.Message } };
+                                    }
                                     response.EnsureSuccessStatusCode();
                                     
                                     var result = JsonConvert.DeserializeObject<NetopiaResponse>(await response.Content.ReadAsStringAsync());

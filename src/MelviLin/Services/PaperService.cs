@@ -108,12 +108,13 @@ namespace MelviLin.Services
                 if (paperDto.UploadEntityId != null) existingPaper.UploadEntityId = paperDto.UploadEntityId;           
              
                 _db.Instance.Entry(existingPaper).State = EntityState.Modified;
+                await _db.Instance.SaveChangesAsync();
                 Dictionary<string, string>? props = new Dictionary<string, string>();
-                return new ResponseDetailDTO("Paper and addresses updated successfully", false, props, existingPaper.Id);
+                return new ResponseDetailDTO("Paper updated successfully", false, props, existingPaper.Id);
             }
             catch (Exception ex)
             {
-                return new ResponseDetailDTO($"Error updating person: {ex.Message}", true, null, 0);
+                return new ResponseDetailDTO($"Error updating paper: {ex.Message}", true, null, 0);
             }
         }
 

@@ -4,7 +4,7 @@ using MelviLin.Interfaces;
 
 namespace MelviLin.Services
 {
-    internal sealed record PinLoginAttempt(string Pin, int Attempts);
+    internal sealed record PinLoginAttempt(string Pin, int Attempts, DateTimeOffset Expires);
 
     public sealed class PinService: IPinService
     {
@@ -26,11 +26,12 @@ namespace MelviLin.Services
         {
             string pin = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
             string cacheKey = GetCacheKey(emailOrUsername, cif);
+            DateTimeOffset expires = DateTimeOffset.UtcNow.AddMinutes(PIN_CACHE_LIFE_MINUTES);
             MemoryCacheEntryOptions memoryCacheEntryOptions = new MemoryCacheEntryOptions()
-                .SetAbsoluteExpiration(TimeSpan.FromMinutes(PIN_CACHE_LIFE_MINUTES))
+                .SetAbsoluteExpiration(expires)
                 .SetPriority(CacheItemPriority.Normal)
                 .SetSize(10);
-            _cache.Set(cacheKey, new PinLoginAttempt(pin, 0), memoryCacheEntryOptions);
+            _cache.Set(cacheKey, new PinLoginAttempt(pin, 0, expires), memoryCacheEntryOptions);
             return pin;
         }
 
@@ -52,7 +53,9 @@ namespace MelviLin.Services
                 _cache.Remove(cacheKey);
                 return true;
             }
-            _cache.Set(cacheKey, pinLoginAttempt with { Attempts = pinLoginAttempt.Attempts + 1 });
+            // Re-set with the PIN's own expiry, so a wrong try neither drops nor extends its lifetime.
+            _cache.Set(cacheKey, pinLoginAttempt with { Attempts = pinLoginAttempt.Attempts + 1 },
+                new MemoryCacheEntryOptions().SetAbsoluteExpiration(pinLoginAttempt.Expires).SetSize(10));
             return false;
         }
 

@@ -93,7 +93,6 @@ public class UnitConfigurationService : IUnitConfigurationService
         }
         try
         {
-            existingUnitConfiguration.Id = unitConfigurationDto.Id;
             existingUnitConfiguration.DevExtremeTheme = unitConfigurationDto.DevExtremeTheme;
             existingUnitConfiguration.OptiVoiceApiKey = unitConfigurationDto.OptiVoiceApiKey;
             existingUnitConfiguration.SendGridApiKey = unitConfigurationDto.SendGridApiKey;
@@ -131,8 +130,9 @@ public class UnitConfigurationService : IUnitConfigurationService
             return new ResponseDetailDTO("UnitConfiguration not found", true);
         }
 
-        await _db.Instance.SaveChangesAsync();
-        return new ResponseDetailDTO("UnitConfiguration edited successfully");
+        // The LogoBase64 column is no longer mapped: the logo is the unit's Default logo.
+        return await _unitDetails.UploadLogoAsync(existingUnitConfiguration.UnitId, "Default", logo,
+            new UserDTO { UnitId = existingUnitConfiguration.UnitId });
     }
 
     private async Task<string> ConvertImageToBase64(IFormFile logo)

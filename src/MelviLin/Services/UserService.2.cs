@@ -146,7 +146,7 @@ namespace MelviLin.Services
             var _encryptedApi = Services.Common.DataEncryption.DecryptString(Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Decode(model.K));
             var _model = Newtonsoft.Json.JsonConvert.DeserializeObject<Models.User.PreAuthenticateRequest>(_encryptedApi);
             if (_model == null)
-                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Results.Error.None);
+                return MelviLin.Results.Result.Failure<Models.User.AuthenticateResponse>(MelviLin.Results.Error.Problem("Authentication.InvalidKey", "The sign-in key is not valid"));
 
             var user = await this._hashingPassword.UserVerifyUsernameOrEmail(new DrasaRixDB.Services.AuthenticateRequestForDB { UsernameOrEmail = _model.Username, Password = _model.Password, CIF = _model.CIF });
 

@@ -106,7 +106,7 @@ namespace MelviLin.Services
                     .ToList())
                     ?.FirstOrDefault();
 
-            return new FullUserDTO(user, null, null, null, null, null, null, null, null);
+            return user == null ? null : new FullUserDTO(user, null, null, null, null, null, null, null, null);
         }
 
         public async Task<FullUserDTO> GetByEmailAsync(string email, UserDTO currentUser)

@@ -39,7 +39,7 @@ namespace MelviLin.Services
             var unitExists = await _db.AuthUnits.AnyAsync(u => u.Id == unitId);
             if (!unitExists)
             {
-                return new ResponseDetailDTO("Unit or Company not found", true);
+                return Result.Failure<ResponseDetailDTO>(Error.NotFound("Users.UnitNotFound", "Unit or Company not found"));
             }
 
             // Password policy: only validate when a password is supplied.

@@ -395,12 +395,10 @@ namespace MelviLin.Services
                     await _securityEvents.RecordAsync("AccountDisabled", success: true, userId: user.Id,
                         unitId: user.UnitId, details: new { ByAdmin = currentUser.Id });
                 }
-                // Both outcomes return the second argument false, the same value EditUser passes
-                // on success.
-                return success ? new ResponseDetailDTO("Unit deactivated successfully", false) : new ResponseDetailDTO("Error deactivating unit", false);
+                return success ? new ResponseDetailDTO("User deactivated successfully", false) : new ResponseDetailDTO("Error deactivating user", true);
             }
             // A missing user and a user outside the caller's scope give the same response.
-            return new ResponseDetailDTO("Unit not found", false);
+            return new ResponseDetailDTO("User not found", true);
         }
         public async Task<ResponseDetailDTO> EnableUser(int id, UserDTO currentUser)
         {
@@ -419,9 +417,9 @@ namespace MelviLin.Services
                     await _securityEvents.RecordAsync("AccountEnabled", success: true, userId: user.Id,
                         unitId: user.UnitId, details: new { ByAdmin = currentUser.Id });
                 }
-                return success ? new ResponseDetailDTO("User activated successfully", false) : new ResponseDetailDTO("Error activating user", false);
+                return success ? new ResponseDetailDTO("User activated successfully", false) : new ResponseDetailDTO("Error activating user", true);
             }
-            return new ResponseDetailDTO("User not found", false);
+            return new ResponseDetailDTO("User not found", true);
         }
     }
 }

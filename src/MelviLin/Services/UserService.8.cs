@@ -105,12 +105,16 @@ namespace MelviLin.Services
                 var metadata = JsonConvert.DeserializeObject<ResetPasswordDTO>(key);
                 if (metadata != null)
                 {
-                    if (metadata.Expire < DateTime.UtcNow)
-                        return (null, new ResponseDetailDTO("UrlExpired", true));
                     var user = await _db.AuthUsers
                         .Include(u => u.Unit)
                         .ThenInclude(u => u.Company)
                         .Where(u => u.Id == metadata.UserId).FirstOrDefaultAsync();
+                    // The sign-in key of PreAuthenticate (a PreAuthenticateRequest) carries no Expire:
+                    // it may only enrol a user whose 2FA is not set up or not yet confirmed.
+                    bool firstEnrolment = metadata.Expire == default && user != null
+                        && (string.IsNullOrEmpty(user.SecretKey2Fa) || user.Status == "Pending2FA");
+                    if (metadata.Expire < DateTime.UtcNow && !firstEnrolment)
+                        return (null, new ResponseDetailDTO("UrlExpired", true));
                     if (user != null)
                     {
                         // Generate a fresh 2FA secret + QR for this user.
@@ -121,7 +125,7 @@ namespace MelviLin.Services
                         _db.Instance.Entry(user).State = EntityState.Modified;
                         await _db.Instance.SaveChangesAsync();
                         return (new KVlong(0, qr.Item1?.QrCodeSetupImageUrl ?? "", newSecret),
-                                new ResponseDetailDTO("UrlExpired", true));
+                                new ResponseDetailDTO("OK", false));
                     }
                 }
                 return (null, new ResponseDetailDTO("UserNotFound", true));

@@ -42,10 +42,10 @@ public class AuditLogService : IAuditLogService
 
                 if (filter.IncludeChildren)
                 {
-                    // Builds a one-element JSON array such as [{"type":"Order","id":"42"}], so the
-                    // JSON containment check matches any record whose Parents array holds that
+                    // Builds a one-element JSON array such as [{"EntityType":"Order","EntityId":"42"}],
+                    // so the JSON containment check matches any record whose Parents array holds that
                     // exact type/id pair; property names must match the stored keys.
-                    var parent = JsonConvert.SerializeObject(new[] { new { type, id } });
+                    var parent = JsonConvert.SerializeObject(new[] { new { EntityType = type, EntityId = id } });
                     query = query.Where(e => (e.EntityType == type && e.EntityId == id)
                                           || EF.Functions.JsonContains(e.Parents, parent));
                 }

@@ -132,15 +132,15 @@ namespace MelviLin.Services.User
 
         public async Task<ResponseDetailDTO> AddCompany(CompanyDTO companyDto, UserDTO currentUser, int unitId)
         {
+            var unitIdTemp = currentUser.IsSuperAdmin ? unitId : currentUser.UnitId??0;    
             if (await _db.AuthCompanies
-                    .FirstOrDefaultAsync(p => p.Cif == companyDto.Cif && p.UnitId == unitId && p.IsActive == true)
+                    .FirstOrDefaultAsync(p => p.Cif == companyDto.Cif && p.UnitId == unitIdTemp && p.IsActive == true)
                 != null)
             {
                 return new ResponseDetailDTO("A company with the same CIF already exists", true, null,0,"Company.CompanySameCIF");
             }
 
             // Add Company
-            var unitIdTemp = currentUser.IsSuperAdmin ? unitId : currentUser.UnitId??0;    
             var company = new AuthCompany(companyDto)
             {
                 UnitId = unitIdTemp,
@@ -223,6 +223,7 @@ namespace MelviLin.Services.User
                         existingAddress.Sector = addressDto.Sector;
                         existingAddress.Floor = addressDto.Floor;
                         existingAddress.Apartment = addressDto.Apartment;
+                        existingAddress.Stair = addressDto.Stair;
                         existingAddress.NumberInt = addressDto.NumberInt;
                         existingAddress.CountryCode = addressDto.CountryCode;
                         existingAddress.CountyCode = addressDto.CountyCode;

@@ -130,9 +130,10 @@ public class PersonService : IPersonService
 
     public async Task<ResponseDetailDTO> AddPerson(PersonDTO personDto, UserDTO currentUser,int unitId)
     {
+        var effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
         var existingByCnp = await _db.AuthPersons
             .FirstOrDefaultAsync(p => p.PersonalIdentificationNumber == personDto.PersonalIdentificationNumber 
-            && p.UnitId == unitId && p.IsActive == true);
+            && p.UnitId == effectiveUnitId && p.IsActive == true);
         if (existingByCnp != null)
         {
             return new ResponseDetailDTO("A person with the same CNP already exists", true,null,0,"Person.PersonSameCNP");
@@ -140,7 +141,7 @@ public class PersonService : IPersonService
 
         AuthPerson person = new AuthPerson(personDto)
         {
-            UnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0),
+            UnitId = effectiveUnitId,
             IsActive = true
         };
         
@@ -157,7 +158,9 @@ public class PersonService : IPersonService
         }
         catch (Exception)
         {
-            
+            // The context is shared by the request: the failed row must not be saved again later.
+            _db.Instance.Entry(person).State = EntityState.Detached;
+            return new ResponseDetailDTO("Failed to add person", true);
         }
 
         if (personDto.Addresses != null)
