@@ -59,6 +59,7 @@ public class LogsAndAuditTests(ProgramFactory factory)
         var userA = new UserDTO { Id = 7, UnitId = unitA, UserName = "ana" + tag };
 
         Assert.True(await logs.AddLog(new { Name = "north", Tag = tag }, "Lands", "AddLand", userA, lands, 10, "Land"));
+        await Task.Delay(10); // stored times have millisecond precision: keep "newest first" unambiguous
         accessor.HttpContext = new DefaultHttpContext { TraceIdentifier = "corr-" + tag };
         accessor.HttpContext.Request.Method = "PUT";
         await logs.AddLog(new { Name = "south", Tag = tag }, "Lands", "EditLand", userA, lands, 10, "Land");

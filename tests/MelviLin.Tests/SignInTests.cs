@@ -1,15 +1,12 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using DrasaRixDB.Models;
 using DrasaRixDB.Models.ContextGeneral;
 using DrasaRixDB.Models.User;
 using DrasaRixDB.Models.User.DTOs;
 using DrasaRixDB.Services;
-using FluentEmail.Core;
-using FluentEmail.Core.Interfaces;
-using FluentEmail.Core.Models;
 using MelviLin.Configurations;
 using MelviLin.Configurations.CustomAttributes;
 using MelviLin.DTOs.Profile;
@@ -38,13 +35,14 @@ namespace MelviLin.Tests;
 [Collection(nameof(ProgramCollection))]
 public class SignInTests(ProgramFactory factory)
 {
-    // Until the SendGrid stand-in server exists, mails are caught at FluentEmail's sender of a second start of
-    // the program (same settings and database), after EmailService has rendered them.
-    private static readonly MailSink Mails = new();
-    private static WebApplicationFactory<Program> _mailHost;
-
-    private WebApplicationFactory<Program> MailHost => _mailHost ??=
-        factory.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<ISender>(Mails)));
+    // Mails go to the SendGrid stand-in server, which lists the messages it received.
+    private static async Task<(string Subject, string Body)> MailTo(string address)
+    {
+        using var http = new HttpClient();
+        var mail = JsonNode.Parse(await http.GetStringAsync("http://127.0.0.1:8090/_standin/sendgrid/messages")).AsArray()
+            .Last(m => (string)m["message"]["personalizations"][0]["to"][0]["email"] == address)["message"];
+        return ((string)mail["subject"], string.Concat(mail["content"].AsArray().Select(c => (string)c["value"])));
+    }
 
     [Fact]
     public async Task First_sign_in_enrols_2FA_and_ends_with_a_token_the_middleware_and_attribute_accept()
@@ -231,13 +229,13 @@ public class SignInTests(ProgramFactory factory)
     [Fact]
     public async Task Mailed_PIN_signs_in_and_a_wrong_PIN_is_refused()
     {
-        using var scope = MailHost.Services.CreateScope();
+        using var scope = factory.Services.CreateScope();
         var user = await TestData.SeedUserAsync(scope.ServiceProvider);
         var users = Users(scope);
         string cif = user.Unit.Company.Cif;
 
         Assert.True((await users.StartPinLoginAsyncResult(user.EmailAddress, cif)).IsSuccess);
-        var mail = Mails.To(user.EmailAddress);
+        var mail = await MailTo(user.EmailAddress);
         Assert.Equal("Sign-in code", mail.Subject);
         string pin = Regex.Match(mail.Body, @">(\d{6})<").Groups[1].Value;
 
@@ -262,12 +260,12 @@ public class SignInTests(ProgramFactory factory)
     [Fact]
     public async Task Unit_key_PIN_check_mails_a_PIN_and_verifies_it()
     {
-        using var scope = MailHost.Services.CreateScope();
+        using var scope = factory.Services.CreateScope();
         var user = await TestData.SeedUserAsync(scope.ServiceProvider);
         var auth = scope.ServiceProvider.GetRequiredService<IAuthenticationService>();
 
         Assert.True((await auth.StartPinVerificationAsync(user.EmailAddress, user.Unit.Uniqueidentifier)).IsSuccess);
-        string pin = Regex.Match(Mails.To(user.EmailAddress).Body, @">(\d{6})<").Groups[1].Value;
+        string pin = Regex.Match((await MailTo(user.EmailAddress)).Body, @">(\d{6})<").Groups[1].Value;
         Assert.Equal("Authentication.WrongPin", (await auth.VerifyPinAsync(user.EmailAddress, user.Unit.Uniqueidentifier, pin == "000000" ? "111111" : "000000")).Error.Code);
         Assert.True((await auth.VerifyPinAsync(user.EmailAddress, user.Unit.Uniqueidentifier, pin)).Value);
     }
@@ -275,12 +273,12 @@ public class SignInTests(ProgramFactory factory)
     [Fact]
     public async Task Reset_password_by_mailed_link_sets_the_new_password()
     {
-        using var scope = MailHost.Services.CreateScope();
+        using var scope = factory.Services.CreateScope();
         var user = await TestData.SeedUserAsync(scope.ServiceProvider);
         var users = Users(scope);
 
         Assert.True(await users.SendEmailForResetPassword(new ResetPasswordRequestDTO { Id = user.Id, Email = user.EmailAddress, CurrentUrl = "https://app.test" }, null));
-        string link = WebUtility.HtmlDecode(Regex.Match(Mails.To(user.EmailAddress).Body, "href=\"([^\"]+)\"").Groups[1].Value);
+        string link = WebUtility.HtmlDecode(Regex.Match((await MailTo(user.EmailAddress)).Body, "href=\"([^\"]+)\"").Groups[1].Value);
         Assert.StartsWith("https://app.test/#/new-password?k=", link);
         var k = new K_DTO { K = link.Split("?k=")[1] };
 
@@ -294,12 +292,12 @@ public class SignInTests(ProgramFactory factory)
     [Fact]
     public async Task Reset_password_by_mailed_code_validates_the_code_and_updates_the_password()
     {
-        using var scope = MailHost.Services.CreateScope();
+        using var scope = factory.Services.CreateScope();
         var user = await TestData.SeedUserAsync(scope.ServiceProvider);
         var users = Users(scope);
 
         string key = await users.GenerateChangePasswordCode(user.EmailAddress);
-        string code = Regex.Match(Mails.To(user.EmailAddress).Body, @">(\d{6})<").Groups[1].Value;
+        string code = Regex.Match((await MailTo(user.EmailAddress)).Body, @">(\d{6})<").Groups[1].Value;
         string wrong = code == "100000" ? "100001" : "100000";
         Assert.Equal("Invalid code", await users.ValidateChangePasswordCode(new ChangePasswordCode { Key = key, Code = wrong }));
         string token = await users.ValidateChangePasswordCode(new ChangePasswordCode { Key = key, Code = code });
@@ -312,12 +310,12 @@ public class SignInTests(ProgramFactory factory)
     [Fact]
     public async Task Reset_2FA_by_mail_clears_the_secret_and_the_next_sign_in_enrols_again()
     {
-        using var scope = MailHost.Services.CreateScope();
+        using var scope = factory.Services.CreateScope();
         var user = await TestData.SeedUserAsync(scope.ServiceProvider, u => u.SecretKey2Fa = "old-secret");
         var users = Users(scope);
 
         Assert.True(await users.SendEmailForReset2FAAsync(new ResetPasswordRequestDTO { Id = user.Id, CurrentUrl = "https://app.test" }, null));
-        Assert.Contains("https://app.test/#/login-form", Mails.To(user.EmailAddress).Body);
+        Assert.Contains("https://app.test/#/login-form", (await MailTo(user.EmailAddress)).Body);
         Assert.Null(Stored(user.Id).SecretKey2Fa);
 
         var pre = (await users.PreAuthenticateResult(Login(user), null)).Value;
@@ -427,20 +425,5 @@ public class SignInTests(ProgramFactory factory)
     private sealed class TestClock : Microsoft.Extensions.Internal.ISystemClock
     {
         public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UtcNow;
-    }
-
-    private sealed class MailSink : ISender
-    {
-        private readonly ConcurrentQueue<EmailData> _sent = new();
-
-        public EmailData To(string address) => _sent.Last(m => m.ToAddresses.Any(a => a.EmailAddress == address));
-
-        public SendResponse Send(IFluentEmail email, CancellationToken? token = null)
-        {
-            _sent.Enqueue(email.Data);
-            return new SendResponse();
-        }
-
-        public Task<SendResponse> SendAsync(IFluentEmail email, CancellationToken? token = null) => Task.FromResult(Send(email, token));
     }
 }

@@ -73,7 +73,6 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
 
     public virtual DbSet<AuthLanguage> AuthLanguages { get; set; }
 
-    public virtual DbSet<AuthLanguageTitlesFunctionality> AuthLanguageTitlesFunctionalities { get; set; }
 
     public virtual DbSet<AuthLoginAttempt> AuthLoginAttempts { get; set; }
 
@@ -127,7 +126,6 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
 
     public virtual DbSet<AuthUnit> AuthUnits { get; set; }
 
-    public virtual DbSet<AuthUnitAuthModule> AuthUnitAuthModules { get; set; }
 
     public virtual DbSet<AuthUnitBudgetSource> AuthUnitBudgetSources { get; set; }
 
@@ -143,7 +141,6 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
 
     public virtual DbSet<AuthUnitLogo> AuthUnitLogos { get; set; }
 
-    public virtual DbSet<AuthUnitWelcome> AuthUnitWelcomes { get; set; }
 
     public virtual DbSet<AuthUser> AuthUsers { get; set; }
 
@@ -233,19 +230,10 @@ public class AuthApplicationDbContext : DbContext, IAuthApplicationDbContext
 
         modelBuilder.Entity<AuthUnitBudgetSource>().HasKey(s => new { s.UnitId, s.SursaFinantareId });
 
-        modelBuilder.Entity<AuthUnitAuthModule>().HasKey(m => new { m.UnitId, m.ModuleId });
-
         modelBuilder.Entity<AuthUnitLocality>()
             .HasMany(l => l.AuthUnitLocalityZones).WithOne().HasForeignKey(z => z.UnitLocalityId);
 
-        modelBuilder.Entity<AuthUnitWelcome>()
-            .HasMany(w => w.AuthCardWelcomeTitles).WithOne().HasForeignKey(t => t.UnitWelcomeId);
-
-        modelBuilder.Entity<AuthModule>(entity =>
-        {
-            entity.HasMany(m => m.AuthModuleUrlTags).WithOne().HasForeignKey(t => t.ModuleId);
-            entity.HasMany(m => m.AuthFunctionalities).WithOne().HasForeignKey(f => f.ModuleId);
-        });
+        modelBuilder.Entity<AuthModule>().HasMany(m => m.AuthModuleUrlTags).WithOne().HasForeignKey(t => t.ModuleId);
 
         modelBuilder.Entity<AuthFcmServiceAccountCredential>().HasKey(c => c.UnitId);
     }

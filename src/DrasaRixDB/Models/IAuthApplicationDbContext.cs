@@ -63,7 +63,6 @@ public interface IAuthApplicationDbContext : IDbContext
 
     DbSet<AuthLanguage> AuthLanguages { get; set; }
 
-    DbSet<AuthLanguageTitlesFunctionality> AuthLanguageTitlesFunctionalities { get; set; }
 
     DbSet<AuthLoginAttempt> AuthLoginAttempts { get; set; }
 
@@ -117,7 +116,6 @@ public interface IAuthApplicationDbContext : IDbContext
 
     DbSet<AuthUnit> AuthUnits { get; set; }
 
-    DbSet<AuthUnitAuthModule> AuthUnitAuthModules { get; set; }
 
     DbSet<AuthUnitBudgetSource> AuthUnitBudgetSources { get; set; }
 
@@ -133,7 +131,6 @@ public interface IAuthApplicationDbContext : IDbContext
 
     DbSet<AuthUnitLogo> AuthUnitLogos { get; set; }
 
-    DbSet<AuthUnitWelcome> AuthUnitWelcomes { get; set; }
 
     DbSet<AuthUser> AuthUsers { get; set; }
 

@@ -42,8 +42,6 @@ public partial class AuthModule
     public virtual ICollection<AuthUserModule> AuthUserModules { get; set; } = new List<AuthUserModule>();
 
     public virtual ICollection<AuthModuleUrlTag> AuthModuleUrlTags { get; set; } = new List<AuthModuleUrlTag>();
-
-    public virtual ICollection<AuthFunctionality> AuthFunctionalities { get; set; } = new List<AuthFunctionality>();
 }
 
 // A user's own tag on a module URL.

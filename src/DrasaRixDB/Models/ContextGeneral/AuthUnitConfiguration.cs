@@ -69,35 +69,4 @@ public partial class AuthUnitConfiguration
     public DateTime? UpdatedAt { get; set; }
 
     public int? UpdatedByUserId { get; set; }
-
-    // Colours of the older web client (UnitService.2).
-    public List<string> ColorButton { get; set; }
-
-    public string ColorFontButton { get; set; }
-
-    public string ColorFontHeaderSelectedModule { get; set; }
-
-    public string ColorFontNavItemContainerSelect { get; set; }
-
-    public string ColorFontNavItemContainerHover { get; set; }
-
-    public string ColorFontNavigation { get; set; }
-
-    public string ColorFontSelectLabel { get; set; }
-
-    public string ColorFontSelectedItemText { get; set; }
-
-    public string ColorHeader { get; set; }
-
-    public string ColorNavItemContainerBackground { get; set; }
-
-    public string ColorNavItemContainerHover { get; set; }
-
-    public string ColorNavItemContainerSelect { get; set; }
-
-    public string ColorNavigationBackground { get; set; }
-
-    public string ColorSelectBackgroundHover { get; set; }
-
-    public string ColorSelectBackgroundOntainerDisable { get; set; }
 }
