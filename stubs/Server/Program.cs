@@ -1,6 +1,7 @@
 // Stand-in server for the outside services this machine cannot reach: MongoDB (wire protocol on 127.0.0.1:27017) and,
 // over HTTPS on 127.0.0.1:443 and plain HTTP on 127.0.0.1:8090, ANAF, OptiVoice, SendGrid, Google OAuth + FCM,
-// Netopia, the asset-management service and the per-unit / tax-module / bank-statement / person-company APIs.
+// Netopia, the asset-management service, the per-unit / tax-module / bank-statement / person-company APIs and the
+// authorization server's discovery (OpenIddict configuration document and key set).
 // Routes are told apart by path; each part keeps what it is sent and lists it under /_standin/.
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -34,6 +35,7 @@ FcmStandIn.Map(app);
 NetopiaStandIn.Map(app);
 AssetManagementStandIn.Map(app);
 ExternalApiStandIn.Map(app);
+AuthorizationServerStandIn.Map(app);
 
 app.MapPost("/_standin/reset", (MongoStandIn mongo) =>
 {

@@ -15,6 +15,7 @@ using MelviLin.Interfaces.User;
 using MelviLin.Models;
 using MelviLin.Models.User;
 using MelviLin.Services;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
@@ -195,6 +196,38 @@ public class SignInTests(ProgramFactory factory)
         string forged = token[..^10] + (token[^10] == 'A' ? 'B' : 'A') + token[^9..];
         var refused = await ThroughMiddleware(scope.ServiceProvider, forged);
         Assert.Null(refused.Items["User"]);
+    }
+
+    [Fact]
+    public async Task Authorization_server_reference_tokens_pass_the_middleware_only_while_valid()
+    {
+        string valid = "ref-" + Guid.NewGuid().ToString("N"), revoked = "ref-" + Guid.NewGuid().ToString("N");
+        using var scope = factory.Services.CreateScope();
+        var user = await TestData.SeedUserAsync(scope.ServiceProvider);
+        var tokens = scope.ServiceProvider.GetRequiredService<IOpenIddictTokenManager>();
+        foreach (var (id, status) in new[] { (valid, OpenIddictConstants.Statuses.Valid), (revoked, OpenIddictConstants.Statuses.Revoked) })
+            await tokens.CreateAsync(new OpenIddictTokenDescriptor
+            {
+                ReferenceId = id, Subject = user.Id.ToString(), Status = status,
+                Type = OpenIddictConstants.TokenTypeHints.AccessToken, ExpirationDate = DateTimeOffset.UtcNow.AddMinutes(5)
+            });
+
+        // The program's order (authentication middleware, then this one) on contexts of our own, with a last step that does
+        // nothing: the middleware calls the next step even after its 401, and under the test server, where the completed
+        // empty 401 has not started the response, the 404 for "no route" would replace it.
+        var pipeline = new ApplicationBuilder(scope.ServiceProvider).UseAuthentication()
+            .UseMiddleware<global::MelviLin.Configurations.Middleware.MelviLin>().Use(_ => _ => Task.CompletedTask).Build();
+        var passed = Request(scope.ServiceProvider, valid);
+        await pipeline(passed);
+        Assert.Equal(200, passed.Response.StatusCode);
+        Assert.Equal(user.Id, ((UserDTO)passed.Items["User"]).Id);
+        foreach (var token in new[] { revoked, "ref-unknown" })
+        {
+            var refused = Request(scope.ServiceProvider, token);
+            await pipeline(refused);
+            Assert.Equal(401, refused.Response.StatusCode);
+            Assert.Null(refused.Items["User"]);
+        }
     }
 
     [Fact]

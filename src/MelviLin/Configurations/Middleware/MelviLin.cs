@@ -78,6 +78,10 @@ namespace MelviLin.Configurations.Middleware
                 await AttachUserToContext(context, userService, null, tokenManager, authorizationManager);
             }
 
+            // A token refused by the authorization-server lookup has been answered with 401 already.
+            if (context.Response.StatusCode == StatusCodes.Status401Unauthorized)
+                return;
+
             await _next(context);
         }
 
