@@ -31,12 +31,6 @@ public class SendGridSender : ISender
         _sandBoxMode = sandBoxMode;
     }
 
-    public SendGridSender(ISendGridClient client, bool sandBoxMode = false)
-    {
-        _client = new Lazy<ISendGridClient>(() => client);
-        _sandBoxMode = sandBoxMode;
-    }
-
     public SendResponse Send(IFluentEmail email, CancellationToken? token = null)
     {
         return SendAsync(email, token).GetAwaiter().GetResult();
