@@ -165,6 +165,9 @@ public class OrganisationTests(ProgramFactory factory)
         Assert.Equal("19/True/;0/False/art. 292", string.Join(";", company.VatTypes.OrderBy(v => v.VatTypeId).Select(v => $"{v.Rate:0}/{v.IsDefault}/{v.ExemptionReason}")));
         Assert.Equal("12/55268/8/A;12/55017//", Codes(db.AuthCompanyLocations.Where(l => l.CompanyId == added.Id).Select(l => l.Address)));
         Assert.Equal(added.Id, Assert.Single(await companies.GetAllCompanies(user, user.UnitId.Value)).Id);
+        // A blank CIF is no duplicate of another blank one.
+        Assert.False((await companies.AddCompany(new CompanyDTO { Name = "Fara CIF" }, user, 0)).Err);
+        Assert.False((await companies.AddCompany(new CompanyDTO { Name = "Fara CIF" }, user, 0)).Err);
 
         var turda = company.Addresses.Single(a => a.Settlement == "Turda");
         turda.Stair = "B";

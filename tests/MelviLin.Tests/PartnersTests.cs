@@ -247,6 +247,8 @@ public class PartnersTests(ProgramFactory factory)
             .Where(p => p.UnitId == unitId).ToListAsync();
         Assert.Equal("ana@example.ro", stored.Single(p => p.Id == knownId).EmailAddress);
         Assert.Null(stored.Single(p => p.Id == pinLessId).EmailAddress);
+        // A row without CNP is added beside the person without CNP already stored.
+        Assert.Equal("alt@example.ro", stored.Single(p => p.FirstName == "Alt").EmailAddress);
         var ion = stored.Single(p => p.PersonalIdentificationNumber == fresh);
         Assert.Equal(("ion@example.ro", "Strada Horea, bloc 3"), (ion.EmailAddress, ion.AuthPersonAddresses.Single().Address.Street));
     }

@@ -162,6 +162,11 @@ public class UnitsTests(ProgramFactory factory)
         Assert.Equal(unitA, Assert.Single(await units.GetAllUnits(userOfA, 1)).Id);
         var names = Assert.Single(await units.GetAllUnitsNames(userOfA));
         Assert.Equal("RO" + a, names.Company.TIN);
+        Assert.NotNull(names.Company.ExtraOptions);
+        // Unit B has no e-mail options row and the template unit 1 no company.
+        var allNames = (await units.GetAllUnitsNames(SuperAdmin)).ToDictionary(n => n.Id);
+        Assert.Null(allNames[unitB].Company.ExtraOptions);
+        Assert.Null(allNames[1].Company);
         Assert.Equal("dark-" + b, (await units.GetUnitConfigurationByUnitIdAsync(unitB, SuperAdmin)).DevExtremeTheme);
         Assert.Equal(unitA, (await units.GetUnitConfigurationByUniqueIdentifierAsync(key)).UnitId);
     }
@@ -179,7 +184,9 @@ public class UnitsTests(ProgramFactory factory)
         var dto = await units.GetUnitById(id, SuperAdmin, 1);
         dto.Company.Name = name + "-renamed";
         dto.Departments.Add(new DepartmentDTO { Name = "Contabilitate", Code = "CTB" });
+        dto.Departments.Add(new DepartmentDTO { Name = "Juridic", Code = "JUR" });
         dto.Positions.Add(new PositionDTO { Position = "Referent" });
+        dto.Positions.Add(new PositionDTO { Position = "Consilier" });
         dto.Modules.Add(new ModuleDTO { Id = -1, Name = "Nou", Url = "/nou" });
         dto.Localities = new List<UnitLocalityDTO> { Locality(12, 54984, false), Locality(12, 55268, true, "II") };
         dto.UnitDetails.FileStorageProvider = "Azure";
@@ -197,8 +204,8 @@ public class UnitsTests(ProgramFactory factory)
             .Include(u => u.AuthPositions).Include(u => u.AuthUnitDetail).SingleAsync(u => u.Id == id);
         Assert.Equal(name + "-renamed", stored.Company.Name);
         Assert.Equal(new[] { "Nou", "Registratura" }, stored.AuthModules.Select(m => m.Name).OrderBy(n => n));
-        Assert.Equal("CTB", Assert.Single(stored.AuthDepartments).Code);
-        Assert.Equal("Referent", Assert.Single(stored.AuthPositions).Position);
+        Assert.Equal(new[] { "CTB", "JUR" }, stored.AuthDepartments.Select(d => d.Code).OrderBy(c => c));
+        Assert.Equal(new[] { "Consilier", "Referent" }, stored.AuthPositions.Select(p => p.Position).OrderBy(p => p));
         Assert.Equal("Azure", stored.AuthUnitDetail.FileStorageProvider);
         Assert.Equal("Turda", (await db.AuthUnitLocalities.SingleAsync(l => l.UnitId == id && l.IsMain)).Settlement);
         Assert.Equal("UseDevelopmentStorage=true", (await db.AuthApiCredentials.SingleAsync(c => c.UnitId == id && c.ApiType.Name == "AzureBlobStorage")).ApiKey);

@@ -229,7 +229,7 @@ namespace DrasaRix.Services
                 {
                     // An Id that is not found in this unit, including 0 or an Id from another
                     // unit, adds a new department rather than updating one.
-                    var existingDepartment = unit.AuthDepartments.FirstOrDefault(d => d.Id == departmentDto.Id);
+                    var existingDepartment = unit.AuthDepartments.FirstOrDefault(d => departmentDto.Id > 0 && d.Id == departmentDto.Id);
                     if (existingDepartment != null)
                     {
                         existingDepartment.Name = departmentDto.Name ?? "";
@@ -261,7 +261,7 @@ namespace DrasaRix.Services
 
                 foreach (var positionDto in unitDto.Positions)
                 {
-                    var existingPosition = unit.AuthPositions.FirstOrDefault(p => p.Id == positionDto.Id);
+                    var existingPosition = unit.AuthPositions.FirstOrDefault(p => positionDto.Id > 0 && p.Id == positionDto.Id);
                     if (existingPosition != null)
                     {
                         existingPosition.Position = positionDto.Position ?? "";

@@ -38,15 +38,13 @@ public partial class UnitService : IUnitService
             .Where(c => (currentUser.IsSuperAdmin || c.Id == currentUser.UnitId) && c.IsActive == true)
             .ToListAsync();
 
-        // The Company, its extra options and OptionEmail are dereferenced without null checks, so
-        // each active unit must have them.
         return units.Select(unit => new UnitNameDTO(unit.Id, unit.KronoUnitId, unit.Name,
-            new CompanyLiteDTO(unit.Company.Id,
+            unit.Company == null ? null : new CompanyLiteDTO(unit.Company.Id,
                 unit.Company.KronoCompanyId,
                 unit.Company.Name,
                 unit.Company.TIN,
                 unit.Company.IsActive,
-                new CompanyGenericExtraOptionLiteDTO(unit.Company.AuthModuleGenericExtraOptions,unit.Company.AuthModuleGenericExtraOptions.OptionEmail)))).ToList();
+                unit.Company.AuthModuleGenericExtraOptions == null ? null : new CompanyGenericExtraOptionLiteDTO(unit.Company.AuthModuleGenericExtraOptions,unit.Company.AuthModuleGenericExtraOptions.OptionEmail)))).ToList();
     }
 
 

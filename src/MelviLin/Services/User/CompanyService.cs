@@ -133,7 +133,7 @@ namespace MelviLin.Services.User
         public async Task<ResponseDetailDTO> AddCompany(CompanyDTO companyDto, UserDTO currentUser, int unitId)
         {
             var unitIdTemp = currentUser.IsSuperAdmin ? unitId : currentUser.UnitId??0;    
-            if (await _db.AuthCompanies
+            if (!string.IsNullOrEmpty(companyDto.Cif) && await _db.AuthCompanies
                     .FirstOrDefaultAsync(p => p.Cif == companyDto.Cif && p.UnitId == unitIdTemp && p.IsActive == true)
                 != null)
             {

@@ -131,7 +131,7 @@ public class PersonService : IPersonService
     public async Task<ResponseDetailDTO> AddPerson(PersonDTO personDto, UserDTO currentUser,int unitId)
     {
         var effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
-        var existingByCnp = await _db.AuthPersons
+        var existingByCnp = string.IsNullOrEmpty(personDto.PersonalIdentificationNumber) ? null : await _db.AuthPersons
             .FirstOrDefaultAsync(p => p.PersonalIdentificationNumber == personDto.PersonalIdentificationNumber 
             && p.UnitId == effectiveUnitId && p.IsActive == true);
         if (existingByCnp != null)
