@@ -122,6 +122,7 @@ public class LogsAndAuditTests(ProgramFactory factory)
             http.Request.QueryString = new QueryString("?draft=true");
             http.Request.Headers.Authorization = "Bearer " + await jwt.GenerateJwtToken(user, "127.0.0.1", 5);
             http.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes("{\"name\":\"Plot 7\"}"));
+            http.Request.Body.Seek(0, SeekOrigin.End); // read by model binding before the filter runs
             var action = new ActionContext(http, new RouteData(), new ActionDescriptor());
             var filters = new List<IFilterMetadata>();
             await new LogActionFilter("AddLand").OnActionExecutionAsync(

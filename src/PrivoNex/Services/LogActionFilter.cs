@@ -99,6 +99,8 @@ namespace PrivoNex.Services
                                 }
                                 else
                                 {
+                                    // Model binding has read the body already: read it again from the start.
+                                    request.Body.Position = 0;
                                     using (var reader = new StreamReader(request.Body, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true))
                                     {
                                         requestBody = await reader.ReadToEndAsync();
@@ -194,7 +196,7 @@ namespace PrivoNex.Services
                                 Action = _action,
                                 HttpMethod = method,
                                 Route = route,
-                                Controller = route.ToString().Split('/')[2],
+                                Controller = route.ToString().Split('/').ElementAtOrDefault(2),
                                 QueryParams = queryParams,
                                 RequestBody = requestBody,
                                 DateTimeAPICall = DateTime.UtcNow
