@@ -242,6 +242,8 @@ public class AssetsAndExternalApisTests(ProgramFactory factory)
 
         Assert.True(await consumables.EditConsumable(new ConsumableDTO { Id = ids[0], Code = "TN-1", Name = "Toner negru", MinimumStock = 5 }, unitId));
         Assert.False(await consumables.EditConsumable(new ConsumableDTO { Id = ids[0], Name = "Alt" }, otherUnitId));
+        // A company without an Id, as GetAllConsumables gives it, is stored as no company.
+        Assert.True(await consumables.EditConsumable(new ConsumableDTO { Id = ids[2], Code = "TN-3", Name = "Toner 3", ProviderCompany = new CompanyDTO { Name = provider.Name } }, unitId));
         Assert.Null(await consumables.GetConsumableById(ids[0], otherUnitId));
         Assert.Equal(("Toner negru", (CompanyDTO)null), ((await consumables.GetConsumableById(ids[0], unitId)).Name, (await consumables.GetConsumableById(ids[0], unitId)).ProviderCompany));
         Assert.True(await consumables.DeleteConsumable(ids[1], unitId));

@@ -324,37 +324,43 @@ public class LogsAndAuditTests(ProgramFactory factory)
     {
         var main = new NpgsqlConnectionStringBuilder(ProgramFactory.ConnectionString);
         string Of(string database) => new NpgsqlConnectionStringBuilder(ProgramFactory.ConnectionString) { Database = database }.ConnectionString;
-        string moduleDb = main.Database + "_module", managerDb = main.Database + "_manager";
+        string moduleDb = main.Database + "_module", moduleDb2 = main.Database + "_module2", managerDb = main.Database + "_manager";
         async Task RunAsync(string database, string sql)
         {
             await using var connection = new NpgsqlConnection(Of(database));
             await connection.OpenAsync();
             await new NpgsqlCommand(sql, connection).ExecuteNonQueryAsync();
         }
-        foreach (var database in new[] { moduleDb, managerDb })
+        foreach (var database in new[] { moduleDb, moduleDb2, managerDb })
             await RunAsync("postgres", $"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE); CREATE DATABASE \"{database}\"");
         await RunAsync(moduleDb, @"CREATE TABLE orders (""Id"" int, ""UnitId"" int, ""Title"" varchar(50));
             CREATE TABLE settings (""Key"" text, ""Value"" text); INSERT INTO settings VALUES ('theme', 'dark')");
+        // A second module has a table of the same name, with its unit column in lowercase.
+        await RunAsync(moduleDb2, "CREATE TABLE orders (id int, unitid int, title varchar(50))");
         // Both databases are processed at once; the extension is created first so the two do not race for it.
         await RunAsync(managerDb, "CREATE EXTENSION postgres_fdw");
 
-        AuthUnit unitA, unitB;
-        int baseModuleId;
+        AuthUnit unitA, unitB, unitC;
+        int baseModuleId, baseModuleId2;
         using (var scope = factory.Services.CreateScope())
         {
             var services = scope.ServiceProvider;
             var db = services.GetRequiredService<IAuthApplicationDbContext>();
             unitA = (await TestData.SeedUserAsync(services)).Unit;
             unitB = (await TestData.SeedUserAsync(services)).Unit;
+            unitC = (await TestData.SeedUserAsync(services)).Unit;
             var baseModule = new AuthBaseModule { Name = "orders-" + Tag() };
-            db.AuthBaseModules.Add(baseModule);
+            var baseModule2 = new AuthBaseModule { Name = "orders2-" + Tag() };
+            db.AuthBaseModules.AddRange(baseModule, baseModule2);
             await db.SaveChangesAsync();
-            baseModuleId = baseModule.Id;
+            (baseModuleId, baseModuleId2) = (baseModule.Id, baseModule2.Id);
             db.AuthModules.AddRange(new AuthModule { UnitId = unitA.Id, Name = "Orders", BaseModuleId = baseModuleId },
-                new AuthModule { UnitId = unitB.Id, Name = "Orders", BaseModuleId = baseModuleId });
+                new AuthModule { UnitId = unitB.Id, Name = "Orders", BaseModuleId = baseModuleId },
+                new AuthModule { UnitId = unitC.Id, Name = "Orders 2", BaseModuleId = baseModuleId2 });
             await db.SaveChangesAsync();
         }
         await RunAsync(moduleDb, $@"INSERT INTO orders VALUES (1, {unitA.Id}, 'first of A'), (2, {unitB.Id}, 'first of B'), (3, {unitA.Id}, 'second of A')");
+        await RunAsync(moduleDb2, $@"INSERT INTO orders VALUES (1, {unitC.Id}, 'first of C'), (2, {unitA.Id}, 'module 2 of A')");
 
         using var program = factory.WithWebHostBuilder(builder => builder
             .UseSetting("StartManagerDatabasesSettings:StartManagerDBConnectionString", Of(managerDb))
@@ -363,7 +369,10 @@ public class LogsAndAuditTests(ProgramFactory factory)
             .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:0:BaseModuleId", "0")
             .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:1:Name", "Orders")
             .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:1:ConnectionString", Of(moduleDb))
-            .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:1:BaseModuleId", baseModuleId.ToString()));
+            .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:1:BaseModuleId", baseModuleId.ToString())
+            .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:2:Name", "Orders 2")
+            .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:2:ConnectionString", Of(moduleDb2))
+            .UseSetting("StartManagerDatabasesSettings:StartManagerDatabases:2:BaseModuleId", baseModuleId2.ToString()));
         using (var scope = program.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<ViewGenerationService>().GenerateViews();
 
@@ -377,10 +386,11 @@ public class LogsAndAuditTests(ProgramFactory factory)
                 rows.Add(reader.GetString(0));
             return rows;
         }
-        string a = unitA.Uniqueidentifier[..8], b = unitB.Uniqueidentifier[..8];
-        Assert.Equal(new[] { $"orders_{a}_view", $"orders_{b}_view", $"settings_{a}_view", $"settings_{b}_view" }.Order(),
+        string a = unitA.Uniqueidentifier[..8], b = unitB.Uniqueidentifier[..8], c = unitC.Uniqueidentifier[..8];
+        Assert.Equal(new[] { $"orders_{a}_view", $"orders_{b}_view", $"orders_{c}_view", $"settings_{a}_view", $"settings_{b}_view" }.Order(),
             (await ReadAsync("SELECT table_name::text FROM information_schema.views WHERE table_schema = 'public'")).Order());
         Assert.Equal(new[] { "first of A", "second of A" }, await ReadAsync($"SELECT \"Title\" FROM \"orders_{a}_view\" ORDER BY \"Id\""));
+        Assert.Equal(new[] { "first of C" }, await ReadAsync($"SELECT title FROM \"orders_{c}_view\""));
         Assert.Equal(new[] { "dark" }, await ReadAsync($"SELECT \"Value\" FROM \"settings_{b}_view\""));
         // The DrasaRix entry's own tables come over as foreign tables too.
         Assert.Contains("fk_auth_users", await ReadAsync("SELECT foreign_table_name::text FROM information_schema.foreign_tables"));

@@ -314,6 +314,10 @@ public class OrganisationTests(ProgramFactory factory)
         var edited = await papers.GetPaperById(held, user);
         Assert.Equal(("999999", expires), (edited.Number, edited.ExpiresAt.Value));
         Assert.Equal(person.Id, Assert.Single(edited.Persons).Id);
+        // An edit without dates keeps the stored ones.
+        Assert.False((await papers.EditPaper(held, new PaperDTO { Number = "888888", Series = "CJ" })).Err);
+        db.Instance.ChangeTracker.Clear();
+        Assert.Equal(expires, (await papers.GetPaperById(held, user)).ExpiresAt.Value);
 
         Assert.True((await papers.DeletePaper(held)).Err);
         Assert.False((await papers.DeletePaper(loose)).Err);

@@ -182,8 +182,8 @@ namespace MelviLin.Services
                 existingConsumable.Code = consumable.Code;
                 existingConsumable.Name = consumable.Name;
                 existingConsumable.TypeId = consumable.TypeId;
-                // Unlike in AddConsumable, the company Id is copied as given, including 0.
-                existingConsumable.ProviderCompanyId = consumable.ProviderCompany?.Id;
+                // As in AddConsumable, a missing company or an Id of zero or less is stored as null.
+                existingConsumable.ProviderCompanyId = consumable.ProviderCompany?.Id > 0 ? consumable.ProviderCompany?.Id : null;
                 existingConsumable.Features = consumable.Features; // Asegurar que las características se actualicen
                 existingConsumable.Warranty = consumable.Warranty;
                 existingConsumable.Validity = consumable.Validity;

@@ -67,7 +67,16 @@ namespace MelviLin.Services
                 var collections = await database.ListCollectionNamesAsync();
                 var names = await collections.ToListAsync();
                 if (!names.Contains(ensureCollectionName))
-                    await database.CreateCollectionAsync(ensureCollectionName);
+                {
+                    // A concurrent caller may create it first; older servers then answer NamespaceExists (48).
+                    try
+                    {
+                        await database.CreateCollectionAsync(ensureCollectionName);
+                    }
+                    catch (MongoCommandException e) when (e.Code == 48)
+                    {
+                    }
+                }
             }
 
             return database;

@@ -101,8 +101,8 @@ namespace MelviLin.Services
                 existingPaper.Number = paperDto.Number ?? string.Empty;
                 existingPaper.Series = paperDto.Series ?? string.Empty;
                 existingPaper.IssuedBy = paperDto.IssuedBy ?? string.Empty;
-                existingPaper.IssuedAt = paperDto.IssuedAt ?? DateTime.Now;
-                existingPaper.ExpiresAt = paperDto.ExpiresAt ?? DateTime.Now;
+                if (paperDto.IssuedAt != null) existingPaper.IssuedAt = paperDto.IssuedAt;
+                if (paperDto.ExpiresAt != null) existingPaper.ExpiresAt = paperDto.ExpiresAt;
                 if (paperDto.TypeId != null) existingPaper.TypeId = paperDto.TypeId;
                 if (paperDto.FileId != null) existingPaper.FileId = paperDto.FileId;
                 if (paperDto.UploadEntityId != null) existingPaper.UploadEntityId = paperDto.UploadEntityId;           

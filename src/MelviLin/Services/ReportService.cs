@@ -43,7 +43,8 @@ namespace MelviLin.Services
             try
             {
                 // Dependent rows go first: the connection string, then modules, then users, each
-                // saved before the report itself is marked deleted.
+                // saved before the report itself is marked deleted, all in one transaction.
+                using var transaction = _appContext.Instance.Database.BeginTransaction();
                 var reportConnectionString = _appContext.AuthReportReportConnectionStrings.Where(x => x.IdReport == reportId).FirstOrDefault();
                 if (reportConnectionString != null)
                 {
@@ -71,10 +72,11 @@ namespace MelviLin.Services
                 }
 
                 // Throws when the report does not exist, because a null entity reaches Entry; the
-                // catch then returns false even though the dependent rows may already be gone.
+                // catch then returns false and the transaction rolls the dependent rows back.
                 var report = _appContext.AuthReportReports.Where(x => x.Id == reportId).FirstOrDefault();
                 _appContext.Instance.Entry(report).State = EntityState.Deleted;
                 _appContext.Instance.SaveChanges();
+                transaction.Commit();
 
                 return true;
             }

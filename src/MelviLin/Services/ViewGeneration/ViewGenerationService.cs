@@ -153,6 +153,9 @@ namespace MelviLin.Services.ViewGeneration
             // CASCADE drops the user mapping, foreign tables and views built on the old server, so
             // everything below must be recreated in this order.
             viewStatements.Add($"DROP SERVER IF EXISTS \"{fdwServerName}\" CASCADE;");
+            // Foreign tables go into a schema named after the server, so equal table names of
+            // two module databases do not replace each other.
+            viewStatements.Add($"CREATE SCHEMA IF NOT EXISTS \"{fdwServerName}\";");
             viewStatements.Add($@"
                 CREATE SERVER ""{fdwServerName}""
                 FOREIGN DATA WRAPPER postgres_fdw
@@ -171,9 +174,9 @@ namespace MelviLin.Services.ViewGeneration
                 var columns = kvp.Value;
                 var fdwTableName = $"fk_{tableName.Replace(".", "_")}";
 
-                viewStatements.Add($"DROP FOREIGN TABLE IF EXISTS \"{fdwTableName}\" CASCADE;");
+                viewStatements.Add($"DROP FOREIGN TABLE IF EXISTS \"{fdwServerName}\".\"{fdwTableName}\" CASCADE;");
                 viewStatements.Add($@"
-                    CREATE FOREIGN TABLE ""{fdwTableName}"" (
+                    CREATE FOREIGN TABLE ""{fdwServerName}"".""{fdwTableName}"" (
                         {string.Join(",\n    ", columns)}
                     )
                     SERVER ""{fdwServerName}""
@@ -196,17 +199,18 @@ namespace MelviLin.Services.ViewGeneration
                     viewStatements.Add($"DROP VIEW IF EXISTS \"{viewName}\" CASCADE;");
                     // Matches the column definition built above, which starts with the quoted name
                     // followed by a space, so only a column named exactly UnitId (any case)
-                    // filters rows.
-                    bool hasUnit = columns.Any(c => c.StartsWith("\"UnitId\" ", StringComparison.OrdinalIgnoreCase));
+                    // filters rows, by its name as the table spells it.
+                    var unitColumn = columns.FirstOrDefault(c => c.StartsWith("\"UnitId\" ", StringComparison.OrdinalIgnoreCase));
+                    bool hasUnit = unitColumn != null;
 
                     if (hasUnit)
                     {
-                        viewStatements.Add($"CREATE VIEW \"{viewName}\" AS SELECT * FROM \"{fdwTableName}\" WHERE \"UnitId\" = {unitId};");
+                        viewStatements.Add($"CREATE VIEW \"{viewName}\" AS SELECT * FROM \"{fdwServerName}\".\"{fdwTableName}\" WHERE {unitColumn!.Split(' ')[0]} = {unitId};");
                     }
                     else
                     {
                         // Tables without a UnitId column are exposed in full to every unit.
-                        viewStatements.Add($"CREATE VIEW \"{viewName}\" AS SELECT * FROM \"{fdwTableName}\";");
+                        viewStatements.Add($"CREATE VIEW \"{viewName}\" AS SELECT * FROM \"{fdwServerName}\".\"{fdwTableName}\";");
                     }
                 }
             }
