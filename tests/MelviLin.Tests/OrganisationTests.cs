@@ -269,7 +269,7 @@ public class OrganisationTests(ProgramFactory factory)
         var person = await persons.AddPerson(new PersonDTO { FirstName = "Ion", PhoneNumber = phone, PersonalIdentificationNumber = Digits() }, user, 0);
         var other = await persons.AddPerson(new PersonDTO { FirstName = "Dan", LastName = "Popescu", PersonalIdentificationNumber = Digits() }, user, 0);
         var company = await companies.AddCompany(new CompanyDTO { Name = "Firma", Cif = Digits()[..8] }, user, 0);
-        await clients.AddClientAsync(new ClientDTO { Name = "Ion", PersonId = person.Id }, user, 0);
+        var personClientId = (await clients.AddClientAsync(new ClientDTO { Name = "Ion", PersonId = person.Id }, user, 0)).Id;
         var clientId = (await clients.AddClientAsync(new ClientDTO { Name = "Firma", IsCompany = true, CompanyId = company.Id }, user, 0)).Id;
 
         var created = await contacts.CreatePersonAndAddAsClientContactAsync(clientId, new PersonDTO { FirstName = "Eva", PhoneNumber = contactPhone, UnitId = unitId }, user);
@@ -285,11 +285,21 @@ public class OrganisationTests(ProgramFactory factory)
         Assert.False((await contacts.RemoveContactPersonFromClientAsync(clientId, other.Id, user)).Err);
         await contacts.SoftDeleteClientContactPerson(clientId, created.Id);
         Assert.Empty(await contacts.GetContactPersonsForClientAsync(clientId));
+        Assert.Empty(await contacts.GetContactPersonsForClientByQueryAsync(clientId, "eva", unitId, user));
+        Assert.Empty(await companies.GetContactPersonsForCompanyAsync(company.Id));
+        await contacts.SoftDeleteClientContactPerson(personClientId, person.Id);
+        Assert.Empty(await contacts.GetContactPersonsForClientByQueryAsync(personClientId, "ion", unitId, user));
         var linked = () => db.AuthCompanyContactPeople.AsNoTracking().Where(c => c.CompanyId == company.Id).Select(c => c.PersonId).ToList();
         Assert.Equal(new int?[] { created.Id }, linked());
         Assert.False((await contacts.DeleteContactPersonFromClientAsync(clientId, created.Id, user)).Err);
         Assert.False(await db.AuthPersons.AnyAsync(p => p.Id == created.Id));
         Assert.Empty(linked());
+
+        // The contact of a person client is the client's person: deleting it unlinks and deletes it.
+        Assert.False((await contacts.DeleteContactPersonFromClientAsync(personClientId, person.Id, user)).Err);
+        Assert.False(await db.AuthPersons.AnyAsync(p => p.Id == person.Id));
+        Assert.Null((await db.AuthClientsOlds.AsNoTracking().SingleAsync(c => c.Id == personClientId)).PersonId);
+        Assert.True((await contacts.DeleteContactPersonFromClientAsync(personClientId, person.Id, user)).Err);
     }
 
     [Fact]

@@ -236,6 +236,7 @@ public class PartnersTests(ProgramFactory factory)
         var pinLessId = (await persons.AddPerson(new PersonDTO { FirstName = "Fara", LastName = "Cnp" }, user, unitId)).Id;
         var csv = "FirstName;LastName;PersonalIdentificationNumber;EmailAddress;Address_Settlement;Address_Street\n" +
                   $"Ana;Pop;{known};ana@example.ro;;\n" +
+                  $"Nul\0;Rand;{Digits(13)};nul@example.ro;;\n" + // PostgreSQL refuses a NUL character: this row is not saved
                   $"Ion;Rus;{fresh};ion@example.ro;Cluj-Napoca;Strada Horea, bloc 3\n" +
                   "Alt;Nume;;alt@example.ro;;\n";
 
@@ -286,6 +287,21 @@ public class PartnersTests(ProgramFactory factory)
         var contacts = scope.ServiceProvider.GetRequiredService<IContactPersonsService>();
         Assert.Equal(cnp1, (await contacts.GetContactPersonsForCompanyAsync(companies[0].Id)).Single().PersonalIdentificationNumber);
         Assert.Equal("Mureșan", (await contacts.GetContactPersonsForCompanyAsync(companies[1].Id)).Single().LastName);
+    }
+
+    [Fact]
+    public async Task Csv_import_lists_only_the_companies_it_saved()
+    {
+        using var scope = factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<IAuthApplicationDbContext>();
+        var (unitId, _, user) = await NewUnit(db);
+        var csv = $"Name;Cif\nAlfa SRL;{Digits(8)}\nNul\0 SRL;{Digits(8)}\nGama SA;{Digits(8)}\n";
+
+        var result = await scope.ServiceProvider.GetRequiredService<IImportPersonsService>()
+            .ImportPersonsFromCsv(unitId, user, Upload(Encoding.UTF8.GetBytes(csv), "firme.csv"), true, null);
+
+        Assert.Equal(new[] { "Alfa SRL", "Gama SA" }, result.Companies.Select(c => c.Name));
+        Assert.Equal(new[] { "Alfa SRL", "Gama SA" }, await db.AuthCompanies.Where(c => c.UnitId == unitId && c.Cif != null).OrderBy(c => c.Name).Select(c => c.Name).ToArrayAsync());
     }
 
     [Fact]

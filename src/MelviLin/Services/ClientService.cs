@@ -73,12 +73,13 @@ namespace MelviLin.Services
 
         public async Task<IEnumerable<ClientDTO>> GetAllClientsAsync(UserDTO currentUser, int unitId)
         {
+            int effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
             var clients = await this._db.AuthClientsOlds
                 .Include(c => c.Person)
                 .Include(c => c.Company)
                 .Include(c => c.Language)
                 .Include(c => c.Unit)
-                .Where(c => c.UnitId == unitId)
+                .Where(c => c.UnitId == effectiveUnitId)
                 .ToListAsync();
 
             return clients.Select(x => new ClientDTO(x, x.Company, x.Language, x.Person, x.Unit));
@@ -94,19 +95,20 @@ namespace MelviLin.Services
                 .Where(c => c.Id == clientId)
                 .FirstOrDefaultAsync();
 
-            if (client == null) return null;
+            if (client == null || (!currentUser.IsSuperAdmin && client.UnitId != (currentUser.UnitId ?? 0))) return null;
 
             return new ClientDTO(client, client.Company, client.Language, client.Person, client.Unit);
         }
 
         public async Task<IEnumerable<ClientDTO>> GetAllClientsInUnitAsync(int unitId, UserDTO currentUser)
         {
+            int effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
             var clients = await this._db.AuthClientsOlds
                 .Include(c => c.Person)
                 .Include(c => c.Company)
                 .Include(c => c.Language)
                 .Include(c => c.Unit)
-                .Where(c => c.UnitId == unitId)
+                .Where(c => c.UnitId == effectiveUnitId)
                 .ToListAsync();
 
             return clients.Select(x => new ClientDTO(x, x.Company, x.Language, x.Person, x.Unit));
@@ -136,7 +138,7 @@ namespace MelviLin.Services
         public async Task<ResponseDetailDTO> UpdateClientAsync(int id, ClientDTO clientDTO, UserDTO currentUser)
         {
             var clientToUpdate = await this._db.AuthClientsOlds.FindAsync(id);
-            if (clientToUpdate == null) return new ResponseDetailDTO($"Client not found", true);
+            if (clientToUpdate == null || (!currentUser.IsSuperAdmin && clientToUpdate.UnitId != (currentUser.UnitId ?? 0))) return new ResponseDetailDTO($"Client not found", true);
 
             clientToUpdate.ModifiedDate = new DateTime(DateTime.UtcNow.Ticks);
             clientToUpdate.Name = clientDTO.Name;
@@ -145,7 +147,7 @@ namespace MelviLin.Services
             clientToUpdate.IsCompany = clientDTO.IsCompany;
             clientToUpdate.CompanyId = clientDTO.CompanyId;
             clientToUpdate.PersonId = clientDTO.PersonId;
-            clientToUpdate.UnitId = clientDTO.UnitId;
+            clientToUpdate.UnitId = currentUser.IsSuperAdmin ? clientDTO.UnitId : clientToUpdate.UnitId;
 
             await this._db.Instance.SaveChangesAsync();
             return new ResponseDetailDTO($"Client updated successfully", false);
@@ -154,7 +156,7 @@ namespace MelviLin.Services
         public async Task<ResponseDetailDTO> DeleteClientAsync(int id, UserDTO currentUser)
         {
             var clientToDelete = await this._db.AuthClientsOlds.FindAsync(id);
-            if (clientToDelete == null) return new ResponseDetailDTO($"Client not found", true);
+            if (clientToDelete == null || (!currentUser.IsSuperAdmin && clientToDelete.UnitId != (currentUser.UnitId ?? 0))) return new ResponseDetailDTO($"Client not found", true);
 
             this._db.AuthClientsOlds.Remove(clientToDelete);
             await this._db.Instance.SaveChangesAsync();
@@ -164,13 +166,14 @@ namespace MelviLin.Services
         public async Task<IEnumerable<ClientDTO>> GetAllClientsWithQueryAsync(string query, int unitId, UserDTO currentUser)
         {
             query = query?.ToLower();
+            int effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
 
             var clients = await this._db.AuthClientsOlds
                 .Include(c => c.Person)
                 .Include(c => c.Company)
                 .Include(c => c.Language)
                 .Include(c => c.Unit)
-                .Where(c => c.UnitId == unitId && (c.Name.ToLower().Contains(query) ||
+                .Where(c => c.UnitId == effectiveUnitId && (c.Name.ToLower().Contains(query) ||
                                                   (c.Company != null && c.Company.Name.ToLower().Contains(query)) ||
                                                   (c.Person != null && c.Person.FirstName.ToLower().Contains(query)) ||
                                                   (c.Person != null && c.Person.LastName.ToLower().Contains(query))))
@@ -186,7 +189,7 @@ namespace MelviLin.Services
                 .Include(c => c.Company)
                 .Include(c => c.Language)
                 .Include(c => c.Unit)
-                .Where(c => c.Name != null && c.Name.ToLower().Contains(name.ToLower()))
+                .Where(c => (currentUser.IsSuperAdmin || c.UnitId == (currentUser.UnitId ?? 0)) && c.Name != null && c.Name.ToLower().Contains(name.ToLower()))
                 .FirstOrDefaultAsync();
 
             if (client == null) return null;
@@ -211,6 +214,7 @@ namespace MelviLin.Services
 
         public async Task<ClientDTO?> GetClientByContactPersonsEmailAsync(int unitId, string email, UserDTO currentUser)
         {
+            int effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
             var client = await this._db.AuthClientsOlds
                 .Include(c => c.Person)
                 .Include(c => c.Language)
@@ -219,7 +223,7 @@ namespace MelviLin.Services
                 .ThenInclude(comp => comp.AuthCompanyContactPeople)
                 .ThenInclude(cp => cp.Person)
 
-                .Where(c => c.UnitId == unitId 
+                .Where(c => c.UnitId == effectiveUnitId 
                     && ((c.IsCompany != null && c.IsCompany == false && c.Person != null && c.Person.EmailAddress != null && c.Person.EmailAddress.Trim() == email)
                     || (c.IsCompany != null && c.IsCompany == true && c.Company != null && c.Company.AuthCompanyContactPeople.Any(cp => cp.Person != null && cp.Person.EmailAddress != null 
                         && cp.Person.EmailAddress.Trim() == email))))

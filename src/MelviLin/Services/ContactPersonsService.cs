@@ -129,7 +129,7 @@ public class ContactPersonsService : IContactPersonsService
             foreach (var companyContactPerson in company.AuthCompanyContactPeople)
             {
                 var contactPerson = companyContactPerson.Person;
-                if (contactPerson != null &&
+                if (contactPerson != null && (companyContactPerson.IsInactive == null || companyContactPerson.IsInactive == false) &&
                     ((contactPerson.LastName != null && contactPerson.LastName.Contains(query, StringComparison.OrdinalIgnoreCase)) ||
                     (contactPerson.FirstName != null && contactPerson.FirstName.Contains(query, StringComparison.OrdinalIgnoreCase)) ||
                     (contactPerson.EmailAddress != null && contactPerson.EmailAddress.Contains(query, StringComparison.OrdinalIgnoreCase))))
@@ -356,6 +356,15 @@ public class ContactPersonsService : IContactPersonsService
                 return new ResponseDetailDTO("Contact person not found in the company's contact list", true);
             }
         }
+        else if (client.PersonId == personId)
+        {
+            client.PersonId = null;
+            await _personService.DeletePerson(personId, currentUser);
+        }
+        else
+        {
+            return new ResponseDetailDTO("Contact person not found", true);
+        }
 
         await _db.Instance.SaveChangesAsync();
 
@@ -418,7 +427,7 @@ public class ContactPersonsService : IContactPersonsService
             else
             {
                 var person = client.Person;
-                if (person != null &&
+                if (person != null && (person.IsActive == null || person.IsActive == true) &&
                     ((person.LastName != null && person.LastName.Contains(query, StringComparison.OrdinalIgnoreCase)) ||
                     (person.FirstName != null && person.FirstName.Contains(query, StringComparison.OrdinalIgnoreCase)) ||
                     (person.EmailAddress != null && person.EmailAddress.Contains(query, StringComparison.OrdinalIgnoreCase))))

@@ -98,13 +98,16 @@ namespace MelviLin.Services
 
         private async Task AddPersons(List<PersonDTO> persons, UserDTO user, int unitId)
         {
-            foreach (var p in persons)
+            foreach (var p in persons.ToList())
             {
-                await AddPerson(user, unitId, p);
+                if (!await AddPerson(user, unitId, p))
+                {
+                    persons.Remove(p);
+                }
             }
         }
 
-        private async Task AddPerson(UserDTO user, int unitId, PersonDTO person)
+        private async Task<bool> AddPerson(UserDTO user, int unitId, PersonDTO person)
         {
             var pin = person.PersonalIdentificationNumber?.Trim();
             var existingPerson = string.IsNullOrEmpty(pin) ? null : _appContext.AuthPersons
@@ -113,9 +116,8 @@ namespace MelviLin.Services
 
             if (existingPerson == null)
             {
-                try { await _personService.AddPerson(person, user, unitId); }
-                catch (Exception) { }
-                return;
+                try { return !(await _personService.AddPerson(person, user, unitId)).Err; }
+                catch (Exception) { return false; }
             }
 
             bool updated = false;
@@ -169,11 +171,12 @@ namespace MelviLin.Services
                     }
                 }
             }
+            return true;
         }
 
         private async Task AddCompanies(List<CompanyDTO> companies, UserDTO user, int unitId)
         {
-            foreach (var c in companies)
+            foreach (var c in companies.ToList())
             {
                 try
                 {
@@ -201,6 +204,10 @@ namespace MelviLin.Services
                         if (!result.Err && result.Id > 0)
                         {
                             await UpsertContactPerson(contactPersonBackup, result.Id, unitId, user);
+                        }
+                        else
+                        {
+                            companies.Remove(c);
                         }
                     }
                     else
@@ -268,7 +275,9 @@ namespace MelviLin.Services
                 }
                 catch (Exception)
                 {
-                    string error = JsonConvert.SerializeObject(c);
+                    // The context is shared by the import: the failed rows must not be saved again with the next company.
+                    _appContext.Instance.ChangeTracker.Clear();
+                    companies.Remove(c);
                 }
             }
         }

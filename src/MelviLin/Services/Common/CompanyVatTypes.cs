@@ -20,8 +20,6 @@ public static class CompanyVatTypes
         var vatTypes = await db.CommonVatTypes.Include(t => t.CommonVatexCodes)
             .ToDictionaryAsync(t => t.Id);
 
-        var exemptionExists = vatTypes.Values.SelectMany(t => t.CommonVatexCodes).Select(x => x.Id).ToHashSet();
-
         // Non VAT payers, or a null DTO list, give an empty list, so step 1 removes every existing
         // entry. Unknown VAT type ids are dropped, and for a repeated id only the first DTO
         // counts.
@@ -56,10 +54,10 @@ public static class CompanyVatTypes
             // the rate of a "cu exceptare" line is zero
             var rate = requiresVatex ? 0 : vatTypeDto.Rate;
 
-            // keep the VATEX-EU code only on "Cu exceptare" VAT types, and only if it exists on the nomenclator,
+            // keep the VATEX-EU code only on "Cu exceptare" VAT types, and only if it is one of this VAT type's codes,
             // otherwise fall back to the VAT type's default code
             int? vatexId = requiresVatex
-                ? vatTypeDto.VatexId is int v && exemptionExists.Contains(v) ? v : vatType.DefaultVatexId
+                ? vatTypeDto.VatexId is int v && vatType.CommonVatexCodes.Any(x => x.Id == v) ? v : vatType.DefaultVatexId
                 : null;
 
             // Exemption reasons are kept only where an exemption code applies; a 600 character

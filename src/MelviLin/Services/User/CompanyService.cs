@@ -24,8 +24,9 @@ namespace MelviLin.Services.User
         public async Task<IEnumerable<CompanyDTO>> GetAllCompanies(UserDTO currentUser, int unitId)
         {
             // Fetch active companies with addresses, filtered by UnitId
+            int effectiveUnitId = currentUser.IsSuperAdmin ? unitId : (currentUser.UnitId ?? 0);
             var companies = await _db.AuthCompanies
-                .Where(c => c.UnitId == unitId && (c.IsActive == true || c.IsActive == null))
+                .Where(c => c.UnitId == effectiveUnitId && (c.IsActive == true || c.IsActive == null))
                 .Include(c => c.AuthCompanyLocations)
                 .ThenInclude(loc => loc.Address)
                 .ToListAsync();
@@ -51,7 +52,7 @@ namespace MelviLin.Services.User
                 // Iterate over the contact people of the given company
                 foreach (var contactPerson in companies.AuthCompanyContactPeople)
                 {
-                    if (contactPerson.Person != null)
+                    if (contactPerson.Person != null && (contactPerson.IsInactive == null || contactPerson.IsInactive == false))
                     {
                         contactPersonDTOs.Add(new PersonDTO(contactPerson.Person));
                     }
@@ -102,7 +103,7 @@ namespace MelviLin.Services.User
                     .ThenInclude(v => v.VatType)
                 .FirstOrDefaultAsync(p => p.Id == id);
 
-            if (p == null)
+            if (p == null || (!currentUser.IsSuperAdmin && p.UnitId != (currentUser.UnitId ?? 0)))
                 return null;
 
             var companyAddresses = p.AuthCompanyLocations.Select(pa => pa.Address).ToList();
@@ -185,7 +186,7 @@ namespace MelviLin.Services.User
                 .Include(p => p.AuthCompanyVatTypes)
                 .FirstOrDefaultAsync(p => p.Id == id);
 
-            if (company == null)
+            if (company == null || (!currentUser.IsSuperAdmin && company.UnitId != (currentUser.UnitId ?? 0)))
                 return new ResponseDetailDTO("Company not found", true);
 
             try
@@ -348,7 +349,7 @@ namespace MelviLin.Services.User
         public async Task<ResponseDetailDTO> SoftDeleteCompany(int id, UserDTO currentUser)
         {
             var company = await _db.AuthCompanies.FindAsync(id);
-            if (company == null)
+            if (company == null || (!currentUser.IsSuperAdmin && company.UnitId != (currentUser.UnitId ?? 0)))
                 return new ResponseDetailDTO("Company not found", true);
 
             // setăm IsActive=false
