@@ -9,6 +9,7 @@ using MelviLin.Interfaces;
 using MelviLin.Interfaces.User;
 using MelviLin.Services.Cache;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using System.Text.Json.Nodes;
@@ -167,9 +168,21 @@ public class AdministrationTests(ProgramFactory factory)
         var refused = await users.EditUser(id, escalate, new UserDTO { Id = 2, UnitId = u.Id });
         Assert.Equal("Users.PrivilegeChangeNotAllowed", refused.Title);
 
+        // An edit whose last save fails (a new module, written as module 0) keeps nothing, not even what went out with the
+        // save of its new address.
+        using (var failing = factory.Services.CreateScope())
+        {
+            var broken = await Get<IUserService>(failing).GetUserById(id, AdminOf(u));
+            broken.UserName = "lost" + sfx;
+            broken.Person.Addresses.Add(new AddressDTO { Country = "România", Street = "Second", Number = "2" });
+            broken.Modules = new List<ModuleDTO> { new() { Id = -1 } };
+            Assert.True((await Get<IUserService>(failing).EditUser(id, broken, AdminOf(u))).Err);
+        }
+
         using var check = factory.Services.CreateScope();
         var user = LoadUser(check, id);
         Assert.Equal("renamed" + sfx, user.UserName);
+        Assert.Equal("Main", Assert.Single(user.Person.AuthPersonAddresses).Address.Street);
         Assert.Equal("Ioana", user.Person.FirstName);
         Assert.Empty(user.AuthUserDepartments);
         Assert.Single(user.AuthUserPositions);
@@ -319,13 +332,31 @@ public class AdministrationTests(ProgramFactory factory)
         Assert.Equal("Clerks", unitUsers.Single(x => x.UserId == idA).RolePermissions.Role.Name);
         Assert.Null(unitUsers.Single(x => x.UserId != idA).RolePermissions);
 
-        // Updating the role replaces its permissions and drops the cached set of its users.
+        // Updating the role replaces its permissions and drops the cached set of its users, also one that another request
+        // loaded while the new links were being saved.
+        var context = Get<IAuthApplicationDbContext>(scope).Instance;
+        context.SavingChanges += (_, _) =>
+        {
+            if (!context.ChangeTracker.Entries<AuthRolePermission>().Any(e => e.State == EntityState.Added))
+                return;
+            using var other = factory.Services.CreateScope();
+            cache.LoadUserPermissions(idA, Get<IAuthApplicationDbContext>(other));
+        };
         Assert.Equal(roleId, await roles.UpsertRolePermissionsAsync(new RolePermissionsDTO
         {
             Role = new RoleDTO { Id = roleId, Name = "Clerks 2", UnitId = u.Id },
             Permissions = new List<PermissionDTO> { persons }
         }));
         Assert.False(cache.HasPermission(idA, "EditCompanies"));
+        Assert.False(Get<IMemoryCache>(scope).TryGetValue("user_permissions_" + idA, out _));
+
+        // An update that fails while adding the new links (the same permission twice) leaves the role as it was.
+        using (var failing = factory.Services.CreateScope())
+            await Assert.ThrowsAnyAsync<Exception>(() => Get<IAuthRolesService>(failing).UpsertRolePermissionsAsync(new RolePermissionsDTO
+            {
+                Role = new RoleDTO { Id = roleId, Name = "Clerks 3", UnitId = u.Id },
+                Permissions = new List<PermissionDTO> { edit, edit }
+            }));
         Assert.Equal("EditPersons", Assert.Single(await roles.GetPermissionsForRoleAsync(roleId)).Name);
         Assert.Equal("Clerks 2", (await roles.GetRoleWithPermissionAsync(roleId)).Role.Name);
         Assert.Equal("Clerks 2", Assert.Single(await roles.GetAllUnitRolesAsync(u.Id)).Name);

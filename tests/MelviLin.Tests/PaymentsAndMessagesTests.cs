@@ -187,6 +187,13 @@ public class PaymentsAndMessagesTests(ProgramFactory factory)
         var none = await TestData.SeedUserAsync(scope.ServiceProvider);
         var error = await Assert.ThrowsAsync<Exception>(() => messaging.SendEmailUsingUnitConfiguration(Mail("None " + tag), none.Unit.Id, new UserDTO { Id = none.Id }));
         Assert.Equal("Please configure a SMTP address for this unit.", error.Message);
+
+        // A mail SendGrid refuses (no valid recipient address) is reported, not taken as sent.
+        var unaddressed = Mail("Refused " + tag);
+        unaddressed.Personalizations[0].Tos[0].Email = "someone.mail.test";
+        Assert.StartsWith("SendGrid refused the e-mail: 400", (await Assert.ThrowsAsync<Exception>(() => messaging.SendEmail(unaddressed))).Message);
+        Assert.StartsWith("SendGrid refused the e-mail: 400",
+            (await Assert.ThrowsAsync<Exception>(() => messaging.SendEmailUsingUnitConfiguration(unaddressed, a.Unit.Id, new UserDTO { Id = a.Id }))).Message);
     }
 
     [Fact]

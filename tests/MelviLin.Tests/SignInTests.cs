@@ -15,6 +15,7 @@ using MelviLin.Interfaces.User;
 using MelviLin.Models;
 using MelviLin.Models.User;
 using MelviLin.Services;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -202,32 +203,45 @@ public class SignInTests(ProgramFactory factory)
     public async Task Authorization_server_reference_tokens_pass_the_middleware_only_while_valid()
     {
         string valid = "ref-" + Guid.NewGuid().ToString("N"), revoked = "ref-" + Guid.NewGuid().ToString("N");
+        string refresh = "ref-" + Guid.NewGuid().ToString("N"), expired = "ref-" + Guid.NewGuid().ToString("N");
         using var scope = factory.Services.CreateScope();
         var user = await TestData.SeedUserAsync(scope.ServiceProvider);
         var tokens = scope.ServiceProvider.GetRequiredService<IOpenIddictTokenManager>();
-        foreach (var (id, status) in new[] { (valid, OpenIddictConstants.Statuses.Valid), (revoked, OpenIddictConstants.Statuses.Revoked) })
+        foreach (var (id, status, type, minutes) in new[]
+                 {
+                     (valid, OpenIddictConstants.Statuses.Valid, OpenIddictConstants.TokenTypeHints.AccessToken, 5),
+                     (revoked, OpenIddictConstants.Statuses.Revoked, OpenIddictConstants.TokenTypeHints.AccessToken, 5),
+                     (refresh, OpenIddictConstants.Statuses.Valid, OpenIddictConstants.TokenTypeIdentifiers.RefreshToken, 5),
+                     (expired, OpenIddictConstants.Statuses.Valid, OpenIddictConstants.TokenTypeHints.AccessToken, -5)
+                 })
             await tokens.CreateAsync(new OpenIddictTokenDescriptor
             {
-                ReferenceId = id, Subject = user.Id.ToString(), Status = status,
-                Type = OpenIddictConstants.TokenTypeHints.AccessToken, ExpirationDate = DateTimeOffset.UtcNow.AddMinutes(5)
+                ReferenceId = id, Subject = user.Id.ToString(), Status = status, Type = type, ExpirationDate = DateTimeOffset.UtcNow.AddMinutes(minutes)
             });
 
         // The program's order (authentication middleware, then this one) on contexts of our own, with a last step that does
-        // nothing: the middleware calls the next step even after its 401, and under the test server, where the completed
-        // empty 401 has not started the response, the 404 for "no route" would replace it.
+        // nothing where the program, which has no routes, would answer 404.
         var pipeline = new ApplicationBuilder(scope.ServiceProvider).UseAuthentication()
             .UseMiddleware<global::MelviLin.Configurations.Middleware.MelviLin>().Use(_ => _ => Task.CompletedTask).Build();
         var passed = Request(scope.ServiceProvider, valid);
         await pipeline(passed);
         Assert.Equal(200, passed.Response.StatusCode);
         Assert.Equal(user.Id, ((UserDTO)passed.Items["User"]).Id);
-        foreach (var token in new[] { revoked, "ref-unknown" })
+        // A refresh token is no access token.
+        foreach (var token in new[] { revoked, "ref-unknown", refresh, expired })
         {
             var refused = Request(scope.ServiceProvider, token);
             await pipeline(refused);
             Assert.Equal(401, refused.Response.StatusCode);
             Assert.Null(refused.Items["User"]);
         }
+
+        // An endpoint that allows anonymous access, such as sign-in, still answers a client holding an expired token.
+        var signIn = Request(scope.ServiceProvider, expired);
+        signIn.SetEndpoint(new Endpoint(null, new EndpointMetadataCollection(new AllowAnonymousAttribute()), "sign-in"));
+        await pipeline(signIn);
+        Assert.Equal(200, signIn.Response.StatusCode);
+        Assert.Null(signIn.Items["User"]);
     }
 
     [Fact]
@@ -310,9 +324,10 @@ public class SignInTests(ProgramFactory factory)
         var user = await TestData.SeedUserAsync(scope.ServiceProvider);
         var users = Users(scope);
 
+        // The link leads to the configured web application, whatever page the request names.
         Assert.True(await users.SendEmailForResetPassword(new ResetPasswordRequestDTO { Id = user.Id, Email = user.EmailAddress, CurrentUrl = "https://app.test" }, null));
         string link = WebUtility.HtmlDecode(Regex.Match((await MailTo(user.EmailAddress)).Body, "href=\"([^\"]+)\"").Groups[1].Value);
-        Assert.StartsWith("https://app.test/#/new-password?k=", link);
+        Assert.StartsWith(WebApp(scope) + "/#/new-password?k=", link);
         var k = new K_DTO { K = link.Split("?k=")[1] };
 
         k.Data = new { newPassword = "Reset#Pass22", confirmPassword = "Other#Pass22" };
@@ -348,7 +363,7 @@ public class SignInTests(ProgramFactory factory)
         var users = Users(scope);
 
         Assert.True(await users.SendEmailForReset2FAAsync(new ResetPasswordRequestDTO { Id = user.Id, CurrentUrl = "https://app.test" }, null));
-        Assert.Contains("https://app.test/#/login-form", (await MailTo(user.EmailAddress)).Body);
+        Assert.Contains(WebApp(scope) + "/#/login-form", (await MailTo(user.EmailAddress)).Body);
         Assert.Null(Stored(user.Id).SecretKey2Fa);
 
         var pre = (await users.PreAuthenticateResult(Login(user), null)).Value;
@@ -399,6 +414,9 @@ public class SignInTests(ProgramFactory factory)
     }
 
     private static IUserService Users(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<IUserService>();
+
+    private static string WebApp(IServiceScope scope) =>
+        scope.ServiceProvider.GetRequiredService<IOptions<AppSettings>>().Value.Provisioning.WebAppBaseUrl.TrimEnd('/');
 
     private static PreAuthenticateRequest Login(AuthUser user, string password = TestData.Password) =>
         new() { Username = user.EmailAddress, Password = password, CIF = user.Unit.Company.Cif };

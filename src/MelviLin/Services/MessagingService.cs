@@ -34,7 +34,11 @@ namespace MelviLin.Services
             }
 
             var client = new SendGridClient(_appSettings.ApiKeySendGrid);
-            await client.SendEmailAsync(message);
+            var response = await client.SendEmailAsync(message);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new Exception("SendGrid refused the e-mail: " + (int)response.StatusCode + " " + await response.Body.ReadAsStringAsync());
+            }
         }
 
         public async Task<HttpResponseMessage> SendSMSOptivoice(string phoneNumber, string text)
@@ -58,7 +62,11 @@ namespace MelviLin.Services
                 throw new Exception("Please configure a SMTP address for this unit.");
             }
             var client = new SendGridClient(credential.ApiKey);
-            await client.SendEmailAsync(message);
+            var response = await client.SendEmailAsync(message);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new Exception("SendGrid refused the e-mail: " + (int)response.StatusCode + " " + await response.Body.ReadAsStringAsync());
+            }
         }
 
         public async Task<HttpResponseMessage> SendSmsUsingUnitConfiguration(string phoneNumber, string text, int unitId, UserDTO currentUser)

@@ -104,6 +104,9 @@ namespace MelviLin.Services
                 }
             }
 
+            // The saves below for a new person or new addresses commit nothing on their own: the
+            // edit is committed whole after the last save, or not at all.
+            await using var transaction = await _db.Instance.Database.BeginTransactionAsync();
             try
             {
                 user.UserName = userDto.UserName;
@@ -320,10 +323,11 @@ namespace MelviLin.Services
                 // assigned above.
                 _db.Instance.Entry(user).State = EntityState.Modified;
 
-                // Links removed and re-added, address changes and the user row are all committed
-                // in this one save. Earlier saves, for a new person or new addresses, are already
-                // committed if this one fails.
+                // Links removed and re-added, address changes and the user row are all written in
+                // this one save, and committed with the earlier saves for a new person or new
+                // addresses; if it fails, none of them is kept.
                 await _db.Instance.SaveChangesAsync();
+                await transaction.CommitAsync();
 
                 // The success audit is written only after the save, so it reflects the stored
                 // values.

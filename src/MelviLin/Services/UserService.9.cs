@@ -117,6 +117,7 @@ namespace MelviLin.Services
                 .ThenInclude(a => a.Department)
                 .Include(p => p.AuthUserPositions)
                 .ThenInclude(a => a.Position)
+                .Where(c => currentUser.IsSuperAdmin || c.UnitId == currentUser.UnitId)
                 .FirstOrDefaultAsync();
 
             if (user == null)

@@ -106,7 +106,8 @@ namespace MelviLin.Services
             if (param != null)
             {
                 int? userId = param.Id;
-                string clientUrl = param.CurrentUrl;
+                // The link goes to the configured web application, never to a page the requester names.
+                string clientUrl = _appSettings.Provisioning.WebAppBaseUrl.TrimEnd('/');
 
                 AuthUser dbUser = System.Linq.Queryable
                     .FirstOrDefault(System.Linq.Queryable.Where(
@@ -131,7 +132,8 @@ namespace MelviLin.Services
 
                 string email = param.Email ?? "";
                 int id = param.Id ?? 0;
-                string clientUrl = param.CurrentUrl ?? "";
+                // The link goes to the configured web application, never to a page the requester names.
+                string clientUrl = _appSettings.Provisioning.WebAppBaseUrl.TrimEnd('/');
 
                 AuthUser? dbUser = System.Linq.Queryable
                   .FirstOrDefault(

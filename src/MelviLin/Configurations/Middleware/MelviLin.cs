@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Options;
+using System.Collections.Immutable;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
@@ -187,7 +188,9 @@ namespace MelviLin.Configurations.Middleware
                 {
                     // Reached only when the scheme gave no principal and a bearer token was sent,
                     // including one that failed signed validation. The token is looked up as a
-                    // reference id, and any exception ends in 401.
+                    // reference id, and any exception ends in 401, except on an endpoint that
+                    // allows anonymous access, which goes on without a user.
+                    bool allowAnonymous = context.GetEndpoint()?.Metadata?.GetMetadata<IAllowAnonymous>() != null;
                     try 
                     {
                         var ct = context.RequestAborted;
@@ -196,9 +199,13 @@ namespace MelviLin.Configurations.Middleware
                         var tokenObj = await tokenManager.FindByReferenceIdAsync(token, ct);
                         if (tokenObj == null) 
                         {
-                            // Each failed check sets 401 and completes the response.
-                            context.Response.StatusCode = 401;
-                            await context.Response.CompleteAsync();
+                            // Each failed check sets 401 and completes the response, unless the endpoint allows
+                            // anonymous access.
+                            if (!allowAnonymous)
+                            {
+                                context.Response.StatusCode = 401;
+                                await context.Response.CompleteAsync();
+                            }
                             return;
                         }
                         
@@ -207,19 +214,26 @@ namespace MelviLin.Configurations.Middleware
                         // A token with no expiration date counts as not expired.
                         if (expiration.HasValue && expiration.Value < DateTimeOffset.UtcNow) 
                         {
-                            context.Response.StatusCode = 401;
-                            await context.Response.CompleteAsync();
+                            if (!allowAnonymous)
+                            {
+                                context.Response.StatusCode = 401;
+                                await context.Response.CompleteAsync();
+                            }
                             return;
                         }
                         
-                        // 3. Check Status (valid/revoked)
+                        // 3. Check Status (valid/revoked) and type: refresh tokens, authorization codes
+                        // and other token entries do not authenticate a request.
                         var status = await tokenManager.GetStatusAsync(tokenObj, ct);
                         // Only the exact status "valid" passes; any other status, including null,
                         // gets 401.
-                        if (status != "valid") 
+                        if (status != "valid" || !await tokenManager.HasTypeAsync(tokenObj, ImmutableArray.Create(OpenIddictConstants.TokenTypeIdentifiers.AccessToken, OpenIddictConstants.TokenTypeHints.AccessToken), ct))
                         {
-                            context.Response.StatusCode = 401;
-                            await context.Response.CompleteAsync();
+                            if (!allowAnonymous)
+                            {
+                                context.Response.StatusCode = 401;
+                                await context.Response.CompleteAsync();
+                            }
                             return;
                         }
                         
@@ -297,8 +311,11 @@ namespace MelviLin.Configurations.Middleware
                     }
                     catch
                     {
-                        context.Response.StatusCode = 401;
-                        await context.Response.CompleteAsync();
+                        if (!allowAnonymous)
+                        {
+                            context.Response.StatusCode = 401;
+                            await context.Response.CompleteAsync();
+                        }
                         return;
                     }
                 }

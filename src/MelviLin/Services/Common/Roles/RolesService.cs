@@ -181,6 +181,10 @@ namespace MelviLin.Services.Common.Roles
             if (rolePermissions?.Role == null)
                 return 0;
 
+            // The role, the removal of its old links and the new links are committed together, so a
+            // failure while adding the new links leaves the old ones in place.
+            await using var transaction = await _authDbContext.Instance.Database.BeginTransactionAsync();
+
             // A role id that matches no row, such as 0 for a new role, falls into the create
             // branch; the id sent by the caller is then ignored and the database-generated id is
             // returned instead.
@@ -222,18 +226,6 @@ namespace MelviLin.Services.Common.Roles
                 // linked to this role is deleted and inserted again rather than tracked as both
                 // removed and added in one save.
                 await _authDbContext.Instance.SaveChangesAsync();
-                // Only users holding this role are invalidated; their cached permissions will no
-                // longer match the links that were just removed and re-added.
-                IEnumerable<int> affectedUsers = await _authDbContext.AuthUserRoles
-                .Where(ur => ur.RoleId == rolePermissions.Role.Id)
-                .Select(ur => ur.UserId)
-                .ToListAsync();
-                // Invalidation runs before the new permissions are saved, so a reload in between
-                // would cache the role with no permissions.
-                foreach (int userId in affectedUsers)
-                {
-                    _permissionsCacheService.InvalidateUserPermissions(userId);
-                }
             }
 
             // Asigna los nuevos permisos
@@ -251,6 +243,19 @@ namespace MelviLin.Services.Common.Roles
                 // Duplicate ids in Permissions are added once per entry, so any uniqueness rule on
                 // role and permission decides whether this save fails.
                 await _authDbContext.Instance.SaveChangesAsync();
+            }
+            await transaction.CommitAsync();
+
+            // Only users holding this role are invalidated; their cached permissions will no
+            // longer match the links that were just removed and re-added. Invalidation runs after
+            // the commit, so a reload in between cannot stay cached.
+            IEnumerable<int> affectedUsers = await _authDbContext.AuthUserRoles
+            .Where(ur => ur.RoleId == existingRole.Id)
+            .Select(ur => ur.UserId)
+            .ToListAsync();
+            foreach (int userId in affectedUsers)
+            {
+                _permissionsCacheService.InvalidateUserPermissions(userId);
             }
 
             return existingRole.Id;
