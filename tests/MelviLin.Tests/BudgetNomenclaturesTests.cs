@@ -294,6 +294,10 @@ public class BudgetNomenclaturesTests(ProgramFactory factory)
         Assert.Contains("Functionare", rows[0].Denumiri);
         var term = (await sabloane.GetFormule(rows[1].Id, unit)).Single();
         Assert.Equal((rows[1].Id, (short)-1, (int?)rows[0].Id), (term.RandId, term.Semn, term.RandReferitId));
+        // A term may reference only a row of its own template, not one of the standard it was copied from.
+        Assert.Equal("Sablon.InvalidRandReferit", (await sabloane.AddFormula(new SablonFormulaDTO { RandId = rows[1].Id, Semn = 1, RandReferitId = r1 }, unit)).Code);
+        Assert.Equal("Sablon.InvalidRandReferit", (await sabloane.EditFormula(term.Id, new SablonFormulaDTO { Semn = -1, RandReferitId = r1 }, unit)).Code);
+        Assert.Equal(rows[0].Id, (await sabloane.GetFormule(rows[1].Id, unit)).Single().RandReferitId);
         Assert.Equal(new[] { std, copy.Id }, (await sabloane.GetList(unit, y, false)).Select(s => s.Id));
 
         var next = await sabloane.Add(new SablonBugetDTO { Denumire = "Standard 2", IsStandard = true, DataValabilDeLa = new DateOnly(y + 1, 1, 1) }, admin);

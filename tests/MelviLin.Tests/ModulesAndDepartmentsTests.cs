@@ -307,6 +307,14 @@ public class ModulesAndDepartmentsTests(ProgramFactory factory)
         Assert.Equal(3, (await svc.GetAllUsersOfDepartment(child)).Count());
         Assert.True((await svc.EditDepartment(-1, new DepartmentDTO())).Err);
 
+        // A leader with no person record reads as no named leader.
+        var bare = new AuthUser { UnitId = unit.Id, UserName = "Bare" + _tag, EmailAddress = "Bare" + _tag + "@test.ro" };
+        db.AuthUsers.Add(bare);
+        await db.SaveChangesAsync();
+        var led = (await svc.AddDepartment(me, new DepartmentDTO { Name = "Led", LeaderId = bare.Id }, -1)).Id;
+        Assert.Null((await svc.GetDepartmentById(led)).LeaderName);
+        Assert.False((await svc.DeleteDepartment(led)).Err);
+
         Assert.Equal(parent, Assert.Single(await svc.GetDepartmentsNotForUser(me, leader.Id)).Id);
         Assert.False((await svc.AddDepartmentsToUser(leader.Id, [parent])).Err);
         Assert.True(db.AuthUserDepartments.AsNoTracking().Any(ud => ud.UserId == leader.Id && ud.DepartmentId == parent));
@@ -314,9 +322,11 @@ public class ModulesAndDepartmentsTests(ProgramFactory factory)
         Assert.False(db.AuthUserDepartments.AsNoTracking().Any(ud => ud.UserId == leader.Id && ud.DepartmentId == parent));
         Assert.True((await svc.DeleteUserDepartments([parent], leader.Id)).Err);
 
-        Assert.False((await svc.DeleteDepartmentUsers([other.Id], me)).Err);
-        Assert.False(db.AuthUserDepartments.AsNoTracking().Any(ud => ud.UserId == other.Id));
-        Assert.True((await svc.DeleteDepartmentUsers([other.Id], me)).Err);
+        // Removing a user from one department keeps the user's other departments.
+        await svc.AddUsersToDepartment(parent, [other.Id], me);
+        Assert.False((await svc.DeleteDepartmentUsers(child, [other.Id], me)).Err);
+        Assert.Equal(parent, db.AuthUserDepartments.AsNoTracking().Single(ud => ud.UserId == other.Id).DepartmentId);
+        Assert.True((await svc.DeleteDepartmentUsers(child, [other.Id], me)).Err);
         Assert.False((await svc.DeleteDepartment(child)).Err);
         Assert.False(db.AuthUserDepartments.AsNoTracking().Any(ud => ud.DepartmentId == child));
         Assert.False(db.AuthDepartments.AsNoTracking().Any(d => d.Id == child));

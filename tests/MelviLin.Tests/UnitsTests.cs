@@ -249,6 +249,18 @@ public class UnitsTests(ProgramFactory factory)
         Assert.Equal(new[] { "Cluj-Napoca", "Turda" }, addresses.Select(a => a.Settlement));
         Assert.Equal("30", addresses[0].Number);
         Assert.Equal(kept.Id, addresses[0].Id);
+
+        // Turda is still used by a bank, so removing it fails the last save: the address added before it is undone too.
+        db.AuthBanks.Add(new AuthBank { Name = "Banca " + id, AddressId = addresses[1].Id });
+        await db.SaveChangesAsync();
+        db.Instance.ChangeTracker.Clear();
+        Assert.True((await units.SyncUnitAddressesAsync(id, new List<AddressDTO> { kept, new() { Settlement = "Sibiu", Street = "Strada Ocnei" } }, SuperAdmin)).Err);
+        db.Instance.ChangeTracker.Clear();
+        var edit = await units.GetUnitById(id, SuperAdmin, 1);
+        edit.Company.Addresses = new List<AddressDTO> { kept, new() { Settlement = "Brașov", Street = "Strada Lungă" } };
+        Assert.True((await units.EditAsync(id, edit, SuperAdmin)).Err);
+        db.Instance.ChangeTracker.Clear();
+        Assert.False(await db.AuthAddresses.AnyAsync(a => a.UnitId == id && (a.Settlement == "Sibiu" || a.Settlement == "Brașov")));
     }
 
     [Fact]

@@ -46,10 +46,9 @@ namespace DrasaRix.Interfaces
         /// <param name="id">The department ID.</param>
         Task<ResponseDetailDTO> DeleteDepartment(int id);
         /// <summary>
-        /// Removes department links for the listed users on behalf of the current user; takes no
-        /// department id.
+        /// Removes the listed users' links to one department on behalf of the current user.
         /// </summary>
-        public Task<ResponseDetailDTO> DeleteDepartmentUsers(List<int> userIds, UserDTO currentUser);
+        public Task<ResponseDetailDTO> DeleteDepartmentUsers(int departmentId, List<int> userIds, UserDTO currentUser);
         /// <summary>
         /// Bulk insert of departments with no user or unit argument, so scoping must come from the
         /// DTOs themselves.

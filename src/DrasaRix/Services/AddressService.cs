@@ -148,6 +148,8 @@ public class AddressService : IAddressService
     /// <returns>Response with result</returns>
     public async Task<ResponseDetailDTO> AddAddresses(List<AddressDTO> addressesDto)
     {
+        // One transaction, so a failed address undoes the ones saved before it.
+        await using var transaction = await _db.Instance.Database.BeginTransactionAsync();
         foreach (var addressDto in addressesDto)
         {
             var address = new AuthAddress
@@ -182,10 +184,12 @@ public class AddressService : IAddressService
             }
             catch (Exception ex)
             {
+                _db.Instance.ChangeTracker.Clear();
                 return new ResponseDetailDTO("Failed to add address", true, null);
             }
         }
 
+        await transaction.CommitAsync();
         return new ResponseDetailDTO("Address added successfully", false, null);
     }
 }

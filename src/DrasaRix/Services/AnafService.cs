@@ -152,9 +152,9 @@ public sealed class AnafService : IAnafService
         }
 
         // The ten-digit cap keeps long.Parse from overflowing, and the zero check rejects "0000";
-        // e.g. "RO 1234" becomes "1234".
+        // e.g. "RO 1234" and "001234" become "1234", the form the service answers under.
         return digits.Length is > 0 and <= 10 && digits.All(char.IsDigit) && long.Parse(digits, CultureInfo.InvariantCulture) > 0
-            ? digits
+            ? long.Parse(digits, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)
             : null;
     }
 

@@ -185,7 +185,7 @@ namespace DrasaRix.Services
                 if(await _db.AuthUserDepartments
                     .Include(d => d.User)
                     .ThenInclude(u => u.Person)
-                    .FirstOrDefaultAsync(d => d.DepartmentId == id && d.IsLeader == true) is AuthUserDepartment leader)
+                    .FirstOrDefaultAsync(d => d.DepartmentId == id && d.IsLeader == true && d.User.Person != null) is AuthUserDepartment leader)
                 {
                     response.LeaderId = leader.UserId;
                     response.LeaderName = leader.User.Person.FirstName + " " + leader.User.Person.LastName;
@@ -309,13 +309,13 @@ namespace DrasaRix.Services
             return new ResponseDetailDTO("Department deleted successfully");
         }
 
-        public async Task<ResponseDetailDTO> DeleteDepartmentUsers(List<int> userIds, UserDTO currentUser)
+        public async Task<ResponseDetailDTO> DeleteDepartmentUsers(int departmentId, List<int> userIds, UserDTO currentUser)
         {
             var unitId = currentUser.UnitId;
 
             // Găsește toate asocierile dintre utilizatori și departament + unit
             var userDepartments = await _db.AuthUserDepartments
-                .Where(ug => userIds.Contains(ug.UserId ?? 0) && ug.UnitId == unitId)
+                .Where(ug => ug.DepartmentId == departmentId && userIds.Contains(ug.UserId ?? 0) && ug.UnitId == unitId)
                 .ToListAsync();
 
             if (!userDepartments.Any())

@@ -394,12 +394,12 @@ namespace DrasaRix.Services
 
             foreach (var moduleDto in moduleDtos)
             {
-                if (!moduleDto.WebOrderIndex.HasValue)
+                if (moduleDto.Id <= 0 && !moduleDto.WebOrderIndex.HasValue)
                 {
-                    // The next index is computed per unit and after earlier modules in this loop
-                    // were saved, so several new modules get rising values. Example: if the unit's
-                    // highest index is 7, the first module without one gets 8. An empty unit
-                    // yields 0 + 1 = 1.
+                    // A new module without an index is placed last. The next index is computed per
+                    // unit and after earlier modules in this loop were saved, so several new
+                    // modules get rising values. Example: if the unit's highest index is 7, the
+                    // first module without one gets 8. An empty unit yields 0 + 1 = 1.
                     moduleDto.WebOrderIndex = (await _db.AuthModules.Where(m => m.UnitId == unit.Id).MaxAsync(m => (int?)m.WebOrderIndex) ?? 0) + 1;
                 }
 
@@ -464,7 +464,8 @@ namespace DrasaRix.Services
                     existingModule.Name = moduleDto.Name;
                     existingModule.Icon = moduleDto.DashboardIcon;
                     existingModule.Url = moduleDto.Url;
-                    existingModule.WebOrderIndex = moduleDto.WebOrderIndex;
+                    // An existing module sent without an index keeps its stored one.
+                    existingModule.WebOrderIndex = moduleDto.WebOrderIndex ?? existingModule.WebOrderIndex;
                     existingModule.MobileOrderIndex = moduleDto.MobileOrderIndex;
                     // A missing or non-positive base id clears the link to the base module.
                     existingModule.BaseModuleId = baseModuleId > 0 ? baseModuleId : null;

@@ -393,7 +393,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
         if (rand == null)
             return fail!;
 
-        ResponseDetailDTO? bad = ValidateFormula(dto);
+        ResponseDetailDTO? bad = ValidateFormula(dto) ?? await ValidateRandReferit(dto, rand);
         if (bad != null)
             return bad;
 
@@ -419,7 +419,7 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
         // The row comes from the stored formula, so the self-reference check compares against the
         // row it actually belongs to, and a term cannot be moved to another row.
         dto.RandId = f.CommonSabloaneBugetRanduriId;   // RandId is not editable
-        ResponseDetailDTO? bad = ValidateFormula(dto);
+        ResponseDetailDTO? bad = ValidateFormula(dto) ?? await ValidateRandReferit(dto, rand);
         if (bad != null)
             return bad;
 
@@ -569,6 +569,17 @@ public class SablonBugetService(IAuthApplicationDbContext db) : ISablonBugetServ
             return new ResponseDetailDTO("A row cannot reference itself", true) { Code = "Sablon.SelfReference" };
 
         return null;
+    }
+
+    // A referenced row must belong to the same template as the term's own row; the template
+    // copy and the calculations only follow rows of that template.
+    private async Task<ResponseDetailDTO?> ValidateRandReferit(SablonFormulaDTO dto, CommonSabloaneBugetRanduri rand)
+    {
+        if (dto.RandReferitId == null || await _db.CommonSabloaneBugetRanduris.AnyAsync(
+                x => x.Id == dto.RandReferitId && x.CommonSabloaneBugetId == rand.CommonSabloaneBugetId))
+            return null;
+
+        return new ResponseDetailDTO("The referenced row is not in this template", true) { Code = "Sablon.InvalidRandReferit" };
     }
 
     private static void MapFormula(SablonFormulaDTO dto, CommonSabloaneBugetFormule e)

@@ -112,8 +112,8 @@ namespace DrasaRix.Services
                         return (null, Err("Company not found"));
                     }
                     // A registry name takes precedence over the name in the request. The request
-                    // name is used only when the registry gives no name.
-                    string name = anaf?.Name ?? request.Name;
+                    // name is used only when the registry gives no name or a blank one.
+                    string name = string.IsNullOrWhiteSpace(anaf?.Name) ? request.Name : anaf.Name;
                     if (string.IsNullOrWhiteSpace(name))
                     {
                         return (null, Err("Company name is required to create a new company"));

@@ -43,7 +43,8 @@ namespace DrasaRix.Services
                     var newAddress = new AuthAddress(addressDto) { UnitId = unit.Id };
                     _db.AuthAddresses.Add(newAddress);
                     // Saved here so the database assigns newAddress.Id before the link row below
-                    // uses it as AddressId; each new address is a separate save.
+                    // uses it as AddressId; each new address is a separate save, inside the
+                    // caller's transaction.
                     await _db.Instance.SaveChangesAsync();
 
                     _db.AuthCompanyLocations.Add(new AuthCompanyLocation
@@ -97,15 +98,19 @@ namespace DrasaRix.Services
                 return new ResponseDetailDTO("Unit has no associated company", true);
             }
 
+            // One transaction, so addresses saved for their Ids are undone when a later step fails.
+            await using var transaction = await _db.Instance.Database.BeginTransactionAsync();
             try
             {
                 await SyncAddressesAsync(unit.Id, addresses);
+                await transaction.CommitAsync();
                 return new ResponseDetailDTO("Addresses saved successfully");
             }
             catch (Exception ex)
             {
                 // Errors from the sync, including either save, come back as a failure response
                 // carrying the exception message.
+                await transaction.RollbackAsync();
                 return new ResponseDetailDTO("Error occurred: " + ex.Message, true);
             }
         }

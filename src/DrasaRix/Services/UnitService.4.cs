@@ -23,9 +23,8 @@ namespace DrasaRix.Services
                 if (companyWithSameName)
                     return new ResponseDetailDTO("A unit with this company name already exists", true, null, 0, "Company.CompanySameName");
 
-                // This check requires a non-null company name on the stored unit as well as a
-                // matching CIF, so a stored company without a name never counts as a duplicate.
-                var companyWithSameCif = !string.IsNullOrEmpty(unitDto.Company.Cif) && await _db.AuthUnits.AnyAsync(u => u.Company != null && u.Company.Name != null && u.Company.Cif == unitDto.Company.Cif);
+                // A stored company with the same CIF is a duplicate, whether or not it has a name.
+                var companyWithSameCif = !string.IsNullOrEmpty(unitDto.Company.Cif) && await _db.AuthUnits.AnyAsync(u => u.Company != null && u.Company.Cif == unitDto.Company.Cif);
                 if (companyWithSameCif)
                     return new ResponseDetailDTO("A unit with this CIF already exists", true, null, 0, "Company.CompanySameCIF");
             }

@@ -59,6 +59,8 @@ namespace DrasaRix.Services
             // after every save has succeeded.
             UnitDetailsChange? changes = null;
 
+            // One transaction, so the several saves below are all undone when a later one fails.
+            await using var transaction = await _db.Instance.Database.BeginTransactionAsync();
             try
             {
                 unit.IsActive = unitDto.IsActive;
@@ -283,6 +285,8 @@ namespace DrasaRix.Services
                     await _unitLocalities.SyncAsync(unit.Id, unitDto.Localities, currentUser);
                 }
 
+                await transaction.CommitAsync();
+
                 if (changes != null)
                 {
                     await _unitDetails.RecordChangeAsync(changes, currentUser);
@@ -292,9 +296,9 @@ namespace DrasaRix.Services
             }
             catch (Exception ex)
             {
-                // Work already saved in the earlier SaveChangesAsync calls is not undone when a
-                // later step fails, so a failure can leave the unit partly edited. The exception
-                // message is returned to the caller.
+                // Work saved in the earlier SaveChangesAsync calls is rolled back when a later
+                // step fails. The exception message is returned to the caller.
+                await transaction.RollbackAsync();
                 return new ResponseDetailDTO("Error occurred: " + ex.Message, true);
             }
         }
