@@ -444,5 +444,17 @@ public class AssetsAndExternalApisTests(ProgramFactory factory)
         var logins = await Received("logins", bank + "/");
         Assert.Equal(new[] { ($"{bank}/api/Login", bank, cif), ($"{bank}/api/Login", bank, cif) },
             logins.Select(l => ((string)l["path"], (string)l["username"], (string)l["cui"])));
+
+        // A refused login is answered 502, not an empty 200.
+        DefaultHttpContext refused;
+        using (var scope = factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<IAuthApplicationDbContext>();
+            var (otherUnitId, _) = await NewUnit(db);
+            await NewCredential(db, otherUnitId, "PELVAVIOExtrase", $"{StandInUrl}/extapi/{bank}/", null, bank, password: "wrong");
+            refused = Incoming(otherUnitId, "GET");
+            await scope.ServiceProvider.GetRequiredService<IBudgetStatementService>().ForwardAsync(refused, "/statements/5/", CancellationToken.None);
+        }
+        Assert.Equal((502, ""), (refused.Response.StatusCode, Answer(refused)));
     }
 }

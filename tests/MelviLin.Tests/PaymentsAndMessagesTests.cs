@@ -144,6 +144,47 @@ public class PaymentsAndMessagesTests(ProgramFactory factory)
         Assert.Equal(new[] { "a1", "b", "a1", "b", "a2" }, kept.Select(m => ((string)m["serviceAccount"]).Split('@')[0]));
         Assert.Equal(("Title " + tag, tag), ((string)kept[0]["message"]["notification"]["title"], (string)kept[0]["message"]["data"]["tag"]));
 
+        // Waits until count sessions stand blocked on the credential table (or one of the tasks ends). Asked outside
+        // any open transaction, which would keep showing its first look at pg_stat_activity.
+        async Task Blocked(int count, IEnumerable<Task> tasks)
+        {
+            while (!tasks.Any(t => t.IsCompleted) && await db.Instance.Database.SqlQueryRaw<int>("SELECT count(*)::int AS \"Value\" FROM pg_stat_activity " +
+                       "WHERE datname = current_database() AND wait_event_type = 'Lock' AND query LIKE '%fcmServiceAccountCredentials%'").SingleAsync() < count)
+                await Task.Delay(50);
+        }
+
+        // A first save of unit C's account that meets another first save still open fails, and says so.
+        string unitC = (await TestData.SeedUserAsync(scope.ServiceProvider)).UnitId.ToString();
+        string projectC = "pc-" + tag, accountC = ServiceAccount(projectC, $"c@{projectC}.iam.gserviceaccount.com");
+        using (var other = factory.Services.CreateScope())
+        using (var saving = factory.Services.CreateScope())
+        {
+            var otherDb = other.ServiceProvider.GetRequiredService<IAuthApplicationDbContext>();
+            await using var open = await otherDb.Instance.Database.BeginTransactionAsync();
+            otherDb.AuthFcmServiceAccountCredentials.Add(new AuthFcmServiceAccountCredential { UnitId = unitC, ProjectId = projectC, CredentialsCiphertext = accountC, Active = true });
+            await otherDb.SaveChangesAsync();
+            var upsert = saving.ServiceProvider.GetRequiredService<IFcmSenderMultiTenant>().UpsertTenantFcmAsync(unitC, projectC, accountC);
+            await Blocked(1, [upsert]);
+            await open.CommitAsync();
+            await Assert.ThrowsAsync<DbUpdateException>(() => upsert);
+        }
+
+        // First sends for unit C from sixteen request scopes at once (their reads held by a table lock, then let go
+        // together) all go out.
+        var scopes = Enumerable.Range(0, 16).Select(_ => factory.Services.CreateScope()).ToList();
+        List<Task<string>> sends;
+        using (var gate = factory.Services.CreateScope())
+        {
+            var gateDb = gate.ServiceProvider.GetRequiredService<IAuthApplicationDbContext>();
+            await using var held = await gateDb.Instance.Database.BeginTransactionAsync();
+            await gateDb.Instance.Database.ExecuteSqlRawAsync("LOCK TABLE \"auth.fcmServiceAccountCredentials\"");
+            sends = scopes.Select(s => s.ServiceProvider.GetRequiredService<IFcmSenderMultiTenant>().SendToTopicAsync(unitC, "news", "C " + tag, "Body")).ToList();
+            await Blocked(16, sends);
+            await held.CommitAsync();
+        }
+        Assert.Equal(16, (await Task.WhenAll(sends)).Distinct().Count());
+        scopes.ForEach(s => s.Dispose());
+
         string noCredential = (await TestData.SeedUserAsync(scope.ServiceProvider)).UnitId.ToString();
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => fcm.SendToTopicAsync(noCredential, "news", "T", "B"));
         Assert.Equal($"No active FCM credentials found for UnitId='{noCredential}'.", error.Message);

@@ -73,7 +73,7 @@ namespace MelviLin.Interfaces
             catch (Exception)
             {
                 // Any failure returns an empty token, including a rejected login, a network error
-                // or bad JSON. The caller treats an empty token as "do nothing".
+                // or bad JSON. The caller answers an empty token with 502.
                 return "";
             }
             
@@ -107,7 +107,11 @@ namespace MelviLin.Interfaces
                 _client.BaseAddress = new Uri(credentials.Urlapi);
                 
                 var token = await GetToken(unitId, credentials.ClientId, credentials.ClientPassword);
-                if (string.IsNullOrEmpty(token)) return;
+                if (string.IsNullOrEmpty(token))
+                {
+                    context.Response.StatusCode = StatusCodes.Status502BadGateway;
+                    return;
+                }
  
                 // upstream always lives under /api/
                 var cleanPath = (path ?? string.Empty).Trim('/');

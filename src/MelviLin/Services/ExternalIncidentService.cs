@@ -113,8 +113,8 @@ public class ExternalIncidentService : IExternalIncidentService
             var assetManagementUrl = (!string.IsNullOrWhiteSpace(_configuration["ASSETMANAGEMENT_URL"]) ? _configuration["ASSETMANAGEMENT_URL"]
                      : appSettings.PELVAVIOAssetManagementApiUrl);
 
-            var client = new HttpClient();
-            var response = await client.GetAsync(assetManagementUrl + $"/assetExternalIncident/getAssetData/{publicAssetToken}");
+            using var client = new HttpClient();
+            var response = await client.GetAsync(assetManagementUrl + $"/assetExternalIncident/getAssetData/{Uri.EscapeDataString(publicAssetToken)}");
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync();
@@ -187,9 +187,7 @@ public class ExternalIncidentService : IExternalIncidentService
 
             using (var httpClient = new HttpClient())
             {
-                // sourceToken is inserted into the query string without escaping, so characters
-                // such as & or # would change the URL.
-                var response = await httpClient.PostAsync($"{assetManagementUrl}/assetExternalIncident/submitForm?sourceToken={sourceToken}", formData);
+                var response = await httpClient.PostAsync($"{assetManagementUrl}/assetExternalIncident/submitForm?sourceToken={Uri.EscapeDataString(sourceToken)}", formData);
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();

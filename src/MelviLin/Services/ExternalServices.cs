@@ -273,10 +273,13 @@ namespace MelviLin.Services
                 var baseAddress = new Uri(authApiCredential.Urlapi!);
 
                 // A new login is made for every forwarded request; no token is cached. An empty
-                // token ends the request silently with the default status and no body.
+                // token ends the request with 502 and no body.
                 var token = await GetToken(unitId, authApiCredential);
                 if (string.IsNullOrEmpty(token))
+                {
+                    context.Response.StatusCode = StatusCodes.Status502BadGateway;
                     return;
+                }
 
                 // Leading and trailing slashes are trimmed so the path stays relative to
                 // baseAddress. The query string, if present, already starts with "?". Example:

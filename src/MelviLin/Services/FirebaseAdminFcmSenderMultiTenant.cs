@@ -19,6 +19,7 @@ namespace MelviLin.Services
         private sealed record CachedMessaging(FirebaseMessaging Messaging, DateTime UpdatedAt, string ProjectId);
 
         private static readonly ConcurrentDictionary<string, CachedMessaging> Cache = new();
+        private static readonly object CacheLock = new();
 
         public FirebaseAdminFcmSenderMultiTenant(IAuthApplicationDbContext db, ILogger<FirebaseAdminFcmSenderMultiTenant> logger)
         {
@@ -101,58 +102,63 @@ namespace MelviLin.Services
         {
             var cred = await GetActiveCredAsync(unitId, ct);
 
-            // Return cached messaging if still fresh
-            if (Cache.TryGetValue(unitId, out var cached))
+            // Concurrent sends share the static cache and the FirebaseApp names: check, create and
+            // delete under one lock
+            lock (CacheLock)
             {
-                // If row updated since we cached, rebuild
-                if (cred.UpdatedAt.HasValue && cached.UpdatedAt >= cred.UpdatedAt.Value)
-                    return cached.Messaging;
+                // Return cached messaging if still fresh
+                if (Cache.TryGetValue(unitId, out var cached))
+                {
+                    // If row updated since we cached, rebuild
+                    if (cred.UpdatedAt.HasValue && cached.UpdatedAt >= cred.UpdatedAt.Value)
+                        return cached.Messaging;
+                }
+
+                // Rebuild cache from DB secret
+                var appName = $"unit-{unitId}";
+
+                // If app already exists with same name, we should replace it.
+                FirebaseApp? existing = null;
+                try { existing = FirebaseApp.GetInstance(appName); }
+                catch { /* not found */ }
+
+                if (existing != null && cached != null && cred.UpdatedAt.HasValue &&
+                    cred.UpdatedAt.Value > cached.UpdatedAt)
+                {
+                    // delete existing so the secret can be updated
+                    existing.Delete();
+                    Cache.TryRemove(unitId, out _);
+                    existing = null;
+                }
+
+                FirebaseApp app;
+                if (existing == null)
+                {
+                    // Create from the stored service-account JSON string
+                    var googleCred = GoogleCredential.FromJson(cred.CredentialsCiphertext);
+                    var options = new AppOptions { Credential = googleCred };
+
+                    app = FirebaseApp.Create(options, appName);
+                    Cache[unitId] = new CachedMessaging(
+                        FirebaseMessaging.GetMessaging(app),
+                        cred.UpdatedAt ?? DateTime.Now,
+                        cred.ProjectId
+                    );
+                }
+                else
+                {
+                    // Use existing app
+                    var msg = FirebaseMessaging.GetMessaging(existing);
+                    Cache[unitId] = new CachedMessaging(
+                        msg,
+                        cred.UpdatedAt ?? DateTime.Now,
+                        cred.ProjectId
+                    );
+                    return msg;
+                }
+
+                return FirebaseMessaging.GetMessaging(app);
             }
-
-            // Rebuild cache from DB secret
-            var appName = $"unit-{unitId}";
-
-            // If app already exists with same name, we should replace it.
-            FirebaseApp? existing = null;
-            try { existing = FirebaseApp.GetInstance(appName); }
-            catch { /* not found */ }
-
-            if (existing != null && cached != null && cred.UpdatedAt.HasValue &&
-                cred.UpdatedAt.Value > cached.UpdatedAt)
-            {
-                // delete existing so the secret can be updated
-                existing.Delete();
-                Cache.TryRemove(unitId, out _);
-                existing = null;
-            }
-
-            FirebaseApp app;
-            if (existing == null)
-            {
-                // Create from the stored service-account JSON string
-                var googleCred = GoogleCredential.FromJson(cred.CredentialsCiphertext);
-                var options = new AppOptions { Credential = googleCred };
-
-                app = FirebaseApp.Create(options, appName);
-                Cache[unitId] = new CachedMessaging(
-                    FirebaseMessaging.GetMessaging(app),
-                    cred.UpdatedAt ?? DateTime.Now,
-                    cred.ProjectId
-                );
-            }
-            else
-            {
-                // Use existing app
-                var msg = FirebaseMessaging.GetMessaging(existing);
-                Cache[unitId] = new CachedMessaging(
-                    msg,
-                    cred.UpdatedAt ?? DateTime.Now,
-                    cred.ProjectId
-                );
-                return msg;
-            }
-
-            return FirebaseMessaging.GetMessaging(app);
         }
 
         private async Task<AuthFcmServiceAccountCredential> GetActiveCredAsync(string unitId, CancellationToken ct)
@@ -231,14 +237,7 @@ namespace MelviLin.Services
                 row.UpdatedBy = updatedBy;
             }
 
-            // Attempt to save; failures are ignored
-            try
-            {
-                await _db.Instance.SaveChangesAsync(ct);
-            }
-            catch (Exception)
-            {
-            }
+            await _db.Instance.SaveChangesAsync(ct);
         }
     }
 }

@@ -47,13 +47,7 @@ namespace MelviLin.Services
 
             _appContext.AuthNetopiaPaymentLogs.Add(log);
 
-            try
-            {
-                await _appContext.Instance.SaveChangesAsync();
-            }
-            catch (Exception)
-            {
-            }
+            await _appContext.Instance.SaveChangesAsync();
 
             var response = await PostOrderAsync(req, netopiaPaymentRequest.NetopiaAccountData);
 
@@ -87,13 +81,7 @@ namespace MelviLin.Services
 
                 log.IdNetopiaPayment = pay.Id;
 
-                try
-                {
-                    await _appContext.Instance.SaveChangesAsync();
-                }
-                catch (Exception)
-                {
-                }
+                await _appContext.Instance.SaveChangesAsync();
 
                 var db = new AuthNetopiaPaymentPayer
                 {
@@ -113,13 +101,7 @@ namespace MelviLin.Services
 
                 _appContext.AuthNetopiaPaymentPayers.Add(db);
 
-                try
-                {
-                    await _appContext.Instance.SaveChangesAsync();
-                }
-                catch (Exception)
-                {
-                }
+                await _appContext.Instance.SaveChangesAsync();
             }
 
             return response;

@@ -498,13 +498,39 @@ public class UnitDetailsService(
             "image/png" => bytes[0] == 0x89 && bytes[1] == 0x50 && bytes[2] == 0x4E && bytes[3] == 0x47,
             "image/jpeg" => bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF,
 
-            // SVG is text: look for the tag near the start
+            // SVG is text: look for the tag near the start; one that can run script is refused
             "image/svg+xml" => System.Text.Encoding.UTF8
                 .GetString(bytes, 0, Math.Min(bytes.Length, 1024))
-                .Contains("<svg", StringComparison.OrdinalIgnoreCase),
+                .Contains("<svg", StringComparison.OrdinalIgnoreCase) && !CarriesScript(bytes),
 
             _ => false
         };
+    }
+
+    /// <summary>
+    /// True when the SVG is not well-formed XML or holds a script, foreignObject or XHTML element,
+    /// an on* event attribute or a javascript: value: the logo is served as an SVG image.
+    /// </summary>
+    private static bool CarriesScript(byte[] bytes)
+    {
+        try
+        {
+            using MemoryStream stream = new(bytes);
+            using System.Xml.XmlReader reader = System.Xml.XmlReader.Create(stream,
+                new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore });
+
+            return System.Xml.Linq.XDocument.Load(reader).Descendants().Any(e =>
+                e.Name.LocalName.Equals("script", StringComparison.OrdinalIgnoreCase) ||
+                e.Name.LocalName.Equals("foreignObject", StringComparison.OrdinalIgnoreCase) ||
+                e.Name.NamespaceName == "http://www.w3.org/1999/xhtml" ||
+                e.Attributes().Any(a => a.Name.LocalName.StartsWith("on", StringComparison.OrdinalIgnoreCase) ||
+                    new string(a.Value.Where(c => !char.IsWhiteSpace(c) && !char.IsControl(c)).ToArray())
+                        .Contains("javascript:", StringComparison.OrdinalIgnoreCase)));
+        }
+        catch (System.Xml.XmlException)
+        {
+            return true;
+        }
     }
 
     #endregion
